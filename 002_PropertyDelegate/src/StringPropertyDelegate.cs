@@ -1,0 +1,6 @@
+/// <summary>
+/// Concrete string type so Unity can serialize the generic delegate.
+/// </summary>
+[System.Serializable]
+public class StringPropertyDelegate : UnityPropertyDelegate<string>{
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace MileRel.Pelbelia
+{
+	[ExecuteInEditMode]
+	public class CallUnityEventOnEditorUpdate : MonoBehaviour
+	{
+	}
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace MileRel.Pelbelia
+{
+    public class DisableIfWebGL : MonoBehaviour
+    {
+        private void Start()
+        {
+
+        }
+    }
+}

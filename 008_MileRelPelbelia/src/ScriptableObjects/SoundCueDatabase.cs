@@ -1,0 +1,11 @@
+using System;
+using MileRel.Pelbelia.Utility;
+
+namespace MileRel.Pelbelia.ScriptableObjects
+{
+	/// <summary>
+	/// Serializable, sealed database of SoundCue assets that can be held as a field.
+	/// </summary>
+	[Serializable]
+	public sealed class SoundCueDatabase : AssetReferenceDatabase<SoundCue> { }
+}

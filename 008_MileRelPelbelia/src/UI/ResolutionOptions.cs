@@ -1,0 +1,63 @@
+using System.Linq;
+using System.Collections.Generic;
+using MileRel.Extensions.Array;
+using MileRel.Extensions.Pelbelia;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace MileRel.Pelbelia.UI
+{
+    public class ResolutionOptions : MonoBehaviour
+    {
+        public bool restrictAspectRatio;
+        public Vector2 aspectRatio = new Vector2(16, 9);
+
+        public Toggle isFullscreen;
+        public TMP_Dropdown dropdown;
+
+        private Resolution[] resolutions;
+
+        void Start()
+        {
+            dropdown.onValueChanged.AddListener(OnChangeRes);
+            isFullscreen.onValueChanged.AddListener(SetIsFullscreen);
+        }
+
+        void OnEnable()
+        {
+            resolutions = Screen.resolutions;
+            // When the current mode is not in the reported list it is appended, so the dropdown
+            // can still show it as selected.
+            int currentResolution = resolutions.IndexOf(Screen.currentResolution);
+            if (currentResolution == -1)
+            {
+                resolutions = resolutions.Append(Screen.currentResolution).ToArray();
+                currentResolution = resolutions.Length - 1;
+            }
+
+            // The label adds one to the refresh rate and truncates, so 59.94 shows as 60 and 60
+            // shows as 61.
+            List<TMP_Dropdown.OptionData> options = resolutions.Select(r => new TMP_Dropdown.OptionData($"{r.width} x {r.height} @ {(int)(r.refreshRateRatio.value + 1)}")).ToList();
+
+            dropdown.options = options;
+            dropdown.value = currentResolution;
+            isFullscreen.isOn = Screen.fullScreen;
+        }
+
+        static Resolution[] PruneResolutions(Resolution[] resolutions)
+        {
+            return resolutions.Where(r => r.refreshRateRatio.Equals(Screen.currentResolution.refreshRateRatio)).ToArray();
+        }
+
+        void OnChangeRes(int newVal)
+        {
+            Resolution res = resolutions[newVal];
+            Screen.SetResolution(res.width, res.height, Screen.fullScreenMode, res.refreshRateRatio);
+            // The frame cap uses the same plus-one rounding as the label.
+            Application.targetFrameRate = (int)(Screen.currentResolution.refreshRateRatio.value + 1);
+        }
+
+        public static void SetIsFullscreen(bool val) => Screen.fullScreen = val;
+    }
+}

@@ -1,0 +1,41 @@
+using UnityEngine;
+using TMPro;
+
+namespace MileRel.Pelbelia.UI
+{
+    public class TextMeshSpriteAnimation : TMP_SpriteAnimator
+    {
+        public TMP_SpriteAsset AnimatedAsset;
+        public int CharacterIndex;
+        public int StartFrame;
+        public int EndFrame;
+        public int FrameRate;
+        int CurrentFrame;
+        float TimePassed;
+        TMP_Text TextComp;
+
+        void Start()
+        {
+            TextComp = GetComponent<TMP_Text>();
+            CurrentFrame = StartFrame;
+        }
+
+        void Update()
+        {
+            TimePassed += Time.deltaTime;
+            // At most one frame step per update, whatever the elapsed time; a FrameRate of 0 makes
+            // the limit infinite and the frame never advances.
+            if (TimePassed >= (1f / FrameRate))
+            {
+                CurrentFrame++;
+                // EndFrame is exclusive: frames run from StartFrame to EndFrame - 1.
+                if (CurrentFrame >= EndFrame)
+                {
+                    CurrentFrame = StartFrame;
+                }
+                TextComp.ForceMeshUpdate();
+                TimePassed = 0f;
+            }
+        }
+    }
+}
