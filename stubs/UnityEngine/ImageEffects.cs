@@ -1,0 +1,14 @@
+// Stand-in for the standard image effect Blur (UnityStandardAssets.ImageEffects) in the form the game calls it
+// (a public material and a static RenderWithParams), written for this build: nothing is drawn.
+using UnityEngine;
+
+namespace UnityStandardAssets.ImageEffects
+{
+    public class Blur : MonoBehaviour
+    {
+        Material m_Material;
+        public Material material => m_Material ?? (m_Material = new Material((Shader)null));
+
+        public static void RenderWithParams(RenderTexture source, RenderTexture destination, Material material, float iterations, float spread) { }
+    }
+}
