@@ -155,14 +155,20 @@ namespace UnityEngine
         public enum Axis { Horizontal, Vertical }
         public enum Edge { Left, Right, Top, Bottom }
 
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchoredPosition { get; set; }
+        [field: SerializeField] public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        [field: SerializeField] public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        [field: SerializeField] public Vector2 anchoredPosition { get; set; }
         public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPosition.z); set => anchoredPosition = value; }
-        public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
+        [SerializeField] Vector2 m_SizeDelta = new Vector2(100, 100);
+        // A new size is told to the object's components, as Unity's OnRectTransformDimensionsChange.
+        public Vector2 sizeDelta
+        {
+            get => m_SizeDelta;
+            set { if (m_SizeDelta == value) return; m_SizeDelta = value; if (gameObject.activeInHierarchy) gameObject.SendMessage("OnRectTransformDimensionsChange", SendMessageOptions.DontRequireReceiver); }
+        }
+        [field: SerializeField] public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        [field: SerializeField] public Vector2 offsetMin { get; set; }
+        [field: SerializeField] public Vector2 offsetMax { get; set; }
         public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
 
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
