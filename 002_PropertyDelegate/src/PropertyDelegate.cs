@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Linq.Expressions;
+using MileRel.PropertyDelegate;
 
 /// <summary>
 /// Non-generic form that works on object values and holds the MemberType enum shared by every
@@ -75,9 +76,10 @@ public class PropertyDelegate<T> : IPropertyDelegate<T>, IPropertyDelegate {
                 Type targetType = target.GetType();
                 if(MemberInfo.DeclaringType.IsAssignableFrom(targetType)){
                     // Bound delegates are tied to the old instance, so a property on the exact
-                    // declaring type is rebound to the new one.
+                    // declaring type is rebound to the new one, which is set first for that.
                     if(MemberInfo.DeclaringType == targetType) {
                         if(MemberInfoType == PropertyDelegate.MemberType.Property) {
+                            TargetObject = target;
                             SetMemberInfo( MemberInfo );
                         }
                     }

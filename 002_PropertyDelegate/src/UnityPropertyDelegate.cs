@@ -4,6 +4,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Reflection.Emit;
+using MileRel.PropertyDelegate;
 
 
 /// <summary>
@@ -134,7 +135,7 @@ public class UnityPropertyDelegate : ISerializationCallbackReceiver, IPropertyDe
         // A target that does not fit the current member drops the member but keeps the chosen
         // target.
         if(!propertyDelegate.IsValid) {
-            ClearMethodInfo();
+            memberName = string.Empty;
         }
     }
 

@@ -1,4 +1,5 @@
 using UnityEngine;
+using MileRel.PropertyDelegate;
 
 /// <summary>
 /// Holds either a stored constant or a linked member; valRefType decides which one reads and writes

@@ -214,7 +214,7 @@ namespace MileRel.Versioning
         {
             // System.Version needs at least two components, so a bare number gets a minor of 0:
             // "5" becomes "5.0". The same path turns a float of 2f, formatted as "2", into 2.0.
-            if (!version.Contains(VersionSeperator))
+            if (version != null && !version.Contains(VersionSeperator))
             {
                 version = string.Join(VersionSeperator, version, 0);
             }
@@ -237,6 +237,11 @@ namespace MileRel.Versioning
             // On failure the out value is the default instance, which reads as 0.0.
             unityVersion = new UnityApplicationVersion();
 
+            // The same minor of 0 as Parse, so "5" reads as 5.0 here too.
+            if (version != null && !version.Contains(VersionSeperator))
+            {
+                version = string.Join(VersionSeperator, version, 0);
+            }
             version = SanitizeString(version);
             if (!Version.TryParse(version, out var nativeVersion)) { return false; }
 
@@ -294,7 +299,7 @@ namespace MileRel.Versioning
         /// <returns>The clone.</returns>
         public object Clone()
         {
-            return Version.Clone();
+            return new UnityApplicationVersion(Version);
         }
         #endregion
 
@@ -424,28 +429,37 @@ namespace MileRel.Versioning
         {
             // Adds component by component. Major and minor results below zero are clamped to 0,
             // and build or revision results below zero drop that component: 1.2 + 0.1 gives 1.3.
-            return new UnityApplicationVersion(version1.Major + version2.Major, version1.Minor + version2.Minor, version1.Build + version2.Build, version1.Revision + version2.Revision);
+            return new UnityApplicationVersion(version1.Major + version2.Major, version1.Minor + version2.Minor, Part(version1.Build, version2.Build, (a, b) => a + b), Part(version1.Revision, version2.Revision, (a, b) => a + b));
         }
 
         public static UnityApplicationVersion operator -(UnityApplicationVersion version1, UnityApplicationVersion version2)
         {
             // Subtracts component by component with the same clamping: 1.0 - 2.0 gives 0.0, not
             // -1.0.
-            return new UnityApplicationVersion(version1.Major - version2.Major, version1.Minor - version2.Minor, version1.Build - version2.Build, version1.Revision - version2.Revision);
+            return new UnityApplicationVersion(version1.Major - version2.Major, version1.Minor - version2.Minor, Part(version1.Build, version2.Build, (a, b) => a - b), Part(version1.Revision, version2.Revision, (a, b) => a - b));
         }
 
         public static UnityApplicationVersion operator *(UnityApplicationVersion version1, int rhs)
         {
             // A negative factor is treated as 0, so the result is 0.0.
             rhs = Mathf.Max(0, rhs);
-            return new UnityApplicationVersion(version1.Major * rhs, version1.Minor * rhs, version1.Build * rhs, version1.Revision * rhs);
+            return new UnityApplicationVersion(version1.Major * rhs, version1.Minor * rhs, Part(version1.Build, -1, (a, b) => a * rhs), Part(version1.Revision, -1, (a, b) => a * rhs));
         }
 
         public static UnityApplicationVersion operator /(UnityApplicationVersion version1, int rhs)
         {
             // A negative divisor is treated as 0.
             rhs = Mathf.Max(0, rhs);
-            return new UnityApplicationVersion(version1.Major / rhs, version1.Minor / rhs, version1.Build / rhs, version1.Revision / rhs);
+            return new UnityApplicationVersion(version1.Major / rhs, version1.Minor / rhs, Part(version1.Build, -1, (a, b) => a / rhs), Part(version1.Revision, -1, (a, b) => a / rhs));
+        }
+
+        /// <summary>
+        /// An undefined (negative) build or revision stays undefined when neither side defines it,
+        /// and counts as 0 otherwise: 1.2 + 0.0.0.4 gives 1.2.0.4.
+        /// </summary>
+        private static int Part(int lhs, int rhs, Func<int, int, int> op)
+        {
+            return lhs < 0 && rhs < 0 ? -1 : op(Math.Max(0, lhs), Math.Max(0, rhs));
         }
         #endregion
     }

@@ -52,7 +52,7 @@ namespace MileRel.Extensions.BoxCollider2D
             }
             else
             {
-                var spriteRenderer = me.GetComponent<SpriteRenderer>();
+                var spriteRenderer = me.GetComponent<UnityEngine.SpriteRenderer>();
                 // This takes the world size without scale correction, and the offset is kept as it
                 // was.
                 if (spriteRenderer)

@@ -30,7 +30,7 @@ namespace MileRel.Extensions.ICustomAttributeProvider
 		/// <param name="attributeType"></param>
 		/// <param name="attributes"></param>
 		/// <returns></returns>
-		public static bool HasAttribute(this System.Reflection.ICustomAttributeProvider me , Type attributeType , out Attribute[] attributes)
+		public static bool HasAttribute(this System.Reflection.ICustomAttributeProvider me , System.Type attributeType , out Attribute[] attributes)
 		{
 			// A result that is not an Attribute array becomes null here, and reading Length on it
 			// then throws.
@@ -44,7 +44,7 @@ namespace MileRel.Extensions.ICustomAttributeProvider
 		/// <param name="me"></param>
 		/// <param name="attributeType"></param>
 		/// <returns></returns>
-		public static bool HasAttribute(this System.Reflection.ICustomAttributeProvider me, Type attributeType)
+		public static bool HasAttribute(this System.Reflection.ICustomAttributeProvider me, System.Type attributeType)
 		{
 			// Inherited attributes are always searched here, unlike GetCustomAttributes<T>, which
 			// defaults to false.

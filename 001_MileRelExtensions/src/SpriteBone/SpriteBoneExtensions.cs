@@ -77,7 +77,8 @@ namespace MileRel.Extensions.SpriteBone
                 bool keep = false;
 
                 var iter = me[i];
-                if (iter.HasAsParent(me, parent, false))
+                // Without includeSelf, parent's direct children become the new roots below.
+                if (iter.HasAsParent(me, parent, false) && (includeSelf || !iter.HasAsDirectParent(me, parent)))
                 {
                     keep = true;
                 }

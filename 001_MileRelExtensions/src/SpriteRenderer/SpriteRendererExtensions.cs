@@ -14,7 +14,7 @@ namespace MileRel.Extensions.SpriteRenderer
 		/// <param name="alpha">Alpha value</param>
 		public static void SetAlpha(this UnityEngine.SpriteRenderer instance, float alpha)
 		{
-			Color color = instance.color;
+			UnityEngine.Color color = instance.color;
 			color.a = alpha;
 			// Color is a struct, so the changed copy has to be assigned back for the renderer to
 			// see it.

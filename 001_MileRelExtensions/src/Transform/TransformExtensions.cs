@@ -25,7 +25,9 @@ namespace MileRel.Extensions.Transform
 
         public static void DestroyAllChildren(this UnityEngine.Transform me)
         {
-            while (me.childCount > 0) GameObject.GameObjectExtensions.DestroyAgnostic(me.GetChild(0).gameObject);
+            // Destroy is deferred in play mode, so the children are walked by index instead of
+            // waiting for childCount to drop.
+            for (int i = me.childCount - 1; i >= 0; i--) GameObject.GameObjectExtensions.DestroyAgnostic(me.GetChild(i).gameObject);
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace MileRel.PropertyDelegate
     public interface IPropertyDelegate
     {
         Type ReflectedType {get;}
-        PropertyDelegate.MemberType MemberInfoType {get;}
+        global::PropertyDelegate.MemberType MemberInfoType {get;}
         MemberInfo MemberInfo {get;}
         object TargetObject {get;}
         bool IsDynamic {get;}
