@@ -406,7 +406,7 @@ namespace MileRel.GameSession
             // Creates at most one handler; a no-op when a handler already exists or no template
             // was loaded.
             if (!s_gameEventHandler && s_handlerResource)
-                s_gameEventHandler = GameObject.Instantiate(s_handlerResource).GetComponent<GameEventHandler>();
+                (s_gameEventHandler = GameObject.Instantiate(s_handlerResource).GetComponent<GameEventHandler>()).gameObject.SetActive(true);
         }
 
         /// <summary>

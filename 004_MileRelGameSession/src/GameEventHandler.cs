@@ -24,18 +24,18 @@ namespace MileRel.GameSession
         {
             // True when the application gains focus, false when it loses it.
             if (focusStatus)
-                EventSystem.DispatchEvent(Game.GameSession, Application.Events.ApplicationGainFocus);
+                EventSystem.DispatchEvent(Game.GameSession, "Application/ApplicationGainFocus");
             else
-                EventSystem.DispatchEvent(Game.GameSession, Application.Events.ApplicationLoseFocus);
+                EventSystem.DispatchEvent(Game.GameSession, "Application/ApplicationLoseFocus");
         }
 
         private void OnApplicationPause(bool pauseStatus)
         {
             // True when the application is paused by the system, false when it resumes.
             if (pauseStatus)
-                EventSystem.DispatchEvent(Game.GameSession, Application.Events.ApplicationPause);
+                EventSystem.DispatchEvent(Game.GameSession, "Application/ApplicationPause");
             else
-                EventSystem.DispatchEvent(Game.GameSession, Application.Events.ApplicationResume);
+                EventSystem.DispatchEvent(Game.GameSession, "Application/ApplicationResume");
         }
     }
 }

@@ -134,7 +134,7 @@ namespace MileRel.AddressableAssets
             /// </summary>
             protected override bool InvokeWaitForCompletion()
             {
-                m_Task.Wait();
+                m_Task.ContinueWith(_ => { }).Wait();
                 HandleCompletion(m_Task);
                 return true;
             }
@@ -144,13 +144,13 @@ namespace MileRel.AddressableAssets
                 m_Task = ExecuteAsync();
                 m_Task.ContinueWith(async task =>
                 {
+                    // Completion is moved back to the main thread before results reach the
+                    // ResourceManager callbacks.
+                    await Awaitable.MainThreadAsync();
                     // The continuation may run after InvokeWaitForCompletion already completed the
                     // operation; IsRunning keeps it from completing twice.
                     if (IsRunning)
                     {
-                        // Completion is moved back to the main thread before results reach the
-                        // ResourceManager callbacks.
-                        await Awaitable.MainThreadAsync();
                         HandleCompletion(task);
                     }
                 });

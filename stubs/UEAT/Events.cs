@@ -30,13 +30,13 @@ public struct Events
 public struct EventsWithData
 {
     public string EventName;
-    public EventData Data;
+    public EventData EventData;
     public GameObject EventObject;
 
     public EventsWithData(string eventName, EventData data, GameObject eventObject)
     {
         EventName = eventName;
-        Data = data;
+        EventData = data;
         EventObject = eventObject;
     }
 }

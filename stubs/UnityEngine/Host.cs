@@ -36,8 +36,8 @@ namespace UnityEngine
         {
             Boot();
             Time.Advance(deltaTime);
-            var before = BeforeFrame;
-            BeforeFrame = null;
+            // Taken atomically: Awaitable.MainThreadAsync adds handlers from worker threads.
+            var before = System.Threading.Interlocked.Exchange(ref BeforeFrame, null);
             before?.Invoke();
             foreach (var b in s_Behaviours.ToArray())
                 if (!b.m_Started && b.isActiveAndEnabled) { b.m_Started = true; Invoke(b, "Start", null); }

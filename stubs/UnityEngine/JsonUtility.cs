@@ -33,7 +33,7 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(json)) return type.IsValueType ? Activator.CreateInstance(type) : null;
             if (typeof(MonoBehaviour).IsAssignableFrom(type) || typeof(ScriptableObject).IsAssignableFrom(type))
                 throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
-            object target = Activator.CreateInstance(type, true);
+            object target = SerializedCopy.New(type);
             using (var doc = Parse(json)) return ReadObject(doc.RootElement, target);
         }
 
@@ -63,7 +63,7 @@ namespace UnityEngine
         static bool Writable(Type t) =>
             t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || typeof(Object).IsAssignableFrom(t)
             || IsList(t) && !IsList(ElementType(t)) && Writable(ElementType(t))
-            || (t.IsSerializable || t.IsValueType && t.Namespace == "UnityEngine") && !typeof(Delegate).IsAssignableFrom(t) && !typeof(IDictionary).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface;
+            || (t.IsSerializable || t.IsValueType && t.Namespace == "UnityEngine") && !typeof(Delegate).IsAssignableFrom(t) && !(typeof(IDictionary).IsAssignableFrom(t) && !typeof(ISerializationCallbackReceiver).IsAssignableFrom(t)) && !t.IsAbstract && !t.IsInterface;
 
         static void WriteObject(StringBuilder sb, object obj, bool pretty, int depth)
         {
@@ -119,7 +119,7 @@ namespace UnityEngine
                 if (i > 0) NewLine(sb, pretty, depth);
                 sb.Append(']');
             }
-            else WriteObject(sb, value ?? Activator.CreateInstance(type, true), pretty, depth);
+            else WriteObject(sb, value ?? SerializedCopy.New(type), pretty, depth);
         }
 
         static void WriteString(StringBuilder sb, string s)
@@ -192,7 +192,7 @@ namespace UnityEngine
                 foreach (var item in items) list.Add(item);
                 return list;
             }
-            return ReadObject(e, existing ?? Activator.CreateInstance(type, true));
+            return ReadObject(e, existing ?? SerializedCopy.New(type));
         }
     }
 }

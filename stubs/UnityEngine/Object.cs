@@ -171,10 +171,15 @@ namespace UnityEngine
             }
             if (type.IsValueType && type.Namespace == "UnityEngine") return value;
             if (!type.IsSerializable || value is Delegate || value is IDictionary && !(value is ISerializationCallbackReceiver)) return Skip;
-            var result = Activator.CreateInstance(type, true);
+            var result = New(type);
             CopyFields(value, result, map);
             return result;
         }
+
+        // Serialized data of a type with no parameterless constructor is read into an uninitialized object.
+        public static object New(Type type) => type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+            ? Activator.CreateInstance(type, true)
+            : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
 
         static object Element(object value, Dictionary<object, object> map)
         {
