@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using MileRel.Pelbelia.InputManager;
 using MileRel.GameSession;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.GameObject;
 
 namespace MileRel.Pelbelia
 {
@@ -40,7 +40,7 @@ namespace MileRel.Pelbelia
 			wantedAspectRatio = AspectRatioValue.x / AspectRatioValue.y;
 			SetCamera();
 
-			EventSystem.EventSystem.Connect(Game.GameSession, "ResolutionChanged", OnResolutionChanged);
+			EventSystem.Connect(Game.GameSession, "ResolutionChanged", OnResolutionChanged);
 		}
 
 		private void OnResolutionChanged(EventData data)

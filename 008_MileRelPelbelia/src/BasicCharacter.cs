@@ -1,5 +1,5 @@
 using UnityEngine;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.SpriteRenderer;
 using ActionSystem;
 using MileRel.Pelbelia.Posing;
 using MileRel.GameSession;

@@ -38,7 +38,7 @@ namespace MileRel.Pelbelia
 
 		void OnEnable()
 		{
-			EventSystem.EventSystem.Connect(Game.GameSession, Events.WorldTimeUpdated, OnWorldTimeUpdated);
+			EventSystem.Connect(Game.GameSession, Events.WorldTimeUpdated, OnWorldTimeUpdated);
 			// Applied at once on enable so the state is right without waiting for the next time
 			// change.
 			SwitchBasedOnTime(SingletonScriptableObject<WorldManager>.Instance.CurrentTime);
@@ -46,7 +46,7 @@ namespace MileRel.Pelbelia
 
 		void OnDisable()
 		{
-			EventSystem.EventSystem.Disconnect(Game.GameSession, Events.WorldTimeUpdated, OnWorldTimeUpdated);
+			EventSystem.Disconnect(Game.GameSession, Events.WorldTimeUpdated, OnWorldTimeUpdated);
 		}
 
 		private void OnWorldTimeUpdated(EventData obj)

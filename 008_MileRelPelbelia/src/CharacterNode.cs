@@ -6,7 +6,7 @@ using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Extensions.GameObject;
 using MileRel.GameSession;
 using MileRel.SingletonScriptableObject;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.BoxCollider2D;
 
 namespace MileRel.Pelbelia
 {
@@ -60,7 +60,7 @@ namespace MileRel.Pelbelia
 		{
 			base.Awake();
 			InitialTransformData = new TransformInfo(transform);
-			EventSystem.EventSystem.Connect(Game.GameSession, Events.DebugRoomLoaded, OnDebugRoomLoaded);
+			EventSystem.Connect(Game.GameSession, Events.DebugRoomLoaded, OnDebugRoomLoaded);
 		}
 
 		private void OnDebugRoomLoaded(EventData obj)
@@ -106,7 +106,7 @@ namespace MileRel.Pelbelia
 			if(StoredNodeInfo.IsOccupied)
 			{
 				StoredNodeInfo.Clear();
-				EventSystem.EventSystem.Disconnect(Game.GameSession, DialogueEvent, OnRestartNode);
+				EventSystem.Disconnect(Game.GameSession, DialogueEvent, OnRestartNode);
 			}
 
 			// Lighting layer is passed to SetLayerRecursively alongside the new layer.
@@ -243,7 +243,7 @@ namespace MileRel.Pelbelia
 			if(TypeOfNode == NodeType.RoomNode && nodeInfo.IsOccupied)
 			{
 				StoredNodeInfo = new NodeInfo(nodeInfo);
-				EventSystem.EventSystem.Connect(Game.GameSession, DialogueEvent, OnRestartNode);
+				EventSystem.Connect(Game.GameSession, DialogueEvent, OnRestartNode);
 			}
 		}
 
@@ -287,7 +287,7 @@ namespace MileRel.Pelbelia
 			// A loaded occupant still needs restoring, so the dialogue-close hook is reconnected.
 			if (StoredNodeInfo.IsOccupied)
 			{
-				EventSystem.EventSystem.Connect(Game.GameSession, DialogueEvent, OnRestartNode);
+				EventSystem.Connect(Game.GameSession, DialogueEvent, OnRestartNode);
 			}
 		}
 

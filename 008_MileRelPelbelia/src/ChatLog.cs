@@ -5,7 +5,7 @@ using MileRel.GameSession;
 using MileRel.Pelbelia.Yarn;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Extensions.IList;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.GameObject;
 
 namespace MileRel.Pelbelia
 {
@@ -43,9 +43,9 @@ namespace MileRel.Pelbelia
 		{
 			// Subscribes in Awake, so the WaybackMachine instance must exist before this log
 			// wakes.
-			EventSystem.EventSystem.Connect(WaybackMachine.Instance.gameObject, "PageHistoryAdded", OnPageHistoryAdded);
-			EventSystem.EventSystem.Connect(Game.GameSession, Events.GameLoaded, OnPageHistoryLoaded);
-			EventSystem.EventSystem.Connect(Game.GameSession, Events.ResetState, OnResetState);
+			EventSystem.Connect(WaybackMachine.Instance.gameObject, "PageHistoryAdded", OnPageHistoryAdded);
+			EventSystem.Connect(Game.GameSession, Events.GameLoaded, OnPageHistoryLoaded);
+			EventSystem.Connect(Game.GameSession, Events.ResetState, OnResetState);
 			// Built once at start so pages recorded before this log existed are shown.
 			RemakeLog();
 		}

@@ -1,4 +1,3 @@
-using MileRel.Extensions.List;
 using MileRel.Pelbelia.UEATResources.ReactiveScripts;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -11,7 +11,7 @@ namespace MileRel.Pelbelia
     /// Runs in edit mode too, so the copied sprite shows in the editor without entering play mode.
     /// </summary>
     [ExecuteInEditMode]
-    public class MatchSpriteOnEvent : OnEvent
+    public class MatchSpriteOnEvent : OnEvent.OnEvent
     {
         public SpriteRenderer SpriteToCopy;
         [SerializeField] private SpriteRenderer MyRenderer;

@@ -354,7 +354,7 @@ namespace MileRel.Pelbelia
                 }
                 
                 SingletonScriptableObject<AssetManager>.Instance.MusicCues.LoadAsset(LastCue,
-                    onSuccess: o =>
+                    onComplete: o =>
                     {
                         //Song was loaded, forward it into set int so we can start it playing
                         SetMusic(o.Result, LastVolume, fadeDuration: c_DefaultFadeDuration);
@@ -516,7 +516,7 @@ namespace MileRel.Pelbelia
                     else
                     {
                         SingletonScriptableObject<AssetManager>.Instance.MusicCues.LoadAsset(LastCueName,
-                            onSuccess: o =>
+                            onComplete: o =>
                             {
                                 MusicCue cue = o.Result;
                                 MusicChannel channel = GetMusicChannel(cue);

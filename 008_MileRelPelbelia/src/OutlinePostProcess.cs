@@ -278,7 +278,7 @@ namespace MileRel.Pelbelia
                 Graphics.Blit(source, _tempTexture, _lightingMaterial);
             }
 
-            if (OutlinedObjects.Count > 0 && !RoomManager.IsRoomBeingLoaded && GraphicsSettings.Instance.MaximumOutlineRes != MaximumOutlineResolution.Disabled)
+            if (OutlinedObjects.Count > 0 && !RoomManager.IsRoomBeingLoaded && GraphicsSettings.Instance.MaximumOutlineRes != GraphicsSettings.PostProcessQuality.None)
             {
                 // Custom Resolution using Maximum Outline as constraint while keeping aspect of source RenderTexture.
                 Vector2Int CustomOutlineRes = GraphicsSettings.GetBestOutlineResolution();

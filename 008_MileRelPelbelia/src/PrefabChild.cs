@@ -1,5 +1,6 @@
 using System;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.GameObject;
+using MileRel.Extensions.BoxCollider2D;
 using UnityEngine;
 
 namespace MileRel.Pelbelia
@@ -60,7 +61,7 @@ namespace MileRel.Pelbelia
             if (prefabChanged || (!PrefabInstance && RecreateIfDestroyed))
             {
                 if (PrefabInstance)
-                    ExtensionMethods.DestroyAgnostic(PrefabInstance);
+                    GameObjectExtensions.DestroyAgnostic(PrefabInstance);
                 if (ChildPrefab)
                 {
                     // With a null prefab the old child is still destroyed and nothing replaces it.

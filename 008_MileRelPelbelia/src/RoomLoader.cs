@@ -1,4 +1,3 @@
-using MileRel.EventSystem;
 using MileRel.GameSession;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Pelbelia.UI;
@@ -77,7 +76,7 @@ namespace MileRel.Pelbelia
             AreRoomsLoading = false;
             // Sent before the starting room loads, so anything waiting in LoadRoomFromList runs
             // first and can set CurrentRoom, which then stops LoadStartingRoom.
-            EventSystem.EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.RoomsLoaded);
+            EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.RoomsLoaded);
 
             LoadFirstRoom();
         }
@@ -147,7 +146,7 @@ namespace MileRel.Pelbelia
             {
                 if (room.ConstantIdentifier == roomName)
                 {
-                    EventSystem.EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.UIOff);
+                    EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.UIOff);
 
                     // Fades out only when a room is already showing; the first load swaps rooms at
                     // once.
@@ -165,7 +164,7 @@ namespace MileRel.Pelbelia
                         );
 
                         // Start the fade out
-                        EventSystem.EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.FadeOut);
+                        EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.FadeOut);
                     }
                     else
                     {
@@ -180,8 +179,8 @@ namespace MileRel.Pelbelia
             if (CurrentRoom)
             {
                 // Dispatch room exit events before disabling rooms.
-                EventSystem.EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.RoomExit);
-                EventSystem.EventSystem.DispatchEvent(CurrentRoom.gameObject, GameSessionEvents.RoomExit);
+                EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.RoomExit);
+                EventSystem.DispatchEvent(CurrentRoom.gameObject, GameSessionEvents.RoomExit);
                 CurrentRoom.gameObject.SetActive(false);
             }
 
@@ -193,8 +192,8 @@ namespace MileRel.Pelbelia
 
             VariableStorage.SetVariable("$CurrentRoom", new global::Yarn.Value(CurrentRoom.Name), false);
 
-            EventSystem.EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.PreRoomLoaded, new EventData<Room>(room));
-            EventSystem.EventSystem.DispatchEvent(room.gameObject, GameSessionEvents.PreRoomLoaded);
+            EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.PreRoomLoaded, new EventData<Room>(room));
+            EventSystem.DispatchEvent(room.gameObject, GameSessionEvents.PreRoomLoaded);
             // Dispatch OnRoomLoaded after fade in completes
             EventRoutine.Create(
                 Game.GameSession, 
@@ -204,15 +203,15 @@ namespace MileRel.Pelbelia
                     // Turns the UI back on only if it was on before and dialogue is still running.
                     if (UIVisibilityController.WasUIOn && DialogueManager.Instance.IsDialogueRunning)
                     {
-                        EventSystem.EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.UIOn);
+                        EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.UIOn);
                     }
 
                     // The room may have been destroyed before the fade in finishes.
                     if (room)
                     {
-                        EventSystem.EventSystem.DispatchEvent(room.gameObject, GameSessionEvents.RoomLoaded);
-                        EventSystem.EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.RoomLoaded, new EventData<Room>(room));
-                        EventSystem.EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.PostRoomLoaded);
+                        EventSystem.DispatchEvent(room.gameObject, GameSessionEvents.RoomLoaded);
+                        EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.RoomLoaded, new EventData<Room>(room));
+                        EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.PostRoomLoaded);
                     }
                 }, 
                 false
@@ -233,7 +232,7 @@ namespace MileRel.Pelbelia
                 yield return null;
             }
 
-            EventSystem.EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.FadeIn);
+            EventSystem.DispatchEvent(Game.GameSession, GameSessionEvents.FadeIn);
         }
     }
 }

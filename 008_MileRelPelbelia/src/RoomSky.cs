@@ -1,4 +1,3 @@
-using MileRel.EventSystem;
 using MileRel.GameSession;
 using MileRel.Pelbelia.ScriptableObjects;
 using UnityEngine;
@@ -22,7 +21,7 @@ namespace MileRel.Pelbelia
             // Place far back, so that anything that renders later will render in front.
             SkySprite.transform.localPosition = new Vector3(0,0,100);
             // This handler is never disconnected here.
-            EventSystem.EventSystem.Connect(Game.GameSession, GameSessionEvents.WorldTimeUpdated, OnWorldTimeUpdated);
+            EventSystem.Connect(Game.GameSession, GameSessionEvents.WorldTimeUpdated, OnWorldTimeUpdated);
             
             SkySprite.sprite = GameGlobals.Instance.CurrentSkySprite;
         }

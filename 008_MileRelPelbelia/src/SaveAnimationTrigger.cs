@@ -1,4 +1,3 @@
-using MileRel.EventSystem;
 using MileRel.GameSession;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Pelbelia.Yarn;
@@ -44,13 +43,13 @@ namespace MileRel.Pelbelia
         protected override void OnEnable()
         {
             base.OnEnable();
-            EventSystem.EventSystem.Connect(gameObject, EventsUtils.AnimationEvents.SetTrigger, OnSetTrigger);
+            EventSystem.Connect(gameObject, EventsUtils.AnimationEvents.SetTrigger, OnSetTrigger);
         }
 
         protected override void OnDisable()
         {
             base.OnDisable();
-            EventSystem.EventSystem.Disconnect(gameObject, EventsUtils.AnimationEvents.SetTrigger, OnSetTrigger);
+            EventSystem.Disconnect(gameObject, EventsUtils.AnimationEvents.SetTrigger, OnSetTrigger);
         }
 
         public override void Deserialize(SerializationPair data)

@@ -1,9 +1,6 @@
-using KanKikuchi.AudioManager;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using MileRel.Collections;
-using MileRel.ConsoleSystem;
-using MileRel.DataStructures.PriorityQueue;
 using MileRel.Extensions;
 using MileRel.Extensions.IList;
 using MileRel.GameSession;
@@ -11,10 +8,9 @@ using MileRel.Versioning;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Pelbelia.UI;
 using MileRel.Pelbelia.Utility;
-using MileRel.Pelbelia.Variables;
 using MileRel.Pelbelia.Yarn;
-using MileRel.Pelbelia.Yarn.Commands;
 using MileRel.SaveableFile;
+using MileRel.SingletonScriptableObject;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,8 +24,6 @@ using UnityEngine.SceneManagement;
 using static MileRel.Pelbelia.ScriptableObjects.InventoryManager;
 using static MileRel.Pelbelia.Yarn.DialogueManager;
 using static MileRel.Pelbelia.Yarn.WaybackMachine;
-using MileRel.Pelbelia.ScriptableObjects.Internal;
-using Logger = MileRel.Extensions.Logger;
 
 
 

@@ -9,6 +9,12 @@ namespace UnityEngine
     public enum RuntimePlatform { WindowsPlayer = 2, OSXPlayer = 1, LinuxPlayer = 13, WebGLPlayer = 17, Android = 11, IPhonePlayer = 8, WindowsEditor = 7, OSXEditor = 0, LinuxEditor = 16 }
     public enum SystemLanguage { English = 10, French = 14, German = 15, Spanish = 34, Japanese = 22, Unknown = 42 }
 
+    public class UnityException : Exception
+    {
+        public UnityException() { }
+        public UnityException(string message) : base(message) { }
+    }
+
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);

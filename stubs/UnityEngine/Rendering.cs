@@ -82,6 +82,10 @@ namespace UnityEngine
         {
             lock (s_Ids) { if (!s_Ids.TryGetValue(name, out var id)) s_Ids[name] = id = s_Ids.Count + 1; return id; }
         }
+        static readonly HashSet<string> s_Keywords = new HashSet<string>();
+        public static void EnableKeyword(string keyword) => s_Keywords.Add(keyword);
+        public static void DisableKeyword(string keyword) => s_Keywords.Remove(keyword);
+        public static bool IsKeywordEnabled(string keyword) => s_Keywords.Contains(keyword);
         public static void SetGlobalFloat(string name, float value) { }
         public static void SetGlobalColor(string name, Color value) { }
     }
@@ -136,8 +140,15 @@ namespace UnityEngine
     {
         public bool isTrigger { get; set; }
         public Vector2 offset { get; set; }
+        public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
         public virtual Bounds bounds => new Bounds(transform.position + (Vector3)offset, Vector3.zero);
         public bool OverlapPoint(Vector2 point) => bounds.Contains(new Vector3(point.x, point.y, bounds.center.z));
+    }
+
+    public class PolygonCollider2D : Collider2D
+    {
+        public Vector2[] points { get; set; } = new Vector2[0];
+        public int pathCount { get; set; } = 1;
     }
 
     public class BoxCollider2D : Collider2D

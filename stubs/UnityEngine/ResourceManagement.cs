@@ -133,6 +133,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status => Op.Status;
         public Exception OperationException => Op.OperationException;
         public float PercentComplete => IsDone ? 1f : 0f;
+        public string DebugName => IsValid() ? m_Op.ToString() : "InvalidHandle";
         public Task<TObject> Task => Op.Task;
 
         public event Action<AsyncOperationHandle<TObject>> Completed

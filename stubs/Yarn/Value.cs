@@ -17,6 +17,7 @@ namespace Yarn
         public enum Type { Number, String, Bool, Null, Variable, Var = Variable, Float }
 
         public Type type = Type.Null;
+        public string typeString => type.ToString();
         public float numberValue;
         public string stringValue;
         public bool boolValue;

@@ -116,7 +116,7 @@ namespace MileRel.Pelbelia.Animations
         /// Creates a new group when none is passed; pass one in to chain several fades so they run
         /// together.
         /// </summary>
-        public static ActionGroup GetFade(GameObject obj,
+        public static ActionGroup GetFade(this GameObject obj,
                                                  float target,
                                                  float duration,
                                                  Curve curve = default,

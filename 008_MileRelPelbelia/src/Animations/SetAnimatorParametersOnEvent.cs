@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MileRel.Extensions.Components;
 using UnityEngine;
 using Yarn;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using MileRel.GameSession.Game;
+using MileRel.GameSession;
 
 namespace MileRel.Pelbelia.AnimatorBehaviours
 {

@@ -1,4 +1,5 @@
 using MileRel.Extensions.Component;
+using MileRel.Extensions.GameObject;
 using MileRel.Pelbelia.UEATResources;
 using System.Collections;
 using UnityEngine;

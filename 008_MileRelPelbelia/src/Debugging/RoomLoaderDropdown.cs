@@ -1,8 +1,7 @@
-using MileRel.GameSession.Game;
+using MileRel.GameSession;
 using MileRel.SingletonScriptableObject;
 using MileRel.Pelbelia.ScriptableObjects;
-using MileRel.Pelbelia.ScriptableObjects.ApplicationState;
-using MileRel.Pelbelia.ScriptableObjects.RoomDatabase;
+using static MileRel.Pelbelia.ScriptableObjects.RoomDatabase;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

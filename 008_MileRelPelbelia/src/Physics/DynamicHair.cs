@@ -5,7 +5,7 @@ using ActionSystem;
 using MileRel.Pelbelia.UEATResources;
 using UnityEngine;
 using MileRel.Extensions.Component;
-using MileRel.Pelbelia.InteractablesGame;
+using MileRel.Extensions.Transform;
 using MileRel.Extensions;
 
 namespace MileRel.Pelbelia.Physics

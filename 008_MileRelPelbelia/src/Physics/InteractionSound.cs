@@ -4,7 +4,8 @@ using MileRel.GameSession;
 using MileRel.Pelbelia.SceneManagement.Middlewares;
 using System;
 using System.Collections;
-using MileRel.Extensions;
+using MileRel.Extensions.IList;
+using MileRel.AgnosticCoroutines;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -68,7 +69,7 @@ namespace MileRel.Pelbelia.Physics
             }
             foreach (SoundCue cue in SoundsToPlay)
             {
-                var request = GameSession.GameSession.Request(this, new PlaySFXRequest(new MonoCoroutine(StartCoroutine(cue.PlayStopSound(cue.StopDelay.GetRandom()))), cue.Clips.GetRandomFromList()));
+                var request = Game.GameSession.Request(this, new PlaySFXRequest(new AgnosticCoroutine(StartCoroutine(cue.PlayStopSound(cue.StopDelay.GetRandom()))), cue.Clips.RandomFrom()));
                 if (request.Action != null)
                     yield return request.Action;
                 // Leaving stops the rest of the list, but the current cue finishes.

@@ -1,6 +1,5 @@
 using MileRel.GameSession;
 using MileRel.OnEvent;
-using MileRel.Pelbelia.Data;
 using MileRel.Pelbelia.UI;
 using MileRel.Pelbelia.Yarn;
 

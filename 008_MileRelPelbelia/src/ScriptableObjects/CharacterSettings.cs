@@ -1,6 +1,5 @@
 using MileRel.Extensions.GameObject;
 using MileRel.GameSession;
-using MileRel.GameSession.Events;
 using MileRel.SingletonScriptableObject;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Pelbelia.UI;

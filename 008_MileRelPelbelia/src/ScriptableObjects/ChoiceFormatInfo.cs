@@ -1,17 +1,13 @@
 using System;
 using System.Collections.Generic;
 using MileRel.SingletonScriptableObject;
-using MileRel.Pelbelia.Shop;
-using MileRel.Pelbelia.StartGame;
 using MileRel.Versioning;
-using MileRel.Pelbelia.StartGame.LoadingRealm;
 using MileRel.Pelbelia.Yarn;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Yarn;
-using Application = UnityEngine.Device.Application;
 using Object = UnityEngine.Object;
 namespace MileRel.Pelbelia.ScriptableObjects
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MileRel.SimpleColorPicker;
 using MileRel.SingletonScriptableObject;
 using MileRel.Pelbelia.ScriptableObjects;
 using UnityEngine;

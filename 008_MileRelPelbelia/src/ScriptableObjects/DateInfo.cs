@@ -3,7 +3,6 @@ using UnityEngine;
 using MileRel.SingletonScriptableObject;
 using MileRel.Pelbelia.Yarn;
 using Yarn;
-using MileRel.Pelbelia.Shop;
 
 namespace MileRel.Pelbelia.ScriptableObjects
 {

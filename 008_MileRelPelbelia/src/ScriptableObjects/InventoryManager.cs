@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using MileRel.Pelbelia.Yarn;
-using EventSystem = MileRel.EventSystem.EventSystem;
+using MileRel.Collections.Serializable;
 using System.Threading.Tasks;
 using MileRel.Extensions;
 using UnityEngine.ResourceManagement.AsyncOperations;

@@ -6,7 +6,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
     using System.Linq;
     using UnityEngine.AddressableAssets;
     using MileRel.Pelbelia.ErrorStreamScripts;
-    using MileRel.Pelbelia.UEATResources;
+    using MileRel.Extensions.GameObject;
     using MileRel.Pelbelia.Utility;
 
     using ActionSystem;
@@ -223,7 +223,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
                 // of being shown.
                 if (info.Node?.LoadingCharacterInfo != info)
                 {
-                    _ = obj.Destroy();
+                    obj.Destroy();
                     return;
                 }
                 info.IsCharacterLoading = false;
@@ -559,7 +559,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
             /// starts it jumps to the end, and it stops when the target is destroyed or the
             /// sequence completes.
             /// </summary>
-            private static void MakeInstantCompleteRoutine(UnityEngine.GameObject poseTarget, ActionSequence seq)
+            internal static void MakeInstantCompleteRoutine(UnityEngine.GameObject poseTarget, ActionSequence seq)
             {
                 var fadeRoutine = EventRoutine<bool>.Create(GameSession.Game.GameSession, "Update/LateUpdate", OnUpdate, false, true, false);
 
@@ -910,7 +910,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
                 });
                 sequence.AddAction(character.GetFade(1f, DefaultFadeDuration, PoseManager.Instance._FadeCurve));
 
-                charObj.MakeInstantCompleteRoutine(sequence);
+                NodeInfo.MakeInstantCompleteRoutine(charObj, sequence);
             }
             else
             {

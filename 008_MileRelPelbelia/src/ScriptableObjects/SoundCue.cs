@@ -1,8 +1,8 @@
 using MileRel.AgnosticCoroutines;
 using MileRel.Extensions;
 using System.Collections;
+using System.Collections.Generic;
 using MileRel.GameSession;
-using MileRel.Pelbelia.Dungeon;
 using UnityEngine;
 
 using ComponentExtensions = MileRel.Extensions.Component.ComponentExtensions;
@@ -26,6 +26,29 @@ namespace MileRel.Pelbelia.ScriptableObjects
         public float PitchVariation;
 
         public AudioSettings.SoundType SoundType;
+
+        /// <summary>
+        /// Clips a hover sound picks from, and how long it plays before it is stopped.
+        /// </summary>
+        public List<AudioClip> Clips = new List<AudioClip>();
+        public DelayRange StopDelay = new DelayRange { Min = 0.5f, Max = 1f };
+
+        [Serializable]
+        public struct DelayRange
+        {
+            public float Min;
+            public float Max;
+
+            public float GetRandom() => UnityEngine.Random.Range(Min, Max);
+        }
+
+        /// <summary>
+        /// Lasts the given time; a sound requested with it as its routine stops when it ends.
+        /// </summary>
+        public IEnumerator PlayStopSound(float stopDelay)
+        {
+            yield return new WaitForSeconds(stopDelay);
+        }
 
         public float Length
         {

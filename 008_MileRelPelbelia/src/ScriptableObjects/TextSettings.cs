@@ -1,5 +1,4 @@
 using FileHelpers;
-using MileRel.Api.Feedback.Models;
 using MileRel.GameSession;
 using MileRel.SingletonScriptableObject;
 using MileRel.Pelbelia.UI;

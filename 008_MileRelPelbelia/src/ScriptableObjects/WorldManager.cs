@@ -228,7 +228,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 			if (string.IsNullOrEmpty(roomToLoad))
 			{
 				EventSystem.DispatchEvent(Game.GameSession, "UIOff");
-				CommandHandler.Instance.FadeInOut.FadeOut(OnFadeOutDone, clear: true);
+				CommandHandler.Instance.FadeInOut.FadeOut(OnFadeOutDone);
 			}
 
 			else
@@ -309,7 +309,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		private void UpdateWorldDay()
 		{
 			// Locked variables are overwritten because the day is owned by this asset.
-			VariableStorage.SetVariable("CurrentDay", new global::Yarn.Value(CurrentDay), updateLockedVariables: true);
+			VariableStorage.SetVariable("CurrentDay", new global::Yarn.Value(CurrentDay));
 			if (Application.isPlaying)
 			{
                 EventSystem.DispatchEvent(Game.GameSession, "NextDayStarted", new IntEvent(CurrentDay));
@@ -364,7 +364,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 
 		private void UpdateWorldTime()
 		{
-            VariableStorage.SetVariable("CurrentTime", new global::Yarn.Value(CurrentTime.ToString()), updateLockedVariables: true);
+            VariableStorage.SetVariable("CurrentTime", new global::Yarn.Value(CurrentTime.ToString()));
 			EventSystem.DispatchEvent(Game.GameSession, "WorldTimeUpdated", new EventData<WorldTime>(CurrentTime));
 		}
 

@@ -4,12 +4,11 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Linq;
-using MileRel.Collections.Generic;
 using MileRel.SingletonScriptableObject;
-using MileRel.Pelbelia.SceneManagement;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Pelbelia.Yarn;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace MileRel.Pelbelia.ScriptableObjects
 {

@@ -8,7 +8,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.GameObject;
 using MileRel.GameSession;
 
 namespace MileRel.Pelbelia.UI

@@ -1,9 +1,8 @@
 using MileRel.Pelbelia.InputManager;
-using MileRel.Pelbelia.Localization;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Pelbelia.UI.ScriptedUI;
 using MileRel.Pelbelia.Yarn;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.GameObject;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using MileRel.Pelbelia.InputManager;
-using MileRel.Pelbelia.Localization;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Pelbelia.Yarn;
 using System.Collections.Generic;

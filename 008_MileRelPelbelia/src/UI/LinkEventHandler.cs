@@ -1,5 +1,4 @@
 using MileRel.Pelbelia.InputManager;
-using MileRel.Pelbelia.Localization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MileRel.Pelbelia.Serialization;
 using UnityEngine;
 
 namespace MileRel.Pelbelia.UI

@@ -1,6 +1,6 @@
 using MileRel.SingletonScriptableObject;
 using MileRel.Pelbelia.ScriptableObjects;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.GameObject;
 using UnityEngine;
 using UnityEngine.Events;
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Collections.Generic;
 using MileRel.Extensions.Array;
-using MileRel.Extensions.Pelbelia;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using MileRel.SaveableFile;
 using MileRel.Pelbelia.ScriptableObjects;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.GameObject;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

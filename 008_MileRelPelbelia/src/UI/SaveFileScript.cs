@@ -6,10 +6,9 @@ using UnityEngine;
 using UnityEngine.UI;
 using Rect = UnityEngine.Rect;
 using Color = UnityEngine.Color;
-using MileRel.Pelbelia.Config;
 using UnityEngine.Events;
 using MileRel.Pelbelia.ScriptableObjects;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.GameObject;
 using MileRel.GameSession;
 
 namespace MileRel.Pelbelia.UI

@@ -2,11 +2,9 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using UnityEngine.Localization.SmartFormat;
 using MileRel.Extensions.Component;
 using MileRel.GameSession;
 using MileRel.Pelbelia.Yarn;
-using MileRel.Pelbelia.Yarn.Async;
 using MileRel.Pelbelia.ScriptableObjects;
 
 namespace MileRel.Pelbelia.UI

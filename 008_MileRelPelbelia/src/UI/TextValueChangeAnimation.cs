@@ -1,4 +1,4 @@
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.GameObject;
 using MileRel.Pelbelia.Yarn;
 using System.Collections;
 using TMPro;

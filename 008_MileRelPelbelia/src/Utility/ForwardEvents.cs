@@ -1,4 +1,3 @@
-using MileRel.Pelbelia.Events;
 using UnityEngine;
 
 namespace MileRel.Pelbelia.Utility

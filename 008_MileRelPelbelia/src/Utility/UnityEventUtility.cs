@@ -1,4 +1,5 @@
 using MileRel.Pelbelia.ScriptableObjects;
+using MileRel.Extensions.GameObject;
 using MileRel.Pelbelia.UEATResources;
 using TMPro;
 using UnityEngine;

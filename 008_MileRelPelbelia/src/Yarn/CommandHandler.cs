@@ -17,12 +17,10 @@ using MileRel.AgnosticCoroutines;
 using MileRel.Extensions;
 using MileRel.Versioning;
 using MileRel.GameSession;
-using MileRel.ActionSystem;
 using MileRel.SingletonScriptableObject;
-using MileRel.Pelbelia.Extensions;
-using MileRel.Pelbelia.ObjectHiding;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Pelbelia.UEATResources;
+using MileRel.Pelbelia.Yarn.CommandParser;
 using MileRel.Pelbelia.UI;
 using MileRel.Pelbelia.ErrorStreamScripts;
 
@@ -1327,12 +1325,12 @@ namespace MileRel.Pelbelia.Yarn
                     {
                         character?.AddPersistentPose(node, pose, dialogue, swap: swap, instant: instant,
                             allowMultiple: (bool) allowMultiple, transformation: transformation,
-                            conditions: conditions, id: id, itemDialogues: itemDialogues);
+                            conditional: conditions, id: id, itemDialogues: itemDialogues);
                     }
                     else if (replace)
                     {
                         PoseManager.SetCharacterAtNode(yarnInitials, node, swap, pose,
-                            instant: instant, allowMultiple: (bool)allowMultiple, preserveNodePosition: true,
+                            instant: instant, allowMultiple: (bool)allowMultiple, clearVariables: true,
                             transformation);
                     }
                     else

@@ -23,10 +23,10 @@ namespace MileRel.Pelbelia.Yarn
 
             // The CC_ tags are resolved when the text is expanded, so they reflect the character
             // settings current at that moment.
-            AddReplacementTag("CC_First", new PropertyTag(new PropertyDelegate<string>(GetCurrentCharacterFirstName)));
-            AddReplacementTag("CC_Last", new PropertyTag(new PropertyDelegate<string>(GetCurrentCharacterLastName)));
-            AddReplacementTag("CC_Nick", new PropertyTag(new PropertyDelegate<string>(GetCurrentCharacterNickname)));
-            AddReplacementTag("CC_Full", new PropertyTag(new PropertyDelegate<string>(GetCurrentCharacterFullName)));
+            AddReplacementTag("CC_First", new PropertyTag(new PropertyDelegate<string>(GetCurrentCharacterFirstName, null)));
+            AddReplacementTag("CC_Last", new PropertyTag(new PropertyDelegate<string>(GetCurrentCharacterLastName, null)));
+            AddReplacementTag("CC_Nick", new PropertyTag(new PropertyDelegate<string>(GetCurrentCharacterNickname, null)));
+            AddReplacementTag("CC_Full", new PropertyTag(new PropertyDelegate<string>(GetCurrentCharacterFullName, null)));
 
         }
 

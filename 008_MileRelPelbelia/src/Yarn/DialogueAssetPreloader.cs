@@ -37,7 +37,7 @@ namespace MileRel.Pelbelia.Yarn
             }
         }
 
-        public void PreloadAsync( string nodeName, int programCounter, IEnumerable<string> pendingCommands )
+        public void PreloadAsync( string nodeName, int programCounter = 0, IEnumerable<string> pendingCommands = null )
         {
             HashSet<string> commandStrings = DialogueAssetPreloaderVirtualMachine.EnumerateCommandStrings( program, nodeName, programCounter, pendingCommands ).ToHashSet();
 

@@ -9,6 +9,7 @@ using UnityEngine.UI;
 using Yarn;
 using MileRel.Pelbelia.InputManager;
 using MileRel.Pelbelia.ScriptableObjects;
+using MileRel.Extensions.GameObject;
 using MileRel.Pelbelia.UEATResources;
 
 namespace MileRel.Pelbelia.Yarn

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using MileRel.Collections.Generic;
 using MileRel.Extensions.IList;
 using MileRel.GameSession;
 using MileRel.Versioning;
@@ -535,7 +534,7 @@ namespace MileRel.Pelbelia.Yarn
             }
 
             data.FinishImmediately = false;
-            EventSystem.EventSystem.DispatchEvent(DialogueManager.Instance.gameObject, "CommandResult", data);
+            EventSystem.DispatchEvent(DialogueManager.Instance.gameObject, "CommandResult", data);
         }
         
         public void InstantCommand(Value[] parameters)
@@ -563,7 +562,7 @@ namespace MileRel.Pelbelia.Yarn
             data.FinishImmediately = false;
             // DelayCount is set to 0 here, which is the only difference from Command.
             data.DelayCount = 0;
-            EventSystem.EventSystem.DispatchEvent(DialogueManager.Instance.gameObject, "CommandResult", data);
+            EventSystem.DispatchEvent(DialogueManager.Instance.gameObject, "CommandResult", data);
         }
 
         public void Commands(Value[] parameters)
@@ -588,7 +587,7 @@ namespace MileRel.Pelbelia.Yarn
                 }
                 
                 data.FinishImmediately = false;
-                EventSystem.EventSystem.DispatchEvent(DialogueManager.Instance.gameObject, "CommandResult", data);
+                EventSystem.DispatchEvent(DialogueManager.Instance.gameObject, "CommandResult", data);
             }
         }
 
@@ -1155,7 +1154,7 @@ namespace MileRel.Pelbelia.Yarn
             // A variable argument is replaced by its current value, so the event is named by what
             // the variable holds at dispatch.
             eventName = eventName.GetValueIfVariable();
-            EventSystem.EventSystem.DispatchEvent(Game.GameSession, eventName.AsString, new EventData<Value>(eventData));
+            EventSystem.DispatchEvent(Game.GameSession, eventName.AsString, new EventData<Value>(eventData));
         }
 
         private static Value PickFromRandomWithIndex(params Value[] parameters)

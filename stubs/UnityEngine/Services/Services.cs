@@ -48,6 +48,12 @@ namespace Unity.Services.RemoteConfig
         public ConfigOrigin origin;
     }
 
+    public static class Utilities
+    {
+        // This build reaches no network, so there is never a connection to the config server.
+        public static bool CheckForInternetConnection() => false;
+    }
+
     public class RuntimeConfig
     {
         public ConfigOrigin origin => ConfigOrigin.Default;

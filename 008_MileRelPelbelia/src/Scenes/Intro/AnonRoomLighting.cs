@@ -1,5 +1,5 @@
 using UnityEngine;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.SpriteRenderer;
 
 namespace MileRel.Pelbelia.Scenes.Intro
 {

@@ -4,7 +4,6 @@ using MileRel.Pelbelia.Tevarin.Events;
 using MileRel.Pelbelia.ErrorStreamScripts.Fragments;
 using MileRel.Pelbelia.Yarn;
 using MileRel.GameSession;
-using MileRel.Pelbelia.Data;
 
 namespace MileRel.Pelbelia.Scenes.Intro
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using MileRel.Collections.Generic;
-using MileRel.GameSession.Game;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.Pelbelia.UI;
 using UnityEngine;

@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 using UnityEngine;
 using MileRel.Pelbelia.ScriptableObjects;
-using MileRel.Pelbelia.ScriptableObjects.States;
-using MileRel.Pelbelia.SceneManagement;
-using MileRel.GameSession.Game;
 
 namespace MileRel.Pelbelia.Scenes.TwilightLabGame
 {

@@ -6,8 +6,7 @@ using UnityEngine.InputSystem;
 
 using ActionSystem;
 using MileRel.Pelbelia.InputManager;
-using MileRel.GameSession.Game;
-using MileRel.Pelbelia.UEATResources;
+using MileRel.Extensions.GameObject;
 
 namespace MileRel.Pelbelia.Scenes.TwilightLabGame
 {

@@ -44,7 +44,7 @@ namespace MileRel.Pelbelia.UEATResources.CustomOnEventScripts
 			if (cue)
 			{
 				// The cue receives the delay itself; the sequence delay only times the dispatch.
-				cue.Play(Delay, destroyOnLoad: DestroyOnLoad, repeat: Repeat);
+				cue.Play(Delay, dontDestroyOnLoad: !DestroyOnLoad, repeat: Repeat);
 			}
 
 			if (DispatchOnFinish)

@@ -3,7 +3,6 @@ using MileRel.GameSession;
 using MileRel.Pelbelia.InputManager;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using EventSystem = MileRel.Pelbelia.EventSystem;
 
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;

@@ -16,6 +16,16 @@ namespace MileRel.Pelbelia.Yarn.CommandParser
 			this.value = value;
 		}
 
+		/// <summary>The value; a positional argument is all value.</summary>
+		public string Value => value;
+		/// <summary>The name in lower case, or for a positional argument its value in lower case.</summary>
+		public string FuzzyName() => (string.IsNullOrEmpty(name) ? value : name).ToLowerInvariant();
+		public string AsString() => ParamaterParser.AsString(value);
+		public int? AsInt() => ParamaterParser.AsInt(value);
+		public bool? AsBool() => ParamaterParser.AsBool(value);
+		public float? AsFloat() => ParamaterParser.AsFloat(value);
+		public UnityEngine.Color? AsColor() => ParamaterParser.AsColor(value);
+
 		public void Deconstruct(out string name, out string value)
 		{
 			name = this.name;
