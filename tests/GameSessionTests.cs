@@ -9,17 +9,12 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using Xunit;
 
-// Game keeps its ready states in statics with no reset, so the run's first InitializeGame happens once, here.
+// Game keeps its ready states in statics with no reset; the order of a first start is checked by GameStartTests.
 public class GameSessionFixture
 {
-    public readonly List<string> Order = new List<string>();
-
     public GameSessionFixture()
     {
         GameSessionTests.Fresh();
-        Game.WhenGameEventHandlerIsReady((s, e) => Order.Add("handler"));
-        Game.WhenGameIsReadyToLoad((s, e) => Order.Add("load"));
-        Game.WhenGameSessionIsReady((s, e) => Order.Add("session"));
         Game.InitializeGame();
         GameSessionTests.RunUntil(() => Game.IsGameEventHandlerReady);
     }
@@ -63,9 +58,8 @@ public class GameSessionTests : IClassFixture<GameSessionFixture>
     }
 
     [Fact]
-    public void InitializeGameReachesReadyStatesInOrderAndCallsLateWaitersAtOnce()
+    public void LateWaitersAreCalledAtOnce()
     {
-        Assert.Equal(new[] { "session", "load", "handler" }, m_Fixture.Order);
         int late = 0;
         Game.WhenGameSessionIsReady((s, e) => late++);
         Game.WhenGameIsReadyToLoad((s, e) => late++);

@@ -63,7 +63,7 @@ namespace UnityEngine
 
         internal static void Log(LogType type, string message, string stackTrace)
         {
-            Console.WriteLine($"[{type}] {message}");
+            Console.WriteLine(type == LogType.Exception ? $"[{type}] {message}\n{stackTrace}" : $"[{type}] {message}");
             logMessageReceived?.Invoke(message, stackTrace ?? "", type);
         }
     }

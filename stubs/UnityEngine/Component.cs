@@ -119,6 +119,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            SerializedCopy.FillNulls(so);
             so.Created();
             return so;
         }

@@ -69,6 +69,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.m_GameObject = this;
             c.name = name;
+            SerializedCopy.FillNulls(c);
             if (c is Transform && m_Components.Count > 0)
             {
                 // A RectTransform replaces the plain Transform, keeping its place in the hierarchy.

@@ -18,6 +18,14 @@ namespace UnityEngine
         static readonly List<(MonoBehaviour target, string method, float time, float repeat)> s_Invokes = new List<(MonoBehaviour, string, float, float)>();
         static readonly Dictionary<(Type, string, int), MethodInfo> s_Methods = new Dictionary<(Type, string, int), MethodInfo>();
         static bool s_Booted, s_EndOfFrame;
+        static readonly FrameContext s_Context = new FrameContext();
+
+        // As the engine's main thread context: work posted from anywhere runs at the start of the next frame.
+        sealed class FrameContext : System.Threading.SynchronizationContext
+        {
+            public override void Post(System.Threading.SendOrPostCallback d, object state) => BeforeFrame += () => d(state);
+            public override void Send(System.Threading.SendOrPostCallback d, object state) => d(state);
+        }
 
         /// <summary>Handlers added here run once, at the start of the next frame.</summary>
         public static event Action BeforeFrame;
@@ -25,6 +33,7 @@ namespace UnityEngine
         /// <summary>Runs the [RuntimeInitializeOnLoadMethod] methods that come before the first scene, once.</summary>
         public static void Boot()
         {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(s_Context);
             if (s_Booted) return;
             s_Booted = true;
             RunInitializeMethods(m => m != RuntimeInitializeLoadType.AfterSceneLoad);
@@ -35,10 +44,13 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime = 1f / 60f)
         {
             Boot();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(s_Context);
             Time.Advance(deltaTime);
             // Taken atomically: Awaitable.MainThreadAsync adds handlers from worker threads.
             var before = System.Threading.Interlocked.Exchange(ref BeforeFrame, null);
-            before?.Invoke();
+            if (before != null)
+                foreach (Action handler in before.GetInvocationList())
+                    try { handler(); } catch (Exception e) { Debug.LogException(e); }
             foreach (var b in s_Behaviours.ToArray())
                 if (!b.m_Started && b.isActiveAndEnabled) { b.m_Started = true; Invoke(b, "Start", null); }
             Broadcast("FixedUpdate");

@@ -180,6 +180,26 @@ namespace UnityEngine
             return result;
         }
 
+        // Unity's serializer leaves no serialized list, array or [Serializable] class field null on a new
+        // component or asset.
+        public static void FillNulls(object target, int depth = 0)
+        {
+            if (depth > 7) return;
+            foreach (var f in Fields(target.GetType()))
+            {
+                var t = f.FieldType;
+                if (f.GetValue(target) != null || typeof(Object).IsAssignableFrom(t) || t == typeof(string) || t.IsValueType || t.IsAbstract || t.IsInterface || typeof(Delegate).IsAssignableFrom(t)) continue;
+                if (t.IsArray) f.SetValue(target, Array.CreateInstance(t.GetElementType(), 0));
+                else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(target, Activator.CreateInstance(t));
+                else if (t.IsSerializable && !(typeof(IDictionary).IsAssignableFrom(t) && !typeof(ISerializationCallbackReceiver).IsAssignableFrom(t)))
+                {
+                    var value = New(t);
+                    FillNulls(value, depth + 1);
+                    f.SetValue(target, value);
+                }
+            }
+        }
+
         // Serialized data of a type with no parameterless constructor is read into an uninitialized object.
         public static object New(Type type) => type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
             ? Activator.CreateInstance(type, true)
