@@ -134,7 +134,7 @@ namespace MileRel.Pelbelia
             /// </summary>
             public MusicCue DefaultMusicCue => !UseRoomDefault
                 ? null
-                : RoomLoader.CurrentRoom.DefaultMusic;
+                : RoomLoader.CurrentRoom ? RoomLoader.CurrentRoom.DefaultMusic : null;
 
             public MusicCue MusicCue { get; private set; }
 
@@ -245,8 +245,10 @@ namespace MileRel.Pelbelia
                 MusicCue = cue;
 
                 var data = UpdateCueState(cue);
-                // An explicit volume replaces the cue's own volume.
-                data.Volume = volume ?? data.Volume;
+                // An explicit volume replaces the cue's own volume for this play; the cue asset
+                // keeps its own.
+                if (volume.HasValue)
+                    data = new SetMusicData(data.Music, volume.Value, data.Pitch, data.Loop, data.LoopStart, data.Channel);
                 
                 SetMusic(data);
             }
@@ -289,7 +291,7 @@ namespace MileRel.Pelbelia
                 // Starts silent so the fade rises from zero up to the target.
                 source.volume = 0;
                 fadeInSeq = FadeVolume(
-                    source, volume * AudioSettings.Instance.MusicVolume, LastFadeDuration);
+                    source, volume, LastFadeDuration);
             }
 
             private void FadeOutSource(AudioSource source)

@@ -91,15 +91,15 @@ namespace MileRel.Pelbelia.ScriptableObjects
 
             IEnumerator WaitForSoundCueEnd()
             {
-                // Waits only the clip length, not the delay, so with a delay above zero the source
-                // can be destroyed before the sound ends.
+                // Waits the delay and then the clip length.
                 if (Application.isPlaying)
-                    yield return new AgnosticWaitForSecondsRealtime(SoundClip.length);
+                    yield return new AgnosticWaitForSecondsRealtime(delay + SoundClip.length);
                 else
-                    yield return new WaitForSeconds(SoundClip.length);
+                    yield return new WaitForSeconds(delay + SoundClip.length);
 
                 if (source)
                     GameObjectExtensions.DestroyAgnostic(source.gameObject);
+                onComplete?.Invoke();
 
                 // Repeat counts down to 1; a negative repeat loops forever. Later plays get no
                 // onComplete.

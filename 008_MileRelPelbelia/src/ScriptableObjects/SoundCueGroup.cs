@@ -26,10 +26,11 @@ namespace MileRel.Pelbelia.ScriptableObjects
 			var copyList = soundCues;
 			if (dontRepeat)
 			{
-				// A copy is taken so removing the last cue never alters the serialized list; with
-				// a single cue the copy becomes empty.
+				// A copy is taken so removing the last cue never alters the serialized list; a
+				// single cue is kept.
 				copyList = new List<SoundCue>(copyList);
-				copyList.Remove(lastCue);
+				if (copyList.Count > 1)
+					copyList.Remove(lastCue);
 			}
 
 			var cue = copyList.RandomFrom();

@@ -32,15 +32,15 @@ namespace MileRel.Pelbelia.SceneManagement.Middlewares
     public static class SessionRequests
     {
         /// <summary>
-        /// Plays the clip at the sound-effect volume on a source added to the session object and
-        /// removes it when the request's routine ends; the wait runs on the requester. Without a
-        /// clip nothing plays and Action is null.
+        /// Plays the clip at the sound-effect volume on a new object in the scene (the session
+        /// object is an asset, which plays nothing) and removes it when the request's routine ends;
+        /// the wait runs on the requester. Without a clip nothing plays and Action is null.
         /// </summary>
         public static SessionRequest Request(this GameObject session, MonoBehaviour requester, PlaySFXRequest request)
         {
             if (!request.Clip)
                 return new SessionRequest(null);
-            var source = session.AddComponent<AudioSource>();
+            var source = new GameObject(request.Clip.name, typeof(AudioSource)).GetComponent<AudioSource>();
             source.clip = request.Clip;
             source.volume = ScriptableObjects.AudioSettings.GetVolumeFromSoundType(ScriptableObjects.AudioSettings.SoundType.SFX);
             source.Play();
@@ -51,7 +51,7 @@ namespace MileRel.Pelbelia.SceneManagement.Middlewares
         {
             yield return routine.PlayerRoutine;
             source.Stop();
-            Object.Destroy(source);
+            Object.Destroy(source.gameObject);
         }
     }
 }

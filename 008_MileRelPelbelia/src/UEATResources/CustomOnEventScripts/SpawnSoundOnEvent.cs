@@ -51,11 +51,12 @@ namespace MileRel.Pelbelia.UEATResources.CustomOnEventScripts
 
 		audioSource.Play();
 
-		if (DestroySoundOnFinish)
+		// A looped sound never finishes, so it stays.
+		if (DestroySoundOnFinish && !Loop)
 		{
 			var seq = Action.Sequence(spawnedSound.GetActions());
-			// Timed by a single clip length, which needs SoundClip set.
-			Action.Delay(seq, SoundClip.length);
+			// Timed by a single clip length; without a clip it goes at once.
+			Action.Delay(seq, SoundClip ? SoundClip.length : 0);
 			Action.Call(seq, Destroy, spawnedSound);
 		}
 
