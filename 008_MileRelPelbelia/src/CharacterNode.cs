@@ -324,8 +324,8 @@ namespace MileRel.Pelbelia
 			public void CopyTo(PoseManager.NodeInfo info, bool instant)
 			{
 				var json = CurrentDialogueJson;
-				PoseManager.SetCharacterAtNode(YarnInitials, info.NodeName, false, CurrentPose, instant, false, true);
-				info.Node.SetObjectUseComp(info.CharacterInstance, json);
+				// The dialogue setup goes onto the instance once it has loaded.
+				PoseManager.SetCharacterAtNode(YarnInitials, info.NodeName, false, CurrentPose, instant, false, true, onAfterCharacterLoaded: node => node.Node.SetObjectUseComp(node.CharacterInstance, json));
 			}
 
 			public void Clear()

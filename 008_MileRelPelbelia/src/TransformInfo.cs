@@ -11,13 +11,23 @@ namespace MileRel.Pelbelia
     public struct TransformInfo
     {
         public Vector3 Position;
-        public Quaternion Rotation;
+        [SerializeField] private Quaternion _Rotation;
         public Vector3 Scale;
+
+        /// <summary>
+        /// A default TransformInfo holds no rotation, which reads as the identity, so rotations
+        /// can be added to it.
+        /// </summary>
+        public Quaternion Rotation
+        {
+            get => _Rotation.x == 0 && _Rotation.y == 0 && _Rotation.z == 0 && _Rotation.w == 0 ? Quaternion.identity : _Rotation;
+            set => _Rotation = value;
+        }
 
         public TransformInfo(Transform transform)
         {
             Position = transform.position;
-            Rotation = transform.rotation;
+            _Rotation = transform.rotation;
             Scale = transform.localScale;
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for Unity's renderers, sprites, textures, materials and 2D colliders written for this build.
-// Nothing is drawn: they keep the state the code sets and reads; bounds follow the sprite and transform.
+// Nothing is drawn: they keep the state the code sets and reads (serialized: copies keep it); bounds follow
+// the sprite and transform.
 using System;
 using System.Collections.Generic;
 
@@ -7,11 +8,11 @@ namespace UnityEngine
 {
     public class Renderer : Component
     {
-        Material m_Material;
-        public bool enabled { get; set; } = true;
+        [SerializeField] Material m_Material;
+        [field: SerializeField] public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
+        [field: SerializeField] public int sortingOrder { get; set; }
+        [field: SerializeField] public int sortingLayerID { get; set; }
         public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }
         public Material material { get => m_Material ?? (m_Material = new Material((Shader)null)); set => m_Material = value; }
         public Material sharedMaterial { get => material; set => material = value; }
@@ -25,13 +26,13 @@ namespace UnityEngine
 
     public class SpriteRenderer : Renderer
     {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
-        public SpriteMaskInteraction maskInteraction { get; set; }
-        public Vector2 size { get; set; }
+        [field: SerializeField] public Sprite sprite { get; set; }
+        [field: SerializeField] public Color color { get; set; } = Color.white;
+        [field: SerializeField] public bool flipX { get; set; }
+        [field: SerializeField] public bool flipY { get; set; }
+        [field: SerializeField] public SpriteDrawMode drawMode { get; set; }
+        [field: SerializeField] public SpriteMaskInteraction maskInteraction { get; set; }
+        [field: SerializeField] public Vector2 size { get; set; }
         public override Bounds bounds
         {
             get
@@ -77,7 +78,9 @@ namespace UnityEngine
     public class Shader : Object
     {
         static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
-        public static Shader Find(string name) => new Shader { name = name };
+        static readonly Dictionary<string, Shader> s_Found = new Dictionary<string, Shader>();
+        // As a project's shaders: the same shader object for a name each time.
+        public static Shader Find(string name) { lock (s_Found) return s_Found.TryGetValue(name, out var s) ? s : s_Found[name] = new Shader { name = name }; }
         public static int PropertyToID(string name)
         {
             lock (s_Ids) { if (!s_Ids.TryGetValue(name, out var id)) s_Ids[name] = id = s_Ids.Count + 1; return id; }
@@ -138,8 +141,8 @@ namespace UnityEngine
 
     public class Collider2D : Behaviour
     {
-        public bool isTrigger { get; set; }
-        public Vector2 offset { get; set; }
+        [field: SerializeField] public bool isTrigger { get; set; }
+        [field: SerializeField] public Vector2 offset { get; set; }
         public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
         public virtual Bounds bounds => new Bounds(transform.position + (Vector3)offset, Vector3.zero);
         public bool OverlapPoint(Vector2 point) => bounds.Contains(new Vector3(point.x, point.y, bounds.center.z));
@@ -153,7 +156,7 @@ namespace UnityEngine
 
     public class BoxCollider2D : Collider2D
     {
-        public Vector2 size { get; set; } = Vector2.one;
+        [field: SerializeField] public Vector2 size { get; set; } = Vector2.one;
         public override Bounds bounds
         {
             get

@@ -19,15 +19,15 @@ namespace MileRel.Pelbelia.AnimatorBehaviours
             if (!Initialized)
             {
                 // Only captures when this state really is the current one on the layer; otherwise
-                // nothing is stored yet and the zeroed defaults get applied.
+                // nothing is stored yet, so nothing is applied.
                 if (animator.GetCurrentAnimatorStateInfo(layerIndex).shortNameHash == stateInfo.shortNameHash)
                 {
                     Initialized = true;
                     InitialPosition = animator.transform.position;
                     InitialRotation = animator.transform.rotation;
                     InitialScale = animator.transform.localScale;
-                    return;
                 }
+                return;
             }
 
             animator.transform.position = InitialPosition;

@@ -529,9 +529,6 @@ namespace MileRel.Pelbelia.ScriptableObjects
 
                 VariableStorageManager.RegisterVariableHolder(YarnInitials, LocalVariables);
                 VariableStorageManager.RegisterYarnArrayHolder(YarnInitials, YarnArrays);
-                // A snapshot of the starting variables is taken after registration. ResetToDefault
-                // restores from it.
-                DefaultVariables = JsonUtility.ToJson(LocalVariables);
 
                 DefaultFirstName = FirstName.Name;
                 DefaultLastName = LastName.Name;
@@ -574,6 +571,9 @@ namespace MileRel.Pelbelia.ScriptableObjects
             var setupNodeName = "Setup_" + YarnInitials;
             if (DialogueManager.Instance.NodeExists(setupNodeName))
                 DialogueManager.Instance.ExecuteExistingNode(setupNodeName);
+            // The starting variables, with what the setup node set, are what ResetToDefault
+            // restores.
+            DefaultVariables = JsonUtility.ToJson(LocalVariables);
 
             // The handler unhooks itself so the setup node runs only once.
             EventSystem.Disconnect(Game.GameSession, "AllTextsLoaded", OnAllTextsLoaded);
@@ -757,7 +757,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
                     if (ActiveNode != null && ActiveNode.NodeName == node.NodeName)
                     {
                         var startDialogue = ActiveNode.CharacterInstance.GetOrAddComponentInChildren<StartDialogueOnInventoryObjectUse>();
-                        startDialogue.NoItemDialogue = dialogueNode;
+                        startDialogue.NoItemDialogue = node.DialogueNode;
                         startDialogue.ItemDialoguePairs = new(startDialogue.InitialPairs);
                         startDialogue.ItemDialoguePairs.AddRange(itemDialogues);
                         ActiveNode.Node.UpdateInteractiveAndCollider(ActiveNode.CharacterInstance);
@@ -835,8 +835,9 @@ namespace MileRel.Pelbelia.ScriptableObjects
         public void ResetToDefault()
         {
             JsonUtility.FromJsonOverwrite(DefaultVariables, LocalVariables);
-            PersistentPoses = DefaultPersistentPoses;
-            Tags = InitialTags;
+            PersistentPoses = new(DefaultPersistentPoses);
+            Tags.PrefixTags = InitialTags.PrefixTags;
+            Tags.PostfixTags = InitialTags.PostfixTags;
             YarnArrays.Clear();
         }
 

@@ -198,13 +198,12 @@ namespace MileRel.Pelbelia.ScriptableObjects
                     // loads.
                     var info = new AsyncCharacter(this);
                     this.LoadingCharacterInfo = info;
-                    // Incremented before the pose lookup, so a null reference below still leaves
-                    // the count raised.
-                    PosesLoading++;
                     var refe = this.Character.InstantiatePrefabForPose(poseToLookFor, (obj, oRef) =>
                     {
                         InitializePrefabInstance(obj, oRef, instant, poseToLookFor, info);
                     });
+                    // Counted once the load has started; a pose that is not found throws above.
+                    PosesLoading++;
                     info.LoadingReference = refe;
                     if (refe == null)
                     {
@@ -217,6 +216,8 @@ namespace MileRel.Pelbelia.ScriptableObjects
             private static void InitializePrefabInstance(UnityEngine.GameObject obj, AssetReference originalRef, bool instant, string poseToLookFor, AsyncCharacter info)
             {
                 info.LoadingReference = originalRef;
+                // Every finished load is uncounted, shown or not.
+                PosesLoading--;
 
                 // A load that finishes after the node was cleared, swapped or reloaded no longer
                 // matches the node's current AsyncCharacter, so its instance is destroyed instead
@@ -298,11 +299,6 @@ namespace MileRel.Pelbelia.ScriptableObjects
                 info.Node.OnAfterCharacterLoadedReset = delegate { };
                 info.Node.FadeInDirection = oldFadeIn;
                 info.Node.FadeOutDirection = oldFadeOut;
-
-                // PosesLoading is only decremented on this full path; the stale, failed-load and
-                // null-reference returns leave it raised, so repeated failures can reach the limit
-                // of 99 checked in CreateCharacterInstance.
-                PosesLoading--;
             }
 
             public void OnValidate()
@@ -444,9 +440,8 @@ namespace MileRel.Pelbelia.ScriptableObjects
 
                 if (this.Character.LocalVariables.TryGetValue("ColorOverride", out val))
                 {
-                    // A string that fails to parse still yields a color, which is applied.
-                    UnityEngine.ColorUtility.TryParseHtmlString(val.stringValue, out var outColor);
-                    this.SetColor(outColor, 0);
+                    if (UnityEngine.ColorUtility.TryParseHtmlString(val.stringValue, out var outColor))
+                        this.SetColor(outColor, 0);
                 }
 
                 if (this.Character.LocalVariables.TryGetValue("FlipxOverride", out val))
