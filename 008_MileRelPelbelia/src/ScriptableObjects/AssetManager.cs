@@ -41,6 +41,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 					Instance.SoundCues.NumberOfAssetsLoading +
 					Instance.InventoryObjects.NumberOfAssetsLoading +
 					Instance.Rooms.NumberOfAssetsLoading + 
+					Instance.Shops.NumberOfAssetsLoading +
 					OtherAssetsLoading +
 					numCharacterPoses;
 			}

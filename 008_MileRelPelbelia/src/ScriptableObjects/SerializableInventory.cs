@@ -140,7 +140,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
         }
 
         // Returns true if the item should be removed:
-        bool SubtractItem(InventoryObjectInfo info, int count, bool infiniteStock)
+        bool SubtractItem(InventoryObjectInfo info, ref int count, bool infiniteStock)
         {
             if (infiniteStock)
                 return true;
@@ -163,11 +163,10 @@ namespace MileRel.Pelbelia.ScriptableObjects
             if (count <= 0)
                 throw new System.ArgumentOutOfRangeException(nameof(count));
 
-            // The count is passed afresh to each matching entry, so removing 2 by name takes up to
-            // 2 from every matching entry, not 2 in total.
+            // The count is shared by the matching entries, so removing 2 by name takes 2 in total.
             Inventory.RemoveAll((info) =>
             {
-                return match(info) && SubtractItem(info, count, infiniteStock);
+                return match(info) && SubtractItem(info, ref count, infiniteStock);
             });
         }
 

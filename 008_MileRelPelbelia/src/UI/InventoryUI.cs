@@ -131,9 +131,8 @@ namespace MileRel.Pelbelia.UI
         {
             if (gameObject.activeInHierarchy)
             {
-                // The && form was not used: a null inventory passes this test and then reaches
-                // FillInventory.
-                if (Inventory != null || Inventory.Count > 0)
+                // An empty inventory closes the screen.
+                if (Inventory != null && Inventory.Count > 0)
                     FillInventory();
                 else
                     gameObject.SetActive(false);

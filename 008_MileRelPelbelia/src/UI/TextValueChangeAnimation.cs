@@ -41,11 +41,10 @@ namespace MileRel.Pelbelia.UI
             if (VariableStorage.TryGetVariable(yarnVariableName, out Value valueAsObject))
             {
                 currentValue = (int)valueAsObject.AsNumber;
-                // Values above the cap are clamped, and written back to $Cash whatever variable is
-                // watched.
+                // Values above the cap are clamped and written back to the watched variable.
                 if (currentValue > maxCash)
                 {
-                    VariableStorage.SetVariable("$Cash", new Value(maxCash), true);
+                    VariableStorage.SetVariable(yarnVariableName, new Value(maxCash), true);
                     currentValue = maxCash;
                 }
 
@@ -62,9 +61,12 @@ namespace MileRel.Pelbelia.UI
 
         IEnumerator SpawnChange(int diff)
         {
-            // The copy is a full clone of this object, including this script, and stays parented
-            // here.
+            // The copy is a clone of this object, parented here, that only shows the change: its
+            // copy of this script and of any copies still in flight are dropped.
             var copy = Instantiate(gameObject, transform, true);
+            copy.GetComponent<TextValueChangeAnimation>().enabled = false;
+            foreach (Transform child in copy.transform)
+                Destroy(child.gameObject);
             var copyText = copy.GetComponent<TMP_Text>();
 
             // Loops until alpha reaches 0; a fadeSpeed of 0 or less never ends it.

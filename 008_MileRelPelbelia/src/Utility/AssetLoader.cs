@@ -203,7 +203,7 @@ namespace MileRel.Pelbelia.Utility
 
         public string GetTagForAsset(AssetReference assetToFind)
         {
-            return AssetMap.FirstOrDefault(x => x.Value.RuntimeKey == assetToFind.RuntimeKey).Key;
+            return AssetMap.FirstOrDefault(x => Equals(x.Value.RuntimeKey, assetToFind.RuntimeKey)).Key;
         }
 
         public bool HasAsset(string label) => AssetMap.ContainsKey(label);
