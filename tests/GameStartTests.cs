@@ -20,6 +20,8 @@ public static class BootedGame
     public static GameObject Fresh()
     {
         bool loaded = false;
+        // Loads a test left pending finish first: Host.Reset forgets them, and their databases would stay counted as loading.
+        Host.RunFrames(3);
         Host.Reset();
         if (s_Session == null)
         {

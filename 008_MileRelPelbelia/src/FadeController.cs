@@ -52,6 +52,9 @@ namespace MileRel.Pelbelia
                     throw new InvalidOperationException($"{this}: Another {nameof(FadeController)} already exists in the scene. {Instance}");
                 }
                 Instance = this;
+                // The global controller answers the "FadeOut"/"FadeIn" that room loads send on the session.
+                EventSystem.Connect(Game.GameSession, "FadeOut", OnFadeOutStart);
+                EventSystem.Connect(Game.GameSession, "FadeIn", OnFadeInStart);
             }
             base.Awake();
             
@@ -132,7 +135,6 @@ namespace MileRel.Pelbelia
         public void SetFadeDuration(float duration)
         {
             FadeDuration = duration;
-            LastTargetColor = FadeInColor;
         }
 
         private void OnFadeInStart(EventData obj) => FadeIn();
@@ -144,11 +146,12 @@ namespace MileRel.Pelbelia
             Debug.Log(FadeInOutSprite.gameObject);
             FadeInOutSprite.gameObject.SetActive(setBlocker);
 
-            // If the sprite already shows the target, only the done event fires. No tween runs and
-            // onFadeOutDone is not called on this path.
+            // If the sprite already shows the target, no tween runs: the done event and
+            // onFadeOutDone follow at once.
             if (FadeInOutSprite.color == FadeOutColor)
             {
                 SendFadeOutDoneEvents();
+                onFadeOutDone?.Invoke();
                 return;
             }
 
@@ -208,6 +211,7 @@ namespace MileRel.Pelbelia
             {
                 CurrentState = FadeState.Ready;
             }
+            if (Global) EventSystem.DispatchEvent(Game.GameSession, "FadeOutDone");
         }
 
         private void SendFadeInDoneEvents()
@@ -217,6 +221,7 @@ namespace MileRel.Pelbelia
             {
                 CurrentState = FadeState.Ready;
             }
+            if (Global) EventSystem.DispatchEvent(Game.GameSession, "FadeInDone");
         }
 
         public void FadeIn(System.Action onFadeInDone = null)

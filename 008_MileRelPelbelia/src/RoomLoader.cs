@@ -83,9 +83,8 @@ namespace MileRel.Pelbelia
 
         private void LoadFirstRoom()
         {
-            // Loads now only if the UI is set up and turned off; otherwise waits for the
-            // UIInitialized event.
-            if (UIVisibilityController.UIInitialized && !UIVisibilityController.IsUIOn)
+            // Loads now if the UI is set up; otherwise waits for the UIInitialized event.
+            if (UIVisibilityController.UIInitialized)
             {
                 LoadStartingRoom();
             }

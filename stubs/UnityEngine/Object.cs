@@ -21,7 +21,12 @@ namespace UnityEngine
         internal bool m_Destroyed;
         string m_Name = "";
 
-        public string name { get => m_Name; set => m_Name = value ?? ""; }
+        // A component's name is its GameObject's name.
+        public string name
+        {
+            get => this is Component c && (object)c.gameObject != null ? c.gameObject.name : m_Name;
+            set { if (this is Component c && (object)c.gameObject != null) c.gameObject.name = value; else m_Name = value ?? ""; }
+        }
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => m_InstanceID;

@@ -24,7 +24,7 @@ namespace MileRel.Pelbelia.Debugging
             SceneDropdown.onValueChanged.AddListener(UpdateRooms);
 
 			EventSystem.Connect(Game.GameSession, "PreRoomLoaded", OnRoomLoaded);
-			EventSystem.Connect(Game.GameSession, "ResetData", OnResetData);
+			EventSystem.Connect(Game.GameSession, "ResetState", OnResetData);
 		}
 
 		private void OnResetData(EventData obj)

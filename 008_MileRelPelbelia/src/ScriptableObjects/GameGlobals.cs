@@ -192,8 +192,8 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		{
 			base.OnEnable();
 			// Snapshots the labels as loaded so ResetToDefault can restore them after runtime
-			// edits.
-			DefaultLocationsJSON = JsonUtility.ToJson(Labels);
+			// edits; one JSON line per label, as a bare list does not serialize.
+			DefaultLocationsJSON = string.Join("\n", Labels.ConvertAll(JsonUtility.ToJson));
 			foreach (var customName in Labels)
 			{
 				// Labels with an empty tag are kept in the list but get no replacement tag.
@@ -226,7 +226,9 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		{
 			// Overwrites the existing list object in place, so holders of the Labels reference see
 			// the restored values.
-			JsonUtility.FromJsonOverwrite(DefaultLocationsJSON, Labels);
+			var defaults = DefaultLocationsJSON.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+			for (int i = 0; i < defaults.Length && i < Labels.Count; i++)
+				JsonUtility.FromJsonOverwrite(defaults[i], Labels[i]);
 		}
         protected override void OnValidate()
         {

@@ -248,9 +248,8 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		private void OnTempPreRoomLoaded(EventData data)
 		{
 			EventSystem.Disconnect(Game.GameSession, "PreRoomLoaded", OnTempPreRoomLoaded);
-			PreTimePassed();
 			UpdateTime();
-			PostTimePassed();
+			PreTimePassed();
 		}
 
 		private void OnTempRoomLoaded(EventData data)

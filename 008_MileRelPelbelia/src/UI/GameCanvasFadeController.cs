@@ -64,10 +64,9 @@ namespace MileRel.Pelbelia.UI
 
         private IEnumerator FadeCanvas()
         {
-            // Waits one frame end before claiming the flag, so a second event in the same frame
-            // can also start a coroutine; both then drive the same loop.
-            yield return new WaitForEndOfFrame();
+            // The flag is claimed at once, so a second event in the same frame starts no second loop.
             RoutineRunning = true;
+            yield return new WaitForEndOfFrame();
             while (RoutineRunning)
             {
                 if (FadingIn)
