@@ -49,13 +49,13 @@ namespace MileRel.Pelbelia.UI
 
         void OnTextDisabled(EventData obj)
         {
-            // Only disconnects. Nothing shown connects OnLogicUpdate, so hover tracking runs only
-            // if another place connects it.
+            // Hover tracking runs only while the text is enabled.
             EventSystem.Disconnect(MileRel.GameSession.Game.GameSession, "Update/Update", OnLogicUpdate);
         }
 
         void OnTextEnabled(EventData obj)
         {
+            EventSystem.Connect(MileRel.GameSession.Game.GameSession, "Update/Update", OnLogicUpdate);
         }
 
         void OnSetText(EventData data)

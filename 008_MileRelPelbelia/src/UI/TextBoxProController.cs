@@ -38,8 +38,8 @@ namespace MileRel.Pelbelia.UI
             get
             {
                 // pageToDisplay counts from 1 while pageInfo is indexed from 0; the second bound
-                // keeps the index from going negative when pageToDisplay is 0.
-                int currentPage = Mathf.Min(TextComp.textInfo.pageCount, TextComp.pageToDisplay - 1);
+                // keeps the index from going negative when pageToDisplay is 0 or there is no page.
+                int currentPage = Mathf.Min(TextComp.textInfo.pageCount - 1, TextComp.pageToDisplay - 1);
                 currentPage = Mathf.Max(0, currentPage);
                 return TextComp.textInfo.pageInfo[currentPage];
             }

@@ -73,8 +73,11 @@ namespace MileRel.Pelbelia.Yarn
                     EventSystem.DispatchEvent(Game.GameSession, "ShowCharacterName");
                 }
 
-                EventSystem.DispatchEvent(Game.GameSession, "CharacterSpeaking", new StringEvent(value.FullName));
+                EventSystem.DispatchEvent(Game.GameSession, "CharacterSpeaking", new StringEvent(value?.FullName));
                 EventSystem.DispatchEvent(Game.GameSession, "CharacterSpeakingInfo", new EventData<CharacterSettings>(value));
+
+                // A null speaker leaves the text box's style and colour as they are.
+                if (value == null) return;
 
                 // The character's style and colour are applied to the shared text box only when
                 // the global settings opt in. Otherwise the text box keeps whatever it had.
@@ -239,8 +242,8 @@ namespace MileRel.Pelbelia.Yarn
                     Task<Program> programTask = LoadProgramStringAsync(operation.Result.text, operation.Result.name).ContinueWith((program) =>
                     {
                         // Runs on a task continuation, not the Unity main thread, once this script
-                        // has compiled. Failed loads are logged instead and never decrement, so
-                        // each failure leaves the counter one higher.
+                        // has compiled or failed to. Failed loads are logged instead and decrement
+                        // there.
                         AssetManager.OtherAssetsLoading--;
                         return program.Result;
                     });
@@ -250,14 +253,17 @@ namespace MileRel.Pelbelia.Yarn
                 else
                 {
                     Debug.LogError($"Failed to load text {operation.DebugName}.");
+                    AssetManager.OtherAssetsLoading--;
                 }
             }
 
             Task loadDialogueTask = Task.WhenAll(task).ContinueWith(t =>
             {
+                // The link step is counted done first, as t.Result rethrows a compile exception.
+                AssetManager.OtherAssetsLoading--;
                 Program[] programResults = t.Result;
-                // With no successful loads the existing program is left untouched, but the
-                // link-step decrement below still runs, so the loading counter stays balanced.
+                // With no successful loads the existing program is left untouched, and the
+                // loading counter stays balanced.
                 if (programResults.Length > 0)
                 {
                     // Each program includes the one before it, so the last program holds all of
@@ -270,8 +276,6 @@ namespace MileRel.Pelbelia.Yarn
 
                     this.Dialogue.program = programResults[programResults.Length - 1];
                 }
-
-                AssetManager.OtherAssetsLoading--;
             });
 
             if (instant)
@@ -500,11 +504,12 @@ namespace MileRel.Pelbelia.Yarn
         // At the end of the conversation, reset the dialogue system
         private void OnEndDialogue(EventData obj)
         {
-            SendDialogueClosedEvents();
+            // Cleared before the closed events, which may start the next queued node.
             CurrentNodeName = "";
             CurrentDialogue = null;
             CurrentLine = null;
             IsDialogueRunning = false;
+            SendDialogueClosedEvents();
         }
 
         private void OnOptionPicked(EventData obj)
@@ -854,11 +859,11 @@ namespace MileRel.Pelbelia.Yarn
                     }
                 }
 
-                // If the next node is missing, only a warning is logged. IsDialogueRunning stays
-                // true and CurrentLine stays null.
+                // A missing next node is logged and ends the dialogue, as an empty queue would.
                 if (!Dialogue.NodeExists(next))
                 {
                     Debug.LogWarning($"No Yarn node named: {next}");
+                    EndDialogue(InstantComplete);
                     return;
                 }
 

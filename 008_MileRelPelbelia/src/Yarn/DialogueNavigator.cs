@@ -52,6 +52,7 @@ namespace MileRel.Pelbelia.Yarn
 		private StringEvent StoredLine;
 		private bool Initialized;
 		private bool WaitingForCommand;
+		private bool LineStartedSent;
 
 		private bool IsPageRunning
 		{
@@ -94,6 +95,7 @@ namespace MileRel.Pelbelia.Yarn
 			StoredLine = null;
 			Initialized = false;
 			WaitingForCommand = false;
+			LineStartedSent = false;
 		}
 
 		private void OnWaitForCommand(EventData data)
@@ -297,17 +299,20 @@ namespace MileRel.Pelbelia.Yarn
 			{
 				if (StoredLine != null)
 				{
-					EventSystem.DispatchEvent(GameSession.Game.GameSession, "LineStarted");
+					if (!LineStartedSent)
+						EventSystem.DispatchEvent(GameSession.Game.GameSession, "LineStarted");
 					if (RoomManager.IsRoomBeingLoaded || CommandHandler.Instance.RoomWillBeLoaded)
 					{
 						// Text is held back until the room load finishes, then NextPage runs
-						// again; the line stays stored meanwhile.
+						// again; the line stays stored meanwhile and its start is not sent twice.
+						LineStartedSent = true;
 						EventRoutine.Create(GameSession.Game.GameSession, (Events)"PreRoomLoaded", data =>
 						{
 							NextPage();
 						});
 						return;
 					}
+					LineStartedSent = false;
 					IsLineComplete = false;
 					Settings.InstantCompleteText = false;
 					SetText(StoredLine);

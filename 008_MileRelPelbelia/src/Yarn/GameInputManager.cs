@@ -67,9 +67,9 @@ namespace MileRel.Pelbelia.Yarn
 		private void Update()
 		{
 			bool uiElementSelected = UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject != null;
-			// Despite its name, OverUI is true when no blocker token is registered or any UI
-			// element is selected; skipping always clears it.
-			OverUI = ((UIMouseBlockers.Count == 0) || uiElementSelected) && !Skipping;
+			// OverUI is true while a blocker token is registered or any UI element is selected;
+			// skipping always clears it.
+			OverUI = ((UIMouseBlockers.Count > 0) || uiElementSelected) && !Skipping;
 
 			if (RoomManager.IsRoomBeingLoaded || GameSession.Game.Paused)
 			{

@@ -26,6 +26,7 @@ namespace MileRel.Pelbelia.Yarn
 		public TextSettings Settings;
 		private GameObject optionBoxInstance;
 		private OptionChooser optionChooser;
+		private IList<string> options;
 
 		private InputAction[] Keys;
 		private void Awake()
@@ -101,6 +102,7 @@ namespace MileRel.Pelbelia.Yarn
 		{
 			optionBoxInstance = ChoiceFormat.Instantiate(transform, PickOption, data.options.options, ref currentButtons);
 			optionChooser = data.SetResult;
+			options = data.options.options;
 
 			//not sure why logicupdate is not enough here, but it is not
 			EventSystem.Connect(GameSession.Game.GameSession, "Update/Update", OnLogicUpdate);
@@ -115,10 +117,11 @@ namespace MileRel.Pelbelia.Yarn
 		private void OnLogicUpdate(EventData data)
 		{
 			// Key index equals option index, so the earlier key wins if several fire on one frame.
+			// A key past the options or on a skipped (null) option does nothing.
 			for (var index = 0; index < Keys.Length; index++)
 			{
 				var key = Keys[index];
-				if (key.WasPerformedThisFrame())
+				if (key.WasPerformedThisFrame() && index < options.Count && options[index] != null)
 				{
 					PickOption(index);
 					return;

@@ -90,12 +90,11 @@ namespace MileRel.Pelbelia.Yarn
         {
             //Parse Localized String!
             string newLine;
-            // On a miss, newLine is whatever TryGetValue left and is still passed on to
-            // preprocessing.
+            // On a miss, newLine is null, so the tag is left unhandled.
             if (!TryGetLineTag(lineTag, out newLine))
                 Debug.LogWarning("Failed to find line with tag: " + lineTag);
-
-            newLine = TextPreprocessor.PreprocessText(newLine);
+            else
+                newLine = TextPreprocessor.PreprocessText(newLine);
             return newLine;
         }
 
