@@ -6,7 +6,8 @@ namespace MileRel.Pelbelia
     {
         private void Start()
         {
-
+            if (Application.platform == RuntimePlatform.WebGLPlayer)
+                gameObject.SetActive(false);
         }
     }
 }

@@ -37,7 +37,7 @@ namespace MileRel.Pelbelia
             {
                 OriginalColor = TintSprite.color;
             }
-            // Deselect returns linked behind objects to the layer captured here.
+            // Deselect returns each linked behind object to the layer it captured here.
             InitialLayer = gameObject.layer;
             PostOutlineLayer = LayerMask.NameToLayer("PostOutline");
 
@@ -114,7 +114,7 @@ namespace MileRel.Pelbelia
             {
                 if(o)
                 {
-                    o.SetLayer(layer);
+                    o.SetLayer(layer == PostOutlineLayer ? layer : o.InitialLayer);
                 }
             }
         }

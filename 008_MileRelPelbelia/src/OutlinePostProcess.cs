@@ -308,7 +308,7 @@ namespace MileRel.Pelbelia
 
             if (BlurEnabled)
             {
-                Blur.RenderWithParams(destination, destination, _blurComp.material, BlurIterations, blurIntensity);
+                Blur.RenderWithParams(destination, destination, _blurComp.material, BlurIterations, BlurSpread);
             }
 
             // Render Character 

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Analytics written for this build: no analytics service exists here, so no event is
-// sent or kept, and the answer says the service is not initialized.
+// sent: the events are kept in Sent, and the answer says the service is not initialized.
 using System.Collections.Generic;
 
 namespace UnityEngine.Analytics
@@ -8,6 +8,13 @@ namespace UnityEngine.Analytics
 
     public static class Analytics
     {
-        public static AnalyticsResult CustomEvent(string customEventName, IDictionary<string, object> eventData) => AnalyticsResult.NotInitialized;
+        /// <summary>Not package API: the events the game asked to send, in order.</summary>
+        public static readonly List<(string name, IDictionary<string, object> data)> Sent = new List<(string, IDictionary<string, object>)>();
+
+        public static AnalyticsResult CustomEvent(string customEventName, IDictionary<string, object> eventData)
+        {
+            Sent.Add((customEventName, eventData));
+            return AnalyticsResult.NotInitialized;
+        }
     }
 }

@@ -30,7 +30,8 @@ namespace UnityEngine
         public static bool isFocused { get; private set; } = true;
         public static bool isMobilePlatform => false;
         public static bool runInBackground { get; set; }
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        /// <summary>Settable here (not in Unity) so that the start or a test can stand for another platform.</summary>
+        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static int targetFrameRate { get; set; } = -1;
         /// <summary>The version of the player settings; the host sets it.</summary>

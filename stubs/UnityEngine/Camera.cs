@@ -1,8 +1,9 @@
 // Stand-in for Unity's Camera, RenderTexture and Graphics written for this build: nothing is drawn; the camera
 // keeps its settings and maps screen points to the world by its transform and projection, render textures keep
-// their size and a pool of temporaries.
+// their size and a pool of temporaries. Each frame the enabled cameras send their render messages.
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -48,6 +49,24 @@ namespace UnityEngine
         }
 
         public void Render() { if (targetTexture) targetTexture.Create(); }
+
+        // A frame's render of an enabled camera: the renderers it sees get OnWillRenderObject, then the scripts on
+        // the camera get its image through OnRenderImage(source, destination).
+        internal void RenderFrame()
+        {
+            foreach (var r in FindObjectsOfType<Renderer>())
+                if (r.enabled && (cullingMask & 1 << r.gameObject.layer) != 0) r.gameObject.SendMessage("OnWillRenderObject", SendMessageOptions.DontRequireReceiver);
+            var source = RenderTexture.GetTemporary(pixelWidth, pixelHeight);
+            Render();
+            var args = new object[] { source, targetTexture };
+            foreach (var mb in GetComponents<MonoBehaviour>())
+            {
+                var m = mb.isActiveAndEnabled ? mb.GetType().GetMethod("OnRenderImage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(RenderTexture), typeof(RenderTexture) }, null) : null;
+                try { m?.Invoke(mb, args); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
+            RenderTexture.ReleaseTemporary(source);
+        }
 
         public Vector3 ScreenToWorldPoint(Vector3 position)
         {

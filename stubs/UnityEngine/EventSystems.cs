@@ -43,7 +43,13 @@ namespace UnityEngine.EventSystems
             raycastResults.Clear();
             foreach (var module in FindObjectsOfType<BaseRaycaster>())
                 if (module.IsActive()) module.Raycast(eventData, raycastResults);
-            raycastResults.Sort((a, b) => a.sortingOrder != b.sortingOrder ? b.sortingOrder.CompareTo(a.sortingOrder) : b.depth.CompareTo(a.depth));
+            raycastResults.Sort((a, b) =>
+            {
+                // Hits seen by cameras of different depths: the later drawn camera's first.
+                Camera ca = a.module != null ? a.module.eventCamera : null, cb = b.module != null ? b.module.eventCamera : null;
+                if (ca != null && cb != null && ca.depth != cb.depth) return cb.depth.CompareTo(ca.depth);
+                return a.sortingOrder != b.sortingOrder ? b.sortingOrder.CompareTo(a.sortingOrder) : b.depth.CompareTo(a.depth);
+            });
             for (int i = 0; i < raycastResults.Count; i++)
             {
                 var r = raycastResults[i];
@@ -103,6 +109,30 @@ namespace UnityEngine.EventSystems
     {
         public abstract Camera eventCamera { get; }
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
+    }
+
+    /// <summary>Hits the enabled 2D colliders in the camera's culling mask under the pointer; higher sorting order first.</summary>
+    public class Physics2DRaycaster : BaseRaycaster
+    {
+        public LayerMask eventMask = -1;
+        public override Camera eventCamera => GetComponent<Camera>();
+
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        {
+            var cam = eventCamera;
+            if (cam == null) return;
+            Vector2 point = cam.ScreenToWorldPoint(eventData.position);
+            foreach (var c in FindObjectsOfType<Collider2D>())
+            {
+                if ((cam.cullingMask & eventMask & 1 << c.gameObject.layer) == 0 || !c.OverlapPoint(point)) continue;
+                var renderer = c.GetComponent<Renderer>();
+                resultAppendList.Add(new RaycastResult
+                {
+                    gameObject = c.gameObject, module = this, sortingOrder = renderer != null ? renderer.sortingOrder : 0,
+                    distance = c.transform.position.z - cam.transform.position.z, worldPosition = point, screenPosition = eventData.position,
+                });
+            }
+        }
     }
 
     public interface IEventSystemHandler { }

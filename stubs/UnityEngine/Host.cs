@@ -54,10 +54,12 @@ namespace UnityEngine
             foreach (var b in s_Behaviours.ToArray())
                 if (!b.m_Started && b.isActiveAndEnabled) { b.m_Started = true; Invoke(b, "Start", null); }
             Broadcast("FixedUpdate");
+            Physics2D.Simulate();
             Broadcast("Update");
             RunInvokes();
             RunCoroutines(false);
             Broadcast("LateUpdate");
+            foreach (var camera in Object.FindObjectsOfType<Camera>().OrderBy(c => c.depth)) camera.RenderFrame();
             s_EndOfFrame = true;
             RunCoroutines(true);
             s_EndOfFrame = false;

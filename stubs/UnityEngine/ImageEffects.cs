@@ -1,5 +1,6 @@
 // Stand-in for the standard image effect Blur (UnityStandardAssets.ImageEffects) in the form the game calls it
-// (a public material and a static RenderWithParams), written for this build: nothing is drawn.
+// (a public material and a static RenderWithParams), written for this build: nothing is drawn; the last
+// parameters are kept.
 using UnityEngine;
 
 namespace UnityStandardAssets.ImageEffects
@@ -9,6 +10,9 @@ namespace UnityStandardAssets.ImageEffects
         Material m_Material;
         public Material material => m_Material ?? (m_Material = new Material((Shader)null));
 
-        public static void RenderWithParams(RenderTexture source, RenderTexture destination, Material material, float iterations, float spread) { }
+        /// <summary>Not the asset's API: the iterations and spread of the last blur.</summary>
+        public static (float iterations, float spread) LastBlur { get; private set; }
+
+        public static void RenderWithParams(RenderTexture source, RenderTexture destination, Material material, float iterations, float spread) => LastBlur = (iterations, spread);
     }
 }

@@ -35,12 +35,13 @@ namespace MileRel.Pelbelia.Debugging
 
         void Update()
         {
-            // After each report the watch is reset, so this logs once per test period.
+            // After each report the watch is reset and started again, so this logs once per test period.
             if (Watch.ElapsedSeconds >= MemoryTestDuration)
             {
                 Watch.Stop();
                 Debug.Log($"A total of {Watch.AllocatedBytes} bytes were allocated after {MemoryTestDuration} seconds.");
                 Watch.Reset();
+                Watch.Start();
             }
         }
 

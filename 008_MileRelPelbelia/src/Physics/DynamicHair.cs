@@ -159,6 +159,7 @@ namespace MileRel.Pelbelia.Physics
             if (Mathf.Sign(chidlAngle) != Mathf.Sign(parentAngle))
                 rotationDifference = -rotationDifference;
             rotationDifference *= Mathf.Deg2Rad;
+            joint.angularOffset = rotationDifference;
             Vector2 parentPos = obj.transform.parent.position;
             // Offset from the child to its parent is expressed in the child's local space and
             // scaled back to world size for the joint.

@@ -130,9 +130,9 @@ namespace MileRel.Pelbelia.UI
 
         private void SetMinicon(Sprite sprite)
         {
-            // Adds one when a sprite first appears, and removes one when it is cleared while
+            // Adds one when a sprite appears and removes one when it is cleared, both only while
             // highlighted. Swapping one sprite for another leaves the count unchanged.
-            if ((!MiniconImage.sprite && sprite) || (!sprite && MiniconImage.sprite && MiniconHighlight))
+            if (((!MiniconImage.sprite && sprite) || (!sprite && MiniconImage.sprite)) && MiniconHighlight)
                 UIOutlinePostProcess.HighlightedUICount += sprite ? 1 : -1;
 
             if (VariableStorage.TryGetVariable("ShowMiniconWithDialogue", out global::Yarn.Value showMiniconWithDialogue) && showMiniconWithDialogue.AsBool)

@@ -61,9 +61,7 @@ namespace MileRel.Pelbelia.UI
                 }
                 else
                 {
-                    // The XOR flips the flag rather than clearing it, so setting false while the
-                    // flag is already off turns it on; read the getter first when that matters.
-                    TextComp.fontStyle ^= FontStyles.Bold;
+                    TextComp.fontStyle &= ~FontStyles.Bold;
                 }
             }
         }
@@ -81,7 +79,7 @@ namespace MileRel.Pelbelia.UI
                 }
                 else
                 {
-                    TextComp.fontStyle ^= FontStyles.Italic;
+                    TextComp.fontStyle &= ~FontStyles.Italic;
                 }
             }
         }
@@ -99,7 +97,7 @@ namespace MileRel.Pelbelia.UI
                 }
                 else
                 {
-                    TextComp.fontStyle ^= FontStyles.Underline;
+                    TextComp.fontStyle &= ~FontStyles.Underline;
                 }
             }
         }

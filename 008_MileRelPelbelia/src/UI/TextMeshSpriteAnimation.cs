@@ -33,6 +33,10 @@ namespace MileRel.Pelbelia.UI
                 {
                     CurrentFrame = StartFrame;
                 }
+                // The sprite tag behind the animated character is rewritten to show the current frame.
+                string text = TextComp.text;
+                int tag = TextComp.textInfo.characterInfo[CharacterIndex].index;
+                TextComp.text = text.Substring(0, tag) + $"<sprite=\"{AnimatedAsset.name}\" index={CurrentFrame}>" + text.Substring(text.IndexOf('>', tag) + 1);
                 TextComp.ForceMeshUpdate();
                 TimePassed = 0f;
             }

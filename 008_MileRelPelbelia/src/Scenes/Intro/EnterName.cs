@@ -26,14 +26,12 @@ namespace MileRel.Pelbelia.Scenes.Intro
             name = name.Trim();
             // Trim runs before the cut so leading spaces don't use up the 20-character limit; a
             // 25-character name keeps its first 20.
-            name = name.Length <= 20 ? name : name.Substring(0, 20);
+            name = (name.Length <= 20 ? name : name.Substring(0, 20)).TrimEnd();
             // An empty or all-space entry falls back to DefaultName, so the variables are never
             // blank.
             if (string.IsNullOrWhiteSpace(name))
                 name = DefaultName;
-            // Consecutive spaces give empty entries, so "Ann  Lee" yields a last name of " Lee"
-            // with a leading space.
-            var split = name.Split(' ');
+            var split = name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             string first = "";
             string last = "";
             // A single word fills both first and last, so dialogue using either still reads a

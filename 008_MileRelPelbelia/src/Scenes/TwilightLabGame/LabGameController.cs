@@ -237,15 +237,14 @@ namespace MileRel.Pelbelia.Scenes.TwilightLabGame
             // front of the queue.
             ArrowQueue.Dequeue(); // Remove this key so we check the "next" key on next frame
 
-            if (ProgressSlider!.MaxHandleValue >= 1)
-            {
-                // EndQTE empties the queue, and the lines below still run afterwards.
-                EndQTE(true);
-            }
-
             SucceededArrows++;
             
             EventSystem.DispatchEvent(gameObject, "KeyPassed");
+
+            if (ProgressSlider!.MaxHandleValue >= 1)
+            {
+                EndQTE(true);
+            }
         }
 
         private void OnKeyFailure(EventData data)

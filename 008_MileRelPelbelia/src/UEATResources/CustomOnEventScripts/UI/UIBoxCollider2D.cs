@@ -66,16 +66,13 @@ namespace MileRel.Pelbelia.UEATResources.CustomOnEventScripts.UI
 			var height = MyRect.rect.height;
 
 			// Moves the collider centre from the pivot to the rect's middle, e.g. width 100 and
-			// pivot.x 0 give 50, pivot.x 0.5 gives 0. Scale 2 halves that to 25.
+			// pivot.x 0 give 50, pivot.x 0.5 gives 0.
 			float xOffset = -width * MyRect.pivot.x + width / 2f;
-			xOffset /= MyRect.localScale.x;
 			float yOffset = -height * MyRect.pivot.y + height / 2f;
-			yOffset /= MyRect.localScale.y;
 
 			TargetCollider.offset = new Vector2(xOffset + Offset.x, yOffset + Offset.y);
-			// A Size of (1,1) matches the rect divided by scale; Offset is added on top of the
-			// fitted offset.
-			TargetCollider.size = new Vector2(width / MyRect.localScale.x * Size.x, height / MyRect.localScale.y * Size.y);
+			// A Size of (1,1) matches the rect; Offset is added on top of the fitted offset.
+			TargetCollider.size = new Vector2(width * Size.x, height * Size.y);
 		}
 	}
 }
