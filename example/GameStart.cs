@@ -1,12 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using MileRel.GameSession;
 using MileRel.Pelbelia;
 using MileRel.Pelbelia.ScriptableObjects;
 using MileRel.SingletonScriptableObject;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
+using UnityEngine.Localization.Tables;
 using UnityEngine.SceneManagement;
 
 namespace MileRel.Example
@@ -54,9 +58,24 @@ namespace MileRel.Example
 
             // The settings file names the settings assets by their address, which SaveGameManager loads.
             var settings = new List<ScriptableObject>();
+            // The English locale the game offers (GameGlobals) and selects (TextSettings), with its string table.
+            var table = ScriptableObject.CreateInstance<StringTable>();
+            table.LocaleIdentifier = new LocaleIdentifier("en");
+            table.TableCollectionName = "Dialogue";
+            LocalizationSettings.AddTable(table);
+            var english = ScriptableObject.CreateInstance<LocaleSettings>();
+            english.DisplayName = "English";
+            english.LocalizationTable = table;
             foreach (var type in typeof(BootstrapGame).Assembly.GetTypes().Where(IsSingletonAsset))
             {
                 var asset = ScriptableObject.CreateInstance(type);
+                // Their asset files hold these fields; GameGlobals reads its locales when enabled, so it is a loaded copy.
+                if (asset is GameGlobals)
+                {
+                    typeof(GameGlobals).GetField("availableLocales", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(asset, new[] { english });
+                    asset = ScriptableObject.Instantiate(asset);
+                }
+                if (asset is TextSettings) JsonUtility.FromJsonOverwrite("{\"currentLocale\":{\"m_Code\":\"en\"}}", asset);
                 asset.name = type.Name;
                 bool isSetting = asset is AudioSettings || asset is TextSettings || asset is GraphicsSettings || asset is ColorSettings;
                 Addressables.Register(isSetting ? $"Assets/Addressable/ScriptableObjects/Settings/{type.Name}.asset" : type.Name, asset);

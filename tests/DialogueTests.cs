@@ -351,7 +351,7 @@ public class DialogueTests
         s.Manager.StartDialogue("L");
         Host.RunFrames(40);
         var point = PelbeliaInputActions.Instance.UI.Point;
-        point.Press(new Vector2(-395, 95));
+        point.Press(new Vector2(-380, 85));
         Host.RunFrames(2);
         Assert.Equal(new[] { "LinkEnter" }, links);
         Assert.Contains("<style=\"LinkHover\"><link=\"x\">Here</link></style>", s.Text.text);
@@ -494,6 +494,18 @@ public class DialogueTests
         Assert.Equal("Bonjour.", s.Page);
         s.Next();
         Assert.Equal("How are you?", s.Page);
+        Assert.Empty(s.Errors);
+    }
+
+    [Fact]
+    public void ALocaleChosenBeforeTheDialogueExistsAppliesToItsFirstLines()
+    {
+        BootedGame.Fresh();
+        SingletonScriptableObject<TextSettings>.Instance.CurrentLocale = Locales()[1];
+        var s = DialogueStage.Load("title: G\n---\nHello friend. #line:greet\n===\n");
+        s.Manager.StartDialogue("G");
+        Host.RunFrames(30);
+        Assert.Equal("Hallo.", s.Page);
         Assert.Empty(s.Errors);
     }
 

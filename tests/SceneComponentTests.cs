@@ -200,7 +200,7 @@ public class SceneComponentTests
     {
         var session = BootedGame.Fresh();
         var errors = Errors();
-        var dialogue = Make("DialogueManager", typeof(VariableStorageManager), typeof(DialogueManager));
+        var dialogue = Make("DialogueManager", typeof(VariableStorageManager), typeof(DialogueManager), typeof(TextBoxProController));
         dialogue.GetComponent<DialogueManager>().VariableStorageObject = dialogue.GetComponent<VariableStorageManager>();
         dialogue.SetActive(true);
         GraphicsSettings.Instance._MaximumOutlineRes = GraphicsSettings.PostProcessQuality.RES_1920x1080;

@@ -215,10 +215,10 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		}
 
 		/// <summary>
-		/// Meant to be iterated as a coroutine; it waits for the string table before handing it to
-		/// the dialogue. Requires activeLocale to be set.
+		/// Iterated as a coroutine; it waits for the string table before handing it to the dialogue.
+		/// Requires activeLocale to be set.
 		/// </summary>
-		public IEnumerable FirstLoadLocaleAsync()
+		public IEnumerator FirstLoadLocaleAsync()
 		{
 			var localizationTable = LocalizationSettings.StringDatabase.GetTableAsync(activeLocale.LocalizationTable.TableCollectionName);
 			yield return localizationTable;
