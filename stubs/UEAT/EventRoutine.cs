@@ -55,8 +55,9 @@ public class EventRoutine
     protected void OnEventFunc(EventData data)
     {
         if (m_Killed) return;
-        m_Func?.Invoke(data);
+        // Spent before its function runs, so the same event sent from inside the function does not run it again.
         if (!KeepAlive) KillRoutine();
+        m_Func?.Invoke(data);
     }
 
     /// <summary>Stops listening; ListenTarget is kept for subclasses that disconnect more.</summary>

@@ -29,33 +29,34 @@ namespace MileRel.Pelbelia.Utility
 
         public Value Value
         {
-            // Getters do not check for an empty name and pass it straight to storage.
+            // Getters pass the name straight to storage; the typed ones read a missing variable
+            // as null.
             get => VariableStorage.GetVariable(VariableName);
             set { if (!string.IsNullOrEmpty(VariableName)) { VariableStorage.SetVariable(VariableName, value); } }
         }
         
         public bool BoolValue
         {
-            get => VariableStorage.GetVariable(VariableName).AsBool;
+            get => (VariableStorage.GetVariable(VariableName) ?? Value.NULL).AsBool;
             set { if (!string.IsNullOrEmpty(VariableName)) { VariableStorage.SetVariable(VariableName, new Value(value)); } }
         }
 
         public string StringValue
         {
-            get => VariableStorage.GetVariable(VariableName).AsString;
+            get => (VariableStorage.GetVariable(VariableName) ?? Value.NULL).AsString;
             set { if (!string.IsNullOrEmpty(VariableName)) { VariableStorage.SetVariable(VariableName, new Value(value)); } }
         }
 
         public float FloatValue
         {
-            get => VariableStorage.GetVariable(VariableName).AsNumber;
+            get => (VariableStorage.GetVariable(VariableName) ?? Value.NULL).AsNumber;
             set { if (!string.IsNullOrEmpty(VariableName)) { VariableStorage.SetVariable(VariableName, new Value(value)); } }
         }
 
         public int IntValue
         {
             // Truncates toward zero, so 2.9 becomes 2 and -2.9 becomes -2.
-            get => (int)VariableStorage.GetVariable(VariableName).AsNumber;
+            get => (int)(VariableStorage.GetVariable(VariableName) ?? Value.NULL).AsNumber;
             set { if (!string.IsNullOrEmpty(VariableName)) { VariableStorage.SetVariable(VariableName, new Value(value)); } }
         }
     }

@@ -102,15 +102,9 @@ namespace MileRel.Pelbelia.Yarn
         #region Registration
         public static void RegisterCommand(string commandName, Command func)
         {
-            // Duplicate registration is logged and ignored, so the first handler for a name is
-            // kept. Awake registering again on a second instance hits this path because CommandMap
-            // is static.
-            if (CommandMap.ContainsKey(commandName))
-            {
-                Debug.LogErrorFormat("Command with name {0} is already registered.", commandName);
-                return;
-            }
-            CommandMap.Add(commandName, func);
+            // CommandMap is static: a later instance's Awake registers the names again and its
+            // handlers replace the old ones, so commands run on the live instance.
+            CommandMap[commandName] = func;
         }
 
         /// <summary>
@@ -454,7 +448,7 @@ namespace MileRel.Pelbelia.Yarn
         {
             bool removeAtEnd = false;
             bool instant = false;
-            foreach (CommandArgument arg in data.Arguments.Skip(1))
+            foreach (CommandArgument arg in data.Arguments)
             {
                 switch (arg.FuzzyName())
                 {
@@ -596,6 +590,7 @@ namespace MileRel.Pelbelia.Yarn
         {
             // instant
             // skipIfSame
+            // duration
             // channel
 
             bool instant = ShouldInstantComplete;
@@ -628,6 +623,9 @@ namespace MileRel.Pelbelia.Yarn
                         break;
                     case "skipifsame":
                         skipIfSame = arg.AsBool() ?? skipIfSame;
+                        break;
+                    case "duration":
+                        duration = arg.AsFloat();
                         break;
                     case "channel":
                         if (Enum.TryParse<MusicController.MusicChannelType>(arg.AsString(), true, out var type))
@@ -686,10 +684,13 @@ namespace MileRel.Pelbelia.Yarn
 
         private void OnMysterySpeakingCommand(CommandEventData data)
         {
+            bool rerun = data.WasDelayed;
             OnSetMysteryCharacterCommand(data);
 
             // The mystery speaker is set through the normal speaking path using the "???"
-            // character initials.
+            // character initials, queued on the first pass only; the deferred re-run of data
+            // only sets the voice.
+            if (rerun) return;
             var newEvent = new CommandEventData("speaking ???");
             OnSpeakingCommand(newEvent);
         }
@@ -1014,8 +1015,8 @@ namespace MileRel.Pelbelia.Yarn
             else if (Settings.GetCharacterSettings(commandEventData.CommandName))
             {
                 // The replacement data is new and not delayed, so the speaking command is queued
-                // one line through its Delayable wrapper.
-                commandEventData = new CommandEventData("speaking " + commandEventData.Text);
+                // one line through its Delayable wrapper; it is finished as the original would be.
+                commandEventData = new CommandEventData("speaking " + commandEventData.Text) { FinishImmediately = commandEventData.FinishImmediately };
                 OnSpeakingCommand(commandEventData);
             }
 
@@ -1157,9 +1158,7 @@ namespace MileRel.Pelbelia.Yarn
             {
                 Instance.FadeInOut.SetFadeDuration(duration);
 
-                // Loading uses the raw first argument, not roomName, so a "room=" override does
-                // not change the room loaded here.
-                RoomManager.LoadRoom(data.Arguments[0].Value);
+                RoomManager.LoadRoom(roomName);
 
                 // Dialogue text for the commands that follow this one in the current completion
                 // pass is preloaded with the room.
@@ -1375,9 +1374,8 @@ namespace MileRel.Pelbelia.Yarn
             var args = data.Arguments;
             if (args.Count >= 3)
             {
-                // "instant" as the third argument can only keep immediacy that already exists. It
-                // never forces it, because of the &&.
-                instant = instant && args[2].Value == "instant";
+                // "instant" as the third argument forces immediacy.
+                instant = instant || args[2].Value == "instant";
             }
 
             if (!instant && !data.WasDelayed)
@@ -1438,7 +1436,7 @@ namespace MileRel.Pelbelia.Yarn
             var args = data.Arguments;
             if (args.Count >= 3)
             {
-                instant = instant && args[2].Value == "instant";
+                instant = instant || args[2].Value == "instant";
             }
 
             if (!instant && !data.WasDelayed)
@@ -1500,7 +1498,7 @@ namespace MileRel.Pelbelia.Yarn
             var args = data.Arguments;
             if (args.Count >= 3)
             {
-                instant = instant && args[2].Value == "instant";
+                instant = instant || args[2].Value == "instant";
             }
 
             if (!instant && !data.WasDelayed)
@@ -1570,10 +1568,11 @@ namespace MileRel.Pelbelia.Yarn
 
             EventRoutine.Create(Game.GameSession, "NextPage", () =>
             {
-                data.Finish();
-
+                // The wait ends before the finish, so the dialogue goes on as after a delay.
                 EventSystem.DispatchEvent(Game.GameSession, "WaitForCommand", new BoolEvent(false));
                 EventSystem.DispatchEvent(Game.GameSession, "LineStarted");
+
+                data.Finish();
             }, false);
         }
 
@@ -1772,6 +1771,8 @@ namespace MileRel.Pelbelia.Yarn
                     if (!nextHandle.IsValid())
                     {
                         Debug.LogWarning("No music cue of name: " + next);
+                        // An unknown cue is skipped, so the loop still plays and finishes.
+                        next = null;
                     }
                 }
 
@@ -1788,6 +1789,11 @@ namespace MileRel.Pelbelia.Yarn
                     if (!transitionHandle.IsValid())
                     {
                         Debug.LogWarning("No music cue of name: " + transition);
+                        transition = null;
+                        if (nextLoaded != null)
+                        {
+                            yarnGameUI.GetComponent<LoopController>().PlayLoop(nextLoaded, onLoopFinished, null);
+                        }
                     }
                 }
 
@@ -2458,7 +2464,7 @@ namespace MileRel.Pelbelia.Yarn
             }
         }));
 
-        private readonly Command OnPlayVoiceCommand = Delayable(MinParamaters("playSound", 1, data =>
+        private readonly Command OnPlayVoiceCommand = Delayable(MinParamaters("playSound", 2, data =>
         {
             // During a room load, the voice is retried at RoomLoaded through the wrapped command.
             // That call is already marked as delayed, so it runs at once.
@@ -2968,14 +2974,13 @@ namespace MileRel.Pelbelia.Yarn
 
         private readonly Command OnDelayCommand = MinParamaters("delay", 1, data =>
         {
-            data.FinishImmediately = false;
-            // A missing or non-positive delay returns without calling Finish. FinishImmediately is
-            // already false, so nothing else finishes the command.
+            // A missing or non-positive delay returns and is finished like any command.
             float delay = data.Arguments[0].AsFloat() ?? 0f;
             if (delay <= 0f)
             {
                 return;
             }
+            data.FinishImmediately = false;
 
             bool hideText = false;
             foreach (CommandArgument arg in data.Arguments.Skip(1))
@@ -3096,11 +3101,9 @@ namespace MileRel.Pelbelia.Yarn
             }
         });
 
-        private readonly Command OnSetAlphaCommand = Delayable(MinParamaters("setAlpha", 1, "setAlpha command is missing character initials and alpha value.", data =>
+        private readonly Command OnSetAlphaCommand = Delayable(MinParamaters("setAlpha", 2, "setAlpha command is missing character initials and alpha value.", data =>
         {
             string yarnInitials = data.Arguments[0].Value;
-            // The minimum count is 1, but index 1 is read here, so a command with only initials
-            // throws.
             float alpha = data.Arguments[1].AsFloat() ?? 1f;
             float duration = 0.5f;
             foreach (CommandArgument arg in data.Arguments.Skip(2))
@@ -3122,7 +3125,7 @@ namespace MileRel.Pelbelia.Yarn
             PoseManager.SetCharacterAlpha(yarnInitials, alpha, duration);
         }));
 
-        private readonly Command OnSetColorCommand = Delayable(MinParamaters("setColor", 1, "setColor command is missing character initials and color value.", data =>
+        private readonly Command OnSetColorCommand = Delayable(MinParamaters("setColor", 2, "setColor command is missing character initials and color value.", data =>
         {
             string yarnInitials = data.Arguments[0].Value;
             // A color string that fails to parse leaves the color at its default value.
@@ -3152,7 +3155,7 @@ namespace MileRel.Pelbelia.Yarn
         private void OnDestroy()
         {
             YarnTriggers.Clear();
-            TriggerMap.Clear();
+            ClearYarnTriggers();
         }
 
         [Serializable]
@@ -3279,6 +3282,7 @@ namespace MileRel.Pelbelia.Yarn
             #region Event Callbacks
             private void OnRemoveTrigger(EventData data)
             {
+                RemoveTrigger();
             }
             #endregion
 

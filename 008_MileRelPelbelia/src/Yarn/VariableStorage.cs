@@ -121,8 +121,8 @@ namespace MileRel.Pelbelia.Yarn
             if (!TryGetValidVariableName(variableName, out variableName))
                 return Value.NULL;
 
-            // Throws if no holder is found, because the storage lookup may return null.
-            return VariableStorageManager.GetStorageFromName(variableName, out variableName).GetValue(variableName);
+            // An unknown holder reads as a missing variable.
+            return VariableStorageManager.GetStorageFromName(variableName, out variableName)?.GetValue(variableName);
         }
 
         public static bool TryGetVariable(string variableName, out Value var)
@@ -158,7 +158,7 @@ namespace MileRel.Pelbelia.Yarn
                 }
             }
 
-            VariableStorageManager.GetStorageFromName(variableName, out variableName).SetValue(variableName, value, serializeVariable);
+            VariableStorageManager.GetStorageFromName(variableName, out variableName)?.SetValue(variableName, value, serializeVariable);
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace MileRel.Pelbelia.Yarn
                 variableName = variableName.Remove(0, 1);
             }
 
-            VariableStorageManager.GetStorageFromName(variableName, out variableName).RemoveValue(variableName);
+            VariableStorageManager.GetStorageFromName(variableName, out variableName)?.RemoveValue(variableName);
 
         }
     }

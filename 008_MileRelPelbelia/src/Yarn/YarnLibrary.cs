@@ -676,8 +676,8 @@ namespace MileRel.Pelbelia.Yarn
         {
             var arr = YarnArrayStorage.GetYarnArrayFromName(parameters.Front().AsString);
 
-            // A missing array gives null.
-            return arr?[Random.Range(0, arr.Count)];
+            // A missing or empty array gives null.
+            return arr?.Count > 0 ? arr[Random.Range(0, arr.Count)] : null;
         }
 
         private void RemoveArray(Value[] parameters)
@@ -974,14 +974,13 @@ namespace MileRel.Pelbelia.Yarn
 
             for (int i = 1; i < parameters.Length; i++)
             {
-                // Every matching element of each value is removed, the same loop as
-                // ArrayRemoveAll.
+                // Only the first matching element of each value is removed.
                 for (int j = 0; j < arr.Count; j++)
                 {
                     if (parameters[i].Equals(arr[j]))
                     {
                         arr.RemoveAt(j);
-                        j--;
+                        break;
                     }
                 }
             }
@@ -1195,9 +1194,8 @@ namespace MileRel.Pelbelia.Yarn
             }
             // The first argument is the index and candidates start at position 1, hence the +1.
             // The clamp sends indexes past the end to the last candidate: index 5 with three
-            // candidates gives parameters[3]. An index of -1 or lower clamps to 0 and returns the
-            // index value itself.
-            return parameters[Mathf.Clamp((int)parameters[0].AsNumber + 1, 0, parameters.Length-1)];
+            // candidates gives parameters[3]; an index of -1 or lower gives the first candidate.
+            return parameters[Mathf.Clamp((int)parameters[0].AsNumber + 1, 1, parameters.Length-1)];
         }
 
         private static Value RandomInt(Value[] parameters)

@@ -413,7 +413,8 @@ namespace MileRel.Pelbelia.Yarn.CommandParser
 					int i = 0;
 					for (; i < SHORT_UNICODE_ESCAPE_SEQUENCE_LENGTH; ++i)
 					{
-						if (TryGetHexValue(_text[0], out var hexValue))
+						// A \x escape may end the text after fewer than four digits.
+						if (_text.Length > 0 && TryGetHexValue(_text[0], out var hexValue))
 						{
 							result = (result << 4) + hexValue;
 						}
