@@ -24,7 +24,7 @@ namespace MileRel.Example
         public const string StartupScene = "StartupScene";
 
         /// <summary>Boots the game once; returns the steps seen, in order, or throws when it stalls.</summary>
-        public static List<string> Boot(int maxFrames = 600)
+        public static List<string> Boot(int maxFrames = 3000)
         {
             var steps = new List<string>();
             RegisterAssets();

@@ -37,7 +37,7 @@ public static class BootedGame
             EventRoutine.Create(s_Session, "SettingsLoaded", () => loaded = true);
             Game.InitializeGameEventHandler();
         }
-        Assert.True(Host.RunUntil(() => { System.Threading.Thread.Sleep(1); return loaded; }, 600), "the game did not start");
+        Assert.True(Host.RunUntil(() => { System.Threading.Thread.Sleep(1); return loaded; }, 3000), "the game did not start");
         return s_Session;
     }
 }

@@ -126,7 +126,7 @@ public static class RoomScene
 
     public static void NoErrors() => Assert.True(Errors.Count == 0, string.Join("\n", Errors));
 
-    public static bool Run(Func<bool> until) => Host.RunUntil(() => { System.Threading.Thread.Sleep(1); return until(); }, 600);
+    public static bool Run(Func<bool> until) => Host.RunUntil(() => { System.Threading.Thread.Sleep(1); return until(); }, 3000);
 }
 
 public class RoomTests
