@@ -423,7 +423,7 @@ namespace MileRel.Pelbelia
         void Start()
         {
             // Runs before the settings load below. It first opens the settings file itself, then
-            // LoadFile reopens and, if missing, creates it.
+            // LoadFile reopens and, if missing or unreadable, writes it.
             DeleteIncompatibleFiles();
 
             LoadFile(out SettingsFile, SaveFileLocation, SettingsFileName, c_DefaultSaveExtension);
@@ -526,15 +526,15 @@ namespace MileRel.Pelbelia
         }
 
         /// <summary>
-        /// Opens the file and, if it does not exist yet, writes a default T so later loads find a
-        /// file.
+        /// Opens the file and, if it does not exist yet or cannot be read, writes a default T so
+        /// later loads find a file.
         /// </summary>
         void LoadFile<T>(out SaveableFile<T> saveableFile, string fileLocation, string fileName,
             string fileExtension = c_DefaultSaveExtension) where T : new()
         {
             saveableFile = MileRel.SaveableFile.SaveableFile.Open<T>(fileLocation, fileName, fileExtension, true);
 
-            if (!saveableFile.Exists)
+            if (saveableFile.saveData == null)
             {
                 saveableFile.SaveFromData(new T());
             }
@@ -844,6 +844,8 @@ namespace MileRel.Pelbelia
             Texture2D screenShotTexture = new Texture2D(renderTexture.width, renderTexture.height);
 
             var aspectRatio = camera.aspect;
+            // The size of the camera's own frames, before the rect and target change below.
+            int frameWidth = camera.pixelWidth, frameHeight = camera.pixelHeight;
 
             Rect cameraRect = camera.rect;
             // A full viewport rect is used so a letterboxed or split camera still fills the
@@ -854,10 +856,12 @@ namespace MileRel.Pelbelia
 
             if (outline)
             {
-                var tmp = RenderTexture.GetTemporary(screenShotTexture.width, screenShotTexture.height);
+                var tmp = RenderTexture.GetTemporary(frameWidth, frameHeight);
                 Graphics.Blit(renderTexture, tmp);
                 // The outline effect is not applied by camera.Render, so the frame is copied to a
-                // temporary texture and the effect is written back into the render texture.
+                // temporary texture and the effect is written back into the render texture. The
+                // temporary has the size of the camera's frames, so the effect sees no resolution
+                // change.
                 outline.OnRenderImage(tmp, renderTexture);
             }
 

@@ -32,8 +32,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 			}
 			set
 			{
-				// This compares against the active quality, not the stored maximum.
-				if(value != PP_Quality)
+				if(value != _MaximumOutlineRes)
                 {
 					// The applied quality never exceeds what the current screen supports, e.g. a
 					// 1920 maximum on a 1280-wide screen applies RES_1280x720.
@@ -59,7 +58,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		}
 		private void OnSettingsLoaded(EventData obj)
 		{
-			ChangePostProcessQuality(MaximumOutlineRes);
+			ChangePostProcessQuality((PostProcessQuality)Mathf.Min((int)MaximumOutlineRes, (int)Screen_PP_Quality));
 		}
 		private void OnResolutionChanged(EventData obj)
 		{

@@ -59,6 +59,8 @@ namespace MileRel.Pelbelia.UI
 
         void OnDisable()
         {
+            if (!Dropdown)
+                return;
             Dropdown.onValueChanged.RemoveListener(SetLanguage);
             GameGlobals.Instance.LocaleChanged.RemoveListener(OnLocaleChanged);
         }

@@ -35,9 +35,8 @@ namespace MileRel.Pelbelia.UI
                 currentResolution = resolutions.Length - 1;
             }
 
-            // The label adds one to the refresh rate and truncates, so 59.94 shows as 60 and 60
-            // shows as 61.
-            List<TMP_Dropdown.OptionData> options = resolutions.Select(r => new TMP_Dropdown.OptionData($"{r.width} x {r.height} @ {(int)(r.refreshRateRatio.value + 1)}")).ToList();
+            // The label rounds the refresh rate, so 59.94 and 60 both show as 60.
+            List<TMP_Dropdown.OptionData> options = resolutions.Select(r => new TMP_Dropdown.OptionData($"{r.width} x {r.height} @ {(int)(r.refreshRateRatio.value + 0.5)}")).ToList();
 
             dropdown.options = options;
             dropdown.value = currentResolution;
@@ -53,8 +52,8 @@ namespace MileRel.Pelbelia.UI
         {
             Resolution res = resolutions[newVal];
             Screen.SetResolution(res.width, res.height, Screen.fullScreenMode, res.refreshRateRatio);
-            // The frame cap uses the same plus-one rounding as the label.
-            Application.targetFrameRate = (int)(Screen.currentResolution.refreshRateRatio.value + 1);
+            // The frame cap uses the same rounding as the label.
+            Application.targetFrameRate = (int)(Screen.currentResolution.refreshRateRatio.value + 0.5);
         }
 
         public static void SetIsFullscreen(bool val) => Screen.fullScreen = val;

@@ -31,10 +31,10 @@ namespace MileRel.Pelbelia.UI
         private TMP_InputField TitleText;
         public Image Thumbnail;
         public Color NormalColor = Color.black;
+        public Color AutosaveColor = new Color32(0, 185, 100, 255);
         /// <summary>
         /// Values above 1 are clamped when displayed, so these act as full-intensity channels.
         /// </summary>
-        public Color AutosaveColor = new Color(0, 185, 100);
         public Color OldVersionColor = new Color(255, 255, 0);
         public Color UnsupportedVersionColor = new Color(255, 0, 0);
         [SerializeField]
