@@ -13,6 +13,7 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
 using Xunit;
+using static RoomScene;
 
 /// <summary>
 /// The dialogue part of the game's scene as it holds it: the DialogueManager object (with its variable storage,
@@ -174,13 +175,6 @@ public sealed class DialogueStage
 public class DialogueTests
 {
     const string Chat = "title: Start\n---\nHello there.\n-> Red\n    You chose red.\n-> Blue\n    You chose blue.\nBye.\n===\n";
-
-    static List<string> Record(GameObject target, params string[] names)
-    {
-        var log = new List<string>();
-        foreach (var n in names) EventSystem.Connect(target, n, d => log.Add(n));
-        return log;
-    }
 
     static Button[] Buttons(DialogueStage s) => s.Options.GetComponentsInChildren<Button>();
 

@@ -20,6 +20,7 @@ using UnityEngine.UI;
 using Xunit;
 using AudioSettings = MileRel.Pelbelia.ScriptableObjects.AudioSettings;
 using Object = UnityEngine.Object;
+using static RoomScene;
 
 /// <summary>Save files, settings and names through SaveGameManager, and the screens that drive them.</summary>
 public class SaveGameTests
@@ -27,8 +28,6 @@ public class SaveGameTests
     static readonly List<string> Errors = new List<string>();
     static SaveGameTests() => Application.logMessageReceived += (m, s, t) => { if (t == LogType.Error || t == LogType.Exception) Errors.Add(m + s); };
     static void NoErrors() => Assert.True(Errors.Count == 0, string.Join("\n", Errors));
-    // Frames sleep a little: the scripts compile on pool threads, which a busy machine may start late.
-    static bool Run(Func<bool> until) => Host.RunUntil(() => { System.Threading.Thread.Sleep(1); return until(); }, 3000);
 
     static CharacterSettings Character;
 
@@ -48,13 +47,6 @@ public class SaveGameTests
         var go = parent.scene.IsValid() ? new GameObject(name) : Host.NewAsset(name);
         go.transform.SetParent(parent.transform, false);
         return go;
-    }
-
-    static List<string> Record(GameObject target, params string[] names)
-    {
-        var seen = new List<string>();
-        foreach (var name in names) EventSystem.Connect(target, name, () => seen.Add(name));
-        return seen;
     }
 
     /// <summary>A running game whose catalogues hold no other test's assets, but for the character given.</summary>
