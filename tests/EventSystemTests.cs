@@ -76,22 +76,6 @@ public class EventSystemTests
     }
 
     [Fact]
-    public void PausedStopsSequencesExceptThoseMadeUnpausable()
-    {
-        Host.Reset();
-        var go = new GameObject("actor");
-        var log = new List<string>();
-        Action.Call(Action.Sequence(go.GetActions()), () => log.Add("pausable"));
-        Action.Call(Action.Sequence(go.GetActions(), false), () => log.Add("unpausable"));
-        ObjectActions.Paused = true;
-        try { Host.RunFrame(); }
-        finally { ObjectActions.Paused = false; }
-        Assert.Equal(new[] { "unpausable" }, log);
-        Host.RunFrame();
-        Assert.Equal(new[] { "unpausable", "pausable" }, log);
-    }
-
-    [Fact]
     public void TweenReadsItsStartWhenItStartsAndInstantCompleteRunsTheRestInOrder()
     {
         float v = 1;

@@ -38,6 +38,32 @@ public static class RoomScene
         return session;
     }
 
+    /// <summary>The pause menu, with its blocking background.</summary>
+    public static PauseMenuManager PauseMenu()
+    {
+        var menu = new GameObject("PauseMenu");
+        menu.SetActive(false);
+        var pause = menu.AddComponent<PauseMenuManager>();
+        pause.BlockingBackground = new GameObject("Blocker");
+        pause.BlockingBackground.AddComponent<Canvas>();
+        pause.BlockingBackground.SetActive(false);
+        menu.SetActive(true);
+        return pause;
+    }
+
+    /// <summary>A hidden menu layer that hides itself on "SetInactive", as the menu's screens do.</summary>
+    public static UILayerObject MenuLayer(int blocking)
+    {
+        var go = new GameObject("Layer" + blocking);
+        go.SetActive(false);
+        var layer = go.AddComponent<UILayerObject>();
+        layer.BlockingLayer = blocking;
+        var close = go.AddComponent<MileRel.OnEvent.CallUnityEventOnEvent>();
+        close.listenEventName = "SetInactive";
+        close.Event.AddListener(layer.ToggleActive);
+        return layer;
+    }
+
     /// <summary>Records the named events dispatched on the object, in order.</summary>
     public static List<string> Record(GameObject target, params string[] names)
     {
@@ -299,26 +325,10 @@ public class RoomTests
     public void PauseMenuLayersPauseOnTheFirstAndResumeOnTheLast()
     {
         var session = RoomScene.Boot();
-        var menu = new GameObject("PauseMenu");
-        menu.SetActive(false);
-        var pause = menu.AddComponent<PauseMenuManager>();
-        pause.BlockingBackground = new GameObject("Blocker");
-        var canvas = pause.BlockingBackground.AddComponent<Canvas>();
-        pause.BlockingBackground.SetActive(false);
-        menu.SetActive(true);
-        UILayerObject Layer(int blocking)
-        {
-            var go = new GameObject("Layer" + blocking);
-            go.SetActive(false);
-            var layer = go.AddComponent<UILayerObject>();
-            layer.BlockingLayer = blocking;
-            var close = go.AddComponent<MileRel.OnEvent.CallUnityEventOnEvent>();
-            close.listenEventName = "SetInactive";
-            close.Event.AddListener(layer.ToggleActive);
-            return layer;
-        }
-        var options = Layer(5);
-        var confirm = Layer(8);
+        var pause = RoomScene.PauseMenu();
+        var canvas = pause.BlockingBackground.GetComponent<Canvas>();
+        var options = RoomScene.MenuLayer(5);
+        var confirm = RoomScene.MenuLayer(8);
         var followups = RoomScene.Record(session, "EscapePressedFollowup");
 
         options.gameObject.SetActive(true);

@@ -294,14 +294,9 @@ public class SaveGameTests
         DialogueManager.Instance.ExecuteRaw("<<flash>>");
     }
 
-    /// <summary>
-    /// Runs a load until the room shows after "PostGameLoaded". The screen is faded out first: the load pauses the
-    /// game, which holds fade tweens.
-    /// </summary>
+    /// <summary>Runs a load until the room shows after "PostGameLoaded", and the game runs again.</summary>
     static void Load(System.Action load)
     {
-        FadeController.Instance.FadeOut();
-        Host.RunFrames(70);
         bool loaded = false;
         // Connected, not an EventRoutine: a load culls the pending routines.
         System.Action onLoaded = () => loaded = true;
@@ -310,6 +305,7 @@ public class SaveGameTests
         Assert.True(Run(() => loaded && !RoomManager.IsRoomBeingLoaded), "not loaded: " + string.Join("\n", Errors));
         EventSystem.Disconnect(MileRel.GameSession.Game.GameSession, "PostGameLoaded", onLoaded);
         Host.RunFrames(70);
+        Assert.False(SaveGameManager.LoadingGame || MileRel.GameSession.Game.Paused || Time.timeScale != 1);
     }
 
     [Fact]
@@ -386,7 +382,6 @@ public class SaveGameTests
         });
 
         Assert.Equal(new[] { "PreGameLoaded", "GameLoaded", "PostGameLoaded" }, events);
-        Assert.False(SaveGameManager.LoadingGame || MileRel.GameSession.Game.Paused);
         Assert.True(SaveGameManager.IsSavingGameAllowed);
         Assert.Equal("Pier", RoomLoader.CurrentRoom.Name);
         Assert.Equal(7, VariableStorage.GetVariable("$Gold").AsNumber);
@@ -516,7 +511,9 @@ public class SaveGameTests
         AddScene("ListScene", "Study");
         Enter("Study");
         EventSystem.DispatchEvent(session, "ResetState");
+        VariableStorage.SetVariable("$Gold", new Yarn.Value(3));
         SaveGameManager.SaveGame("Early", new Texture2D(8, 4));
+        VariableStorage.SetVariable("$Gold", new Yarn.Value(0));
         SaveGameManager.SaveGame("Late");
         File.SetLastWriteTime(SavePath("Early"), DateTime.Now.AddDays(-1));
         SaveGameManager.Autosave();
@@ -570,7 +567,10 @@ public class SaveGameTests
         Assert.Equal(64, Read(scene).TextureDimensions.x);
         Assert.Equal(1, added.transform.GetSiblingIndex());
 
-        // Loading from a list of the load screen asks first.
+        // Loading from a list of the load screen, in the pause menu, asks first.
+        var menu = RoomScene.PauseMenu();
+        Object.DontDestroyOnLoad(menu);
+        RoomScene.MenuLayer(5).gameObject.SetActive(true);
         early = Row(list, "Early");
         early.Saving = false;
         Load(() =>
@@ -578,7 +578,9 @@ public class SaveGameTests
             EventSystem.DispatchEvent(early.gameObject, "Selected");
             Assert.Equal("Are you sure?\nAny unsaved progress will be lost.", Answer("Yes"));
         });
-        Assert.Equal("Study", RoomLoader.CurrentRoom.Name);
+        Assert.Equal(("Study", 3f), (RoomLoader.CurrentRoom.Name, VariableStorage.GetVariable("$Gold").AsNumber));
+        Assert.False(PauseMenuManager.IsPaused);
+        Object.Destroy(menu.gameObject);
         NoErrors();
     }
 

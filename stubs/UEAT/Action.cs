@@ -9,21 +9,16 @@ namespace ActionSystem
     /// <summary>Something that runs over time when its group is updated; the statics add actions to a group.</summary>
     public abstract class Action
     {
-        // Whether ObjectActions.Paused holds this action back, when it sits at the root of an ObjectActions.
-        internal bool m_Pausable = true;
-
         public abstract bool IsCompleted();
         public abstract void Update(float deltaTime);
         /// <summary>Jumps to the end: applies end values and runs pending calls, in order.</summary>
         public abstract void InstantComplete();
 
-        /// <summary>A sequence made with pausable false keeps running while ObjectActions.Paused is set.</summary>
-        public static ActionSequence Sequence(ActionGroup parent, bool pausable = true)
-        {
-            var seq = new ActionSequence { m_Pausable = pausable };
-            parent.AddAction(seq);
-            return seq;
-        }
+        /// <summary>
+        /// Both forms run while ObjectActions.Paused is set: the game's load pauses, then waits on a default-form
+        /// fade and on a "NewSceneLoaded" sent through a sequence made with pausable false.
+        /// </summary>
+        public static ActionSequence Sequence(ActionGroup parent, bool pausable = true) => Add(parent, new ActionSequence());
 
         public static ActionGroup Group(ActionGroup parent, bool serial) => Add(parent, new ActionGroup(serial));
         public static Action Delay(ActionGroup seq, float seconds) => Add(seq, new Internal.DelayAction(seconds));
@@ -49,7 +44,6 @@ namespace ActionSystem
         readonly List<Action> m_Actions = new List<Action>();
         readonly bool m_Serial;
         int m_Index;
-        internal bool m_IsRoot;
 
         public ActionGroup() : this(false) { }
         public ActionGroup(bool serial) { m_Serial = serial; }
@@ -67,8 +61,7 @@ namespace ActionSystem
         {
             if (!m_Serial)
             {
-                foreach (var a in m_Actions.ToArray())
-                    if (!(m_IsRoot && a.m_Pausable && ObjectActions.Paused)) a.Update(deltaTime);
+                foreach (var a in m_Actions.ToArray()) a.Update(deltaTime);
                 m_Actions.RemoveAll(a => a.IsCompleted());
                 return;
             }

@@ -4,18 +4,18 @@ using System.Linq.Expressions;
 using ActionSystem;
 using UnityEngine;
 
-/// <summary>Runs its object's actions by Time.deltaTime on each Update.</summary>
+/// <summary>Runs its object's actions by Time.unscaledDeltaTime on each Update, as the load's fade runs at time scale 0.</summary>
 public class ObjectActions : MonoBehaviour
 {
-    /// <summary>While set, actions at the root wait, except sequences made with pausable false.</summary>
+    /// <summary>Kept as the game sets it; no action waits on it (see Action.Sequence).</summary>
     public static bool Paused { get; set; }
 
-    readonly ActionGroup m_Actions = new ActionGroup(false) { m_IsRoot = true };
+    readonly ActionGroup m_Actions = new ActionGroup(false);
 
     public ActionGroup Actions => m_Actions;
 
     // Public: the session object is an asset that gets no Update, so its owner calls this itself.
-    public void Update() => m_Actions.Update(Time.deltaTime);
+    public void Update() => m_Actions.Update(Time.unscaledDeltaTime);
 }
 
 public static class ActionExtensions
