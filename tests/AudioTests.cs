@@ -246,14 +246,14 @@ public class AudioTests : IDisposable
         onEvent.DispatchOnFinish = true;
         onEvent.dispatchEventData = new EventsWithData("SoundDone", null, null);
         go.SetActive(true);
-        bool done = false;
-        EventSystem.Connect(go, "SoundDone", () => done = true);
+        int done = 0;
+        EventSystem.Connect(go, "SoundDone", () => done++);
         EventSystem.DispatchEvent(go, "Clicked");
         Assert.False(Source("S").GetComponent<DontDestroyOnLoad>());
         Host.RunFrames(44);
-        Assert.False(done);
+        Assert.Equal(0, done);
         Host.RunFrames(2);
-        Assert.True(done);
+        Assert.Equal(1, done);
         Assert.Empty(errors);
     }
 

@@ -212,11 +212,17 @@ public class CharacterTests
         Assert.False(moved);
         Assert.False(qc.LocalVariables.Contains("AlphaOverride"));
 
+        // A pose whose state overrides its colour is cleared with the override holding a value.
+        var controller = new RuntimeAnimatorController();
+        controller.AddState("Stand", 1, ScriptableObject.CreateInstance<ScriptColorOverride>());
+        prefab.GetComponent<Animator>().runtimeAnimatorController = controller;
         PoseManager.SetCharacterAtNode("QC", "QC_Left", instant: true);
+        Host.RunFrames(2);
+        PoseManager.SetCharacterAlpha("QC", 0.5f, 0);
         Host.RunFrames(2);
         moved = Instance("QC");
         PoseManager.ClearAllNodes(true);
-        Host.RunFrame();
+        Host.RunFrames(3);
         Assert.False(moved);
         Assert.Empty(Errors);
     }

@@ -171,7 +171,7 @@ public class CommandTests
     {
         CharacterSettings ann = null;
         var s = DialogueScene.Play("First.\n<<place AN node=H13Left pose=Default>>\nSecond.\n<<pose AN Smile flipX=true>>\n<<setColor AN #00FF00 instant=true>>\n"
-            + "<<setAlpha AN 0.4 instant=true>>\n<<setAlpha AN>>\n<<setColor AN>>\nThird.\n<<move AN H13Right>>\nFourth.\n<<clear H13Right instant=true>>\nFifth.", () =>
+            + "<<setAlpha AN 0.4 instant=true>>\n<<setAlpha AN>>\n<<setColor AN>>\n<<flipxOff AN>>\nThird.\n<<move AN H13Right>>\n<<flipxOn AN>>\nFourth.\n<<clear H13Right instant=true>>\nFifth.", () =>
         {
             ann = DialogueScene.Character("AN", "Ann", "Default");
             DialogueScene.LoadCharacters(ann);
@@ -188,9 +188,9 @@ public class CommandTests
         s.Next(80);
         var sprite = Instance().GetComponentInChildren<SpriteRenderer>();
         Assert.True(Instance().GetComponent<Animator>().GetBool("Smile"));
-        Assert.Equal((new Color(0, 1, 0, 0.4f), true), (sprite.color, sprite.flipX));
+        Assert.Equal((new Color(0, 1, 0, 0.4f), false), (sprite.color, sprite.flipX));
         s.Next(80);
-        Assert.Equal(("H13Right", new Vector3(-2, 0, 0)), (ann.ActiveNode.NodeName, Instance().transform.position));
+        Assert.Equal(("H13Right", new Vector3(-2, 0, 0), true), (ann.ActiveNode.NodeName, Instance().transform.position, sprite.flipX));
         s.Next(80);
         Assert.Null(Instance());
         Assert.Equal("Fifth.", s.Shown.Last());

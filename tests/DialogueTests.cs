@@ -286,8 +286,10 @@ public class DialogueTests
     [Fact]
     public void ALineTypesAtTheCharacterDelayPageByPage()
     {
-        var s = DialogueStage.Load("title: P\n---\nFirst page here.<page>Second page.\nLast.\n===\n");
+        var s = DialogueStage.Load("title: P\n---\nFirst page here.<page>Second page.\nLast.\nAfter.\n===\n");
         var box = Record(s.TextBox, "PageFinished", "TextFinished");
+        // Inactive, the history skips its own page count on "NextPage" and keeps the page SetText recorded.
+        s.Wayback.gameObject.SetActive(false);
         SingletonScriptableObject<TextSettings>.Instance.CharacterDelay = 0.05f;
         s.Manager.StartDialogue("P");
         Host.RunFrames(30);
@@ -300,6 +302,22 @@ public class DialogueTests
         Assert.Equal(new[] { "PageFinished", "PageFinished", "TextFinished" }, box);
         s.Next();
         Assert.Equal("Last.", s.Page);
+        // The first press on a one-page line after a longer one goes on.
+        s.Next();
+        Assert.Equal("After.", s.Page);
+        Assert.Empty(s.Errors);
+    }
+
+    [Fact]
+    public void ThePressAfterTheUIWasHiddenShowsItAgain()
+    {
+        var s = DialogueStage.Load(Chat);
+        s.Manager.StartDialogue("Start");
+        Host.RunFrames(20);
+        EventSystem.DispatchEvent(s.Session, "UIOff");
+        Assert.False(s.DialogueUI.activeSelf);
+        s.Next(2);
+        Assert.True(s.DialogueUI.activeSelf);
         Assert.Empty(s.Errors);
     }
 

@@ -288,10 +288,10 @@ public class SceneComponentTests
         Assert.Equal(new[] { 3, 4, 0, 3 }, layers);
         Assert.Same(match.SpriteToCopy.sprite, cycle.GetComponent<SpriteRenderer>().sprite);
 
-        // Typographic text from a StringEvent, at once or after its delay, then its own event.
+        // Typographic text from a StringEvent, at once or after its delay, then its own event, after the text.
         var text = Make("Text", typeof(TextMeshProUGUI), typeof(EditTextProTypographicOnEvent));
         var edit = text.GetComponent<EditTextProTypographicOnEvent>();
-        (edit.listenEventName, edit.NewText, edit.dispatchEventData) = ("Name", "Hi \"{0}\"", new EventsWithData("Text", null, go));
+        (edit.listenEventName, edit.NewText, edit.dispatchEventData, edit.DispatchOnFinish) = ("Name", "Hi \"{0}\"", new EventsWithData("Text", null, go), true);
         text.SetActive(true);
         var shown = new List<string>();
         foreach (var (name, delay) in new[] { ("Ann", 0f), ("Bo", 0.5f) })
@@ -300,6 +300,7 @@ public class SceneComponentTests
             EventSystem.DispatchEvent(text, "Name", new StringEvent(name));
             shown.Add(text.GetComponent<TMP_Text>().text);
         }
+        Assert.Single(seen, "Text");
         Host.RunFrames(40);
         Assert.Equal(new[] { "Hi \u201CAnn\u201D", "Hi \u201CAnn\u201D", "Hi \u201CBo\u201D" }, shown.Append(text.GetComponent<TMP_Text>().text));
 

@@ -146,7 +146,9 @@ public class WorldTests
         Assert.Same(picnic, character.CurrentDate);
         Assert.True(character.LocalVariables.GetValue("LockDate").AsBool);
         picnic.Start();
-        Assert.Equal(picnic.DateName, VariableStorage.GetVariable("CurrentDate").AsString);
+        // An unknown name leaves the running date as it is.
+        character.PickDateByName("Nope");
+        Assert.Equal((picnic.DateName, true), (VariableStorage.GetVariable("CurrentDate").AsString, character.LocalVariables.GetValue("LockDate").AsBool));
         picnic.End();
         Assert.True(picnic.IsCompleted);
         Assert.Equal(0, picnic.GetChance());

@@ -4,7 +4,7 @@ namespace MileRel.OnEvent
 {
     /// <summary>
     /// An OnEvent whose edit runs as a sequence in Actions. Its follow-up event goes out through
-    /// EditChecks, or at the sequence's end where the subclass queues DispatchEvent itself.
+    /// EditChecks, at once or at the sequence's end.
     /// </summary>
     public class EditOnEvent : OnEvent
     {
@@ -21,12 +21,15 @@ namespace MileRel.OnEvent
         }
 
         /// <summary>
-        /// Dispatches at once unless DispatchOnFinish leaves it to the end of seq, so it never goes
-        /// out twice.
+        /// Dispatches at once, or with DispatchOnFinish at the end of seq, as queued so far.
         /// </summary>
         public void EditChecks(ActionSequence seq)
         {
-            if (DispatchEvents && !DispatchOnFinish)
+            if (DispatchEvents && DispatchOnFinish)
+            {
+                Action.Call(seq, DispatchEvent);
+            }
+            else if (DispatchEvents)
             {
                 DispatchEvent();
             }

@@ -156,6 +156,7 @@ namespace UnityEngine
         public int GetLayerIndex(string layerName) => Array.FindIndex(Run, l => l.name == layerName);
         public void SetLayerWeight(int layerIndex, float weight) => Run[layerIndex].weight = weight;
         public float GetLayerWeight(int layerIndex) => Run[layerIndex].weight;
+        internal void DestroyBehaviours() { foreach (var b in m_Behaviours?.Values.SelectMany(x => x) ?? Enumerable.Empty<StateMachineBehaviour>()) b.DestroyNow(); }
         public T[] GetBehaviours<T>() where T : StateMachineBehaviour => Run.Length == 0 ? new T[0] : m_Behaviours.Values.SelectMany(b => b).OfType<T>().ToArray();
 
         AnimatorStateInfo Info(int layer, RuntimeAnimatorController.State s, float time) => s == null ? default : new AnimatorStateInfo

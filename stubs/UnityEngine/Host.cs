@@ -211,6 +211,8 @@ namespace UnityEngine
 
         internal static void ComponentDestroying(Component c, bool wasActive)
         {
+            // The engine destroys an animator's state behaviours with it.
+            if (c is Animator animator) animator.DestroyBehaviours();
             if (!(c is MonoBehaviour mb) || !mb.m_Awoken) return;
             if (wasActive && mb.m_Enabled) Invoke(mb, "OnDisable", null);
             mb.StopAllCoroutines();

@@ -631,8 +631,9 @@ namespace MileRel.Pelbelia.ScriptableObjects
         #endregion
         public void PickDateByName(string name)
         {
-            // An unknown name keeps the current date.
-            CurrentDate = AvailableDates.Find(date => date.DateName == name) ?? CurrentDate;
+            // An unknown name keeps the current date, running as it is.
+            var picked = AvailableDates.Find(date => date.DateName == name);
+            if (picked) CurrentDate = picked;
         }
 
         public void PickNewDate()

@@ -198,6 +198,8 @@ namespace MileRel.Pelbelia.Yarn
 
             RegisterCommand("pose", OnPoseCommand);
             RegisterCommand("poseNode", OnPoseNodeCommand);
+            RegisterCommand("flipxOn", OnFlipxOn);
+            RegisterCommand("flipxOff", OnFlipxOff);
 
             RegisterCommand("clear", OnClearNodeCommand);
             RegisterCommand("clearCharacter", OnClearCharacterCommand);

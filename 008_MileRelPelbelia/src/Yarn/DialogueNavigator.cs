@@ -315,15 +315,16 @@ namespace MileRel.Pelbelia.Yarn
 					LineStartedSent = false;
 					IsLineComplete = false;
 					Settings.InstantCompleteText = false;
+					// Set before SetText, so that the history records the new line's page.
+					if (!ContinuePage)
+					{
+						CurrentPage = 1;//this is when we know the page is new
+					}
 					SetText(StoredLine);
 					if (ContinuePage)
 					{
 						// Continued lines are appended to the current page instead of clearing it.
 						EventSystem.DispatchEvent(TextBoxTarget, "SetClearText", new BoolEvent(false));
-					}
-					else
-					{
-						CurrentPage = 1;//this is when we know the page is new
 					}
 				}
 				StoredLine = null;

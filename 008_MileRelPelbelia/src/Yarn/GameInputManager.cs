@@ -33,19 +33,19 @@ namespace MileRel.Pelbelia.Yarn
 		{
 			// LogicUpdate is listened to only while this component is disabled, where pressing
 			// NextPage turns the UI back on.
-			EventSystem.Disconnect(GameSession.Game.GameSession, "LogicUpdate", OnLogicUpdate);
+			EventSystem.Disconnect(GameSession.Game.GameSession, "Update/Update", OnLogicUpdate);
 		}
 
 		private void OnDisable()
 		{
-			EventSystem.Connect(GameSession.Game.GameSession, "LogicUpdate", OnLogicUpdate);
+			EventSystem.Connect(GameSession.Game.GameSession, "Update/Update", OnLogicUpdate);
 		}
 
 		private void OnLogicUpdate(EventData obj)
 		{
 			if (InputManager.PelbeliaInputActions.Instance.Player.NextPage.WasPerformedThisFrame())
 			{
-				EventSystem.DispatchEvent(GameSession.Game.GameSession, "SetUIOn");
+				EventSystem.DispatchEvent(GameSession.Game.GameSession, "UIOn");
 			}
 		}
 

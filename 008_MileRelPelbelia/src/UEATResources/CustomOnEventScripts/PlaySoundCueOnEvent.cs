@@ -55,7 +55,6 @@ namespace MileRel.Pelbelia.UEATResources.CustomOnEventScripts
 					// dispatch after 3.
 					Action.Delay(seq, cue.Length);
 				}
-				Action.Call(seq, DispatchEvent);
 			}
 
 			EditChecks(seq);
