@@ -284,6 +284,19 @@ public class DialogueTests
     }
 
     [Fact]
+    public void ATrackedOptionSendsItsAnalyticsEventWhenClicked()
+    {
+        var s = DialogueStage.Load(Chat.Replace("-> Red", "-> Red|TrackAs: colour_red"));
+        s.Manager.StartDialogue("Start");
+        Host.RunFrames(40);
+        UnityEngine.Analytics.Analytics.Sent.Clear();
+        Buttons(s)[0].onClick.Invoke();
+        var sent = Assert.Single(UnityEngine.Analytics.Analytics.Sent);
+        Assert.Equal(("colour_red", "Red"), (sent.name, (string)sent.data["label"]));
+        Assert.Empty(s.Errors);
+    }
+
+    [Fact]
     public void ALineTypesAtTheCharacterDelayPageByPage()
     {
         var s = DialogueStage.Load("title: P\n---\nFirst page here.<page>Second page.\nLast.\nAfter.\n===\n");

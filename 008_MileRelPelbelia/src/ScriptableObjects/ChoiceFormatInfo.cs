@@ -5,6 +5,7 @@ using MileRel.Versioning;
 using MileRel.Pelbelia.Yarn;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Analytics;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Yarn;
@@ -222,7 +223,13 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		
 		public static void SendAnalyticsData(string name, Button button)
 		{
-			
+			Dictionary<string, object> analyticsData = new()
+			{
+				{"version", GameGlobals.CurrentVersion },
+				{"label", button.GetComponentInChildren<TMP_Text>()?.text },
+			};
+
+			Analytics.CustomEvent(name, analyticsData);
 		}
 		
 		private void OnDestroy()
