@@ -31,7 +31,7 @@ namespace MileRel.Pelbelia.Yarn
 
 		private void OnEnable()
 		{
-			// LogicUpdate is listened to only while this component is disabled, where pressing
+			// The per-frame update is listened to only while this component is disabled, where pressing
 			// NextPage turns the UI back on.
 			EventSystem.Disconnect(GameSession.Game.GameSession, "Update/Update", OnLogicUpdate);
 		}
