@@ -58,6 +58,9 @@ public class ExtensionsTests
 
         var top = root.AddComponent<Probe>();
         Assert.Same(top, b.GetLastComponentInParent<Probe>());
+        root.SetActive(false);
+        Assert.Same(top, b.GetLastComponentInParent<Probe>(true));
+        root.SetActive(true);
         Assert.Equal(new[] { probe }, root.GetComponentsInDirectChildren<Probe>());
         Assert.Equal(new UnityEngine.Component[] { sr }, a.GetComponentsInDirectChildren(typeof(SpriteRenderer)));
 
@@ -156,6 +159,7 @@ public class ExtensionsTests
 
         var arr = new[] { "a", "b", "c", "d" };
         Assert.True(arr.Contains("c"));
+        Assert.True(new[] { null, "a" }.Contains("a"));
         Assert.Equal(-1, arr.IndexOf("x"));
         Assert.Same(arr, arr.Reorder(0, 2));
         Assert.Equal(new[] { "b", "c", "a", "d" }, arr);
@@ -219,16 +223,18 @@ public class ExtensionsTests
     {
         Host.Reset();
         var root = Make("root");
-        var child = Make("child", root);
-        child.transform.localPosition = new Vector3(2, 0, 0);
+        var mid = Make("mid", root);
+        mid.transform.localPosition = new Vector3(1, 0, 0);
+        var child = Make("child", mid);
+        child.transform.localPosition = new Vector3(1, 0, 0);
         child.AddComponent<SpriteRenderer>().sprite = MakeSprite(200, 200); // 2 x 2 units
         var col = root.AddComponent<BoxCollider2D>();
         col.ResizeToRenderer();
-        Assert.True(col.size == new Vector2(3, 2) && col.offset == new Vector2(1.5f, 0), $"{col.size} {col.offset}");
+        Assert.True(col.size == new Vector2(2, 2) && col.offset == new Vector2(2, 0), $"{col.size} {col.offset}");
 
         root.transform.localScale = new Vector3(2, 2, 1);
         col.ResizeToRenderer();
-        Assert.True(col.size == new Vector2(3, 2), col.size.ToString()); // world extents back in collider units
+        Assert.True(col.size == new Vector2(2, 2) && col.offset == new Vector2(2, 0), $"{col.size} {col.offset}"); // world extents back in collider units
 
         root.AddComponent<SpriteRenderer>().sprite = MakeSprite(100, 100);
         col.ResizeToRenderer(false);

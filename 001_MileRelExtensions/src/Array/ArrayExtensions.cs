@@ -17,9 +17,8 @@ namespace MileRel.Extensions.Array
 		{
 			for (int i = 0; i < instance.Length; i++)
 			{
-				// This calls Equals on the element, so a null element throws, unlike IndexOf's
-				// default comparer.
-				if (instance[i].Equals(param))
+				// The default comparer, as in IndexOf, so a null element is compared, not called.
+				if (EqualityComparer<T>.Default.Equals(instance[i], param))
 					return true;
 			}
 

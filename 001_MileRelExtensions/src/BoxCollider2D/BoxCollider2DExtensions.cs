@@ -12,9 +12,8 @@ namespace MileRel.Extensions.BoxCollider2D
                 if (childRenderers.Length == 0)
                     return;
 
-                // The empty start bounds sit at the origin, so the result always includes it. For
-                // example, one renderer at (2, 0) with extents 1 spans 0 to 3, giving size 3 and
-                // center 1.5.
+                // The first renderer's bounds start the result, so the origin is not included
+                // unless a renderer covers it.
                 var boundsResults = new Bounds();
                 foreach (var childRenderer in childRenderers)
                 {
@@ -40,11 +39,13 @@ namespace MileRel.Extensions.BoxCollider2D
 
                     bounds.extents = extents;
 
-                    // Uses the renderer's localPosition, which is relative to that renderer's own
-                    // parent.
-                    bounds.center = childRenderer.transform.localPosition;
+                    // The renderer's center in the collider's own space, however deep it sits.
+                    bounds.center = me.transform.InverseTransformPoint(bounds.center);
 
-                    boundsResults.Encapsulate(bounds);
+                    if (childRenderer == childRenderers[0])
+                        boundsResults = bounds;
+                    else
+                        boundsResults.Encapsulate(bounds);
                 }
 
                 me.size = boundsResults.size;

@@ -74,7 +74,7 @@ namespace MileRel.Extensions.GameObject
             // Stopping at the root keeps parent from being null.
             while (current && current.transform != root)
             {
-                var next = current.transform.parent.GetComponentInParent<T>();
+                var next = current.transform.parent.GetComponentInParent<T>(includeInactive);
                 if (!next)
                     break;
 
