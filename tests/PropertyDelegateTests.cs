@@ -85,6 +85,8 @@ public class PropertyDelegateTests
         conv.SetValue(8); // int converted to the float field
         Assert.Equal(8f, h.field);
         Assert.Throws<FormatException>(() => conv.SetValue("x"));
+        new PropertyDelegate<int>(h, typeof(Holder).GetField("field")).SetValue(6);
+        Assert.Equal(6f, h.field);
     }
 
     [Fact]

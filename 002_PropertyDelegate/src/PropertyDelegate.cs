@@ -348,12 +348,12 @@ public class PropertyDelegate<T> : IPropertyDelegate<T>, IPropertyDelegate {
         if(MemberInfoType == PropertyDelegate.MemberType.None) {
             throw new InvalidPropertyException("Cannot get empty Property.");
         }
-        val = (T)ConvertToThisType(val);
+        object value = ConvertToThisType(val);
         switch(MemberInfoType) {
             case PropertyDelegate.MemberType.Property: 
-                ((PropertyInfo)MemberInfo).SetValue( TargetObject, val); break;
+                ((PropertyInfo)MemberInfo).SetValue( TargetObject, value); break;
             case PropertyDelegate.MemberType.Field: 
-                ((FieldInfo)   MemberInfo).SetValue( TargetObject, val); break;
+                ((FieldInfo)   MemberInfo).SetValue( TargetObject, value); break;
             default:
                 throw new InvalidPropertyException("Cannot get empty Property.");
         }
