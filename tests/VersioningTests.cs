@@ -40,6 +40,7 @@ public class VersioningTests
     [InlineData("1.2", '+', "0.0.0.4", "1.2.0.4")]
     [InlineData("1.2", '-', "0.1", "1.1")]
     [InlineData("1.2.3", '-', "0.0.5", "1.2")]
+    [InlineData("1.2.3", '-', "0.1", "1.1.3")]
     [InlineData("1.0", '-', "2.0", "0.0")]
     [InlineData("1.2.3", '*', "2", "2.4.6")]
     [InlineData("1.2", '*', "0", "0.0")]
