@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using MileRel.GameSession;
 using MileRel.Pelbelia;
 using MileRel.Pelbelia.ScriptableObjects;
@@ -125,12 +126,12 @@ public class CommandTests
     public void CommandRunsFinishesAndADelayableOneWaitsALine()
     {
         var log = new List<string>();
-        var s = DialogueScene.Play("First.\n<<dispatchEvent Ping>>\n<<flash>>\n<<noSuchCommand a b>>\nLast.", () =>
+        var s = DialogueScene.Play("First.\n<<dispatchEvent Ping>>\n<<delay 0>>\n<<flash>>\n<<noSuchCommand a b>>\nLast.", () =>
         {
             foreach (var name in new[] { "Ping", "TriggerFlash", "LineStarted", "CommandFinished" })
                 EventSystem.Connect(Game.GameSession, name, () => log.Add(name));
         });
-        Assert.Equal(new[] { "LineStarted", "Ping", "CommandFinished", "CommandFinished", "CommandFinished" }, log);
+        Assert.Equal(new[] { "LineStarted", "Ping", "CommandFinished", "CommandFinished", "CommandFinished", "CommandFinished" }, log);
         log.Clear();
         s.Next();
         Assert.Equal(new[] { "TriggerFlash", "LineStarted" }, log);
@@ -269,12 +270,16 @@ public class CommandTests
         Ping();
         Assert.Equal(2, pong.Count);
 
-        // A new scene's CommandHandler starts with none of the old triggers.
+        // A new scene's CommandHandler starts with none of the old triggers, and the old one's listeners are gone.
         DialogueScene.Run("<<yarnTrigger Old Pong type=EventSend triggerEvents=Ping>>");
         DialogueScene.NextLine();
+        var old = CommandHandler.Instance;
         DialogueScene.Make();
         Ping();
         Assert.Equal(2, pong.Count);
+        var events = (System.Collections.IDictionary)typeof(MileRel.Pelbelia.UEATResources.EventHandler).GetField("m_Events", BindingFlags.NonPublic | BindingFlags.Instance)
+            .GetValue(Game.GameSession.GetComponent<MileRel.Pelbelia.UEATResources.EventHandler>());
+        Assert.DoesNotContain(events.Values.Cast<IEnumerable<object>>().SelectMany(l => l), c => ((System.Delegate)c.GetType().GetField("Handler").GetValue(c)).Target == old);
         DialogueScene.NoErrors();
     }
 
