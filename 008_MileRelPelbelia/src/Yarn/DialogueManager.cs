@@ -243,8 +243,9 @@ namespace MileRel.Pelbelia.Yarn
                     {
                         // Runs on a task continuation, not the Unity main thread, once this script
                         // has compiled or failed to. Failed loads are logged instead and decrement
-                        // there.
-                        AssetManager.OtherAssetsLoading--;
+                        // there. Scripts finish on several threads at once, so each decrement holds
+                        // the lock.
+                        lock (task) AssetManager.OtherAssetsLoading--;
                         return program.Result;
                     });
 
@@ -253,7 +254,7 @@ namespace MileRel.Pelbelia.Yarn
                 else
                 {
                     Debug.LogError($"Failed to load text {operation.DebugName}.");
-                    AssetManager.OtherAssetsLoading--;
+                    lock (task) AssetManager.OtherAssetsLoading--;
                 }
             }
 
