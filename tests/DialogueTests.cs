@@ -284,6 +284,20 @@ public class DialogueTests
     }
 
     [Fact]
+    public void OptionsShownWhenTheDialogueEndsGoWithItAndTheirKeysPickNothing()
+    {
+        var s = DialogueStage.Load(Chat);
+        s.Manager.StartDialogue("Start");
+        Host.RunFrames(40);
+        var picked = Record(s.Dialogue, "OptionPicked");
+        EventSystem.DispatchEvent(s.Session, "EndDialogue");
+        PelbeliaInputActions.Instance.Player.Option1.Trigger();
+        Host.RunFrames(2);
+        Assert.Equal((0, 0), (s.Options.transform.childCount, picked.Count));
+        Assert.Empty(s.Errors);
+    }
+
+    [Fact]
     public void ATrackedOptionSendsItsAnalyticsEventWhenClicked()
     {
         var s = DialogueStage.Load(Chat.Replace("-> Red", "-> Red|TrackAs: colour_red"));
@@ -365,6 +379,22 @@ public class DialogueTests
         Assert.Equal(new[] { "One.", "Two a.<page>Two b.", "Three." }, s.Shown);
         Assert.False(s.Manager.IsDialogueRunning);
         Assert.Equal(new[] { "One.", "Two a.<page>Two b.", "Three." }, s.GameUI.GetComponentInChildren<ChatLog>().GetComponentsInChildren<TMP_Text>().Select(t => t.text).Where(t => t != ""));
+        Assert.Empty(s.Errors);
+    }
+
+    [Fact]
+    public void HistoryKeptOverACloseStillPagesBack()
+    {
+        var s = DialogueStage.Load("title: H\n---\nOne.\nTwo a.<page>Two b.\n===\n");
+        s.Wayback.ClearHistoryOnClose = false;
+        s.Manager.StartDialogue("H");
+        Host.RunFrames(20);
+        s.Next();
+        s.Next();
+        s.Next();
+        Assert.False(s.Manager.IsDialogueRunning);
+        s.Wayback.OnPageUp();
+        Assert.Equal("Two a.", s.Page);
         Assert.Empty(s.Errors);
     }
 

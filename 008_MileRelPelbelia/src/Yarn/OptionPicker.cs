@@ -53,6 +53,9 @@ namespace MileRel.Pelbelia.Yarn
 		private void OnRoomLoaded(EventData obj)
 		{
 			DestroyButtons();
+			// The shown options are gone with the dialogue, so their keys choose nothing.
+			optionBoxInstance.Destroy();
+			EventSystem.Disconnect(GameSession.Game.GameSession, "Update/Update", OnLogicUpdate);
 		}
 
 		private void OnPickOption(EventData eventData)

@@ -67,8 +67,8 @@ namespace MileRel.Pelbelia.Yarn
 
 		private void OnResetState(EventData obj)
 		{
-			ResetHistory();
 			PageList.Clear();
+			ResetHistory();
 		}
 		
 		private void OnSetToCurrentPage(EventData obj)
@@ -114,13 +114,13 @@ namespace MileRel.Pelbelia.Yarn
 		{
 			LastCharacter = null;
 			ShouldReset = false;
-			// When ClearHistoryOnClose is off, pages are kept across dialogues, but the index and
-			// page still reset.
+			// When ClearHistoryOnClose is off, pages are kept across dialogues and the index points
+			// at the newest, as after a line; the page still resets.
 			if (ClearHistoryOnClose)
 			{
 				PageList.Clear();
 			}
-			CurrentIndex = -1;
+			CurrentIndex = PageList.Count - 1;
 			FinalCurrentPage = 1;
 		}
 		
