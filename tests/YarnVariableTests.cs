@@ -199,7 +199,7 @@ public class YarnVariableTests
         Assert.Equal(1, copy.GetPriorityQueue("q").Count);
         VariableStorage.GetVariable("Temp.old").type = Value.Type.Float;
         VariableStorageManager.UpgradeFromV5_3_0();
-        Assert.Equal(Value.Type.Null, VariableStorage.GetVariable("Temp.old").type);
+        Assert.Equal((Value.Type.Number, 1f), (VariableStorage.GetVariable("Temp.old").type, VariableStorage.GetVariable("Temp.old").numberValue));
 
         PlayerPrefsManager.Set("H13num", new Value(2.5f));
         PlayerPrefsManager.Set("H13bool", new Value(true));

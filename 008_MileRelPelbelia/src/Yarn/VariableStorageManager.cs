@@ -41,13 +41,13 @@ namespace MileRel.Pelbelia.Yarn
         // https://github.com/YarnSpinnerTool/YarnSpinner/blob/master/Runtime/Value.cs
         private static void FixYarnValueTypesV5_3_0(Value val)
         {
-            // Float-typed values from older saves are reset to Null rather than converted.
+            // Float-typed values from older saves become numbers, keeping their value.
             if (val is null)
 	            return;
 
 			// detect bad float type
 			if (val.type == Value.Type.Float)
-				val.type = Value.Type.Null;
+				val.type = Value.Type.Number;
 		}
 
 		public static string VariableNamesString
