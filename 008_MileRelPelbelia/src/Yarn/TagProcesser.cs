@@ -238,6 +238,7 @@ namespace MileRel.Pelbelia.Yarn
                     {
                         startIndex = i - 1;
                         search = i + 1;
+                        opening = false;
                     }
                     continue;
                 }
@@ -389,9 +390,11 @@ namespace MileRel.Pelbelia.Yarn
 
                 while (GetNextTag(remaining, out newInfo))
                 {
+                    // Only the styles in ValidTags are carried over; other tags stay where they are.
+                    newInfo.ValidTagIndex = Array.IndexOf(ValidTags, newInfo.TagName);
                     if (newInfo.IsOpening)
                     {
-                        if (!newInfo.IsSelfClosing)
+                        if (!newInfo.IsSelfClosing && newInfo.ValidTagIndex != -1)
                             lastTags.Add(newInfo);
                     }
                     else
@@ -407,8 +410,8 @@ namespace MileRel.Pelbelia.Yarn
 
                 foreach (var tag in lastTags)
                 {
-                    // Each close is built from ValidTags by ValidTagIndex, which stays 0 unless
-                    // set elsewhere.
+                    // Each close is built from ValidTags by ValidTagIndex, set when the tag was
+                    // read above.
                     splitWords[i] = splitWords[i] + string.Format("</{0}>", ValidTags[tag.ValidTagIndex]);
                 }
             }
