@@ -353,8 +353,9 @@ namespace MileRel.Pelbelia.UI
             TextComp.pageToDisplay = page;
             TextComp.maxVisibleCharacters = CurrentPage.lastCharacterIndex + 1;
             TextComp.ForceMeshUpdate();
-            // IsRunning is already false after the earlier finish, so this call returns without
-            // effect.
+            // Marked running so the finish below counts the shown page as revealed for the new
+            // text, without events.
+            IsRunning = true;
             FinishPage(dispatchEvents: false);
         }
 
