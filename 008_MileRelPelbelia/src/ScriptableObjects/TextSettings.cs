@@ -82,10 +82,11 @@ namespace MileRel.Pelbelia.ScriptableObjects
 			get => CharacterDelay == float.PositiveInfinity;
 			set
 			{
+				if (value == Paused)
+					return;
 				if (value)
 				{
-					// The current delay is kept so unpausing restores it; pausing twice would
-					// store infinity here and leave the text paused after unpausing.
+					// The current delay is kept so unpausing restores it.
 					LastTextDelayVal = CharacterDelay;
 					_TextDelay = float.PositiveInfinity;
 				}
