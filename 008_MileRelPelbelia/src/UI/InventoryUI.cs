@@ -195,8 +195,7 @@ namespace MileRel.Pelbelia.UI
                     Children.Add(new InventoryObjectChild(this, obj));
                 }
             }
-            // Runs even when Inventory is null, so this line then throws.
-            NoItemsText.gameObject.SetActive(Inventory.Count == 0);
+            NoItemsText.gameObject.SetActive(Inventory == null || Inventory.Count == 0);
         }
 
         void AddItem(InventoryObjectInfo item)
