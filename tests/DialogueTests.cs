@@ -303,7 +303,12 @@ public class DialogueTests
         var box = Record(s.TextBox, "PageFinished", "TextFinished");
         // Inactive, the history skips its own page count on "NextPage" and keeps the page SetText recorded.
         s.Wayback.gameObject.SetActive(false);
-        SingletonScriptableObject<TextSettings>.Instance.CharacterDelay = 0.05f;
+        var text = SingletonScriptableObject<TextSettings>.Instance;
+        text.CharacterDelay = 0.05f;
+        // Paused twice, the text types on at that delay once unpaused.
+        text.Paused = true;
+        text.Paused = true;
+        text.Paused = false;
         s.Manager.StartDialogue("P");
         Host.RunFrames(30);
         Assert.InRange(s.Page.Length, 8, 11);
@@ -464,6 +469,14 @@ public class DialogueTests
     }
 
     [Fact]
+    public void StylesLeftOpenAtAPageSplitAreClosedThereAndOpenedAgainOnTheNextPage()
+    {
+        var pages = new[] { "<b>Bold <color=red>red", "on</color>, x < y</b>", "z" };
+        TagProcesser.FillInSplitTags(pages);
+        Assert.Equal(new[] { "<b>Bold <color=red>red</b></color>", "<color=red><b>on</color>, x < y</b>", "z" }, pages);
+    }
+
+    [Fact]
     public void TheSpeakerSendsItsNameAndColoursTheTextAndANullSpeakerShowsTheNameBox()
     {
         var s = DialogueStage.Load("title: S\n---\n<<speaking AB>>\nI am Abel.\n===\n");
@@ -583,6 +596,16 @@ public class DialogueTests
         EventSystem.DispatchEvent(s.Session, "SetPage", new IntEvent(3));
         Host.RunFrames(30);
         Assert.Equal(s.Text.GetParsedText().Length, s.Text.maxVisibleCharacters);
+    }
+
+    [Fact]
+    public void TextSetAtAPageTypesItsNextPageFromThatPagesEnd()
+    {
+        var s = DialogueStage.Load("title: P\n---\nOne.\n===\n");
+        s.Box.SetTextAndPage("A first page that is long enough to take a while to type.<page>Two.", null);
+        EventSystem.DispatchEvent(s.TextBox, "NextPage");
+        Assert.True(Host.RunUntil(() => s.Page == "Two.", 20));
+        Assert.Empty(s.Errors);
     }
 
     [Fact]

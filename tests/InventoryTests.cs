@@ -444,6 +444,14 @@ public class InventoryTests : IDisposable
         Assert.True(ui.NoItemsText.gameObject.activeSelf);
         EventSystem.DispatchEvent(session, "DialogueClosed");
         Assert.False(ui.gameObject.activeSelf);
+
+        // With no inventory yet, the same.
+        InventoryManager.Instance.Inventory = null;
+        ui.NoItemsText.gameObject.SetActive(false);
+        ui.gameObject.SetActive(true);
+        Assert.True(ui.NoItemsText.gameObject.activeSelf);
+        EventSystem.DispatchEvent(session, "DialogueClosed");
+        Assert.False(ui.gameObject.activeSelf);
         NoErrors();
     }
 

@@ -399,6 +399,7 @@ public class SceneComponentTests
         label.Italic = label.Underline = false;
         Assert.Equal(FontStyles.Bold, label.TextComp.fontStyle);
         label.Bold = false;
+        label.Bold = false;
         Assert.Equal(FontStyles.Normal, label.TextComp.fontStyle);
 
         // An image's hit threshold, and a collider fitted to its rect in the world.
