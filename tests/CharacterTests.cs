@@ -281,10 +281,34 @@ public class CharacterTests
         Load(session, Character("QD", ("Default", Prefab("QD_Default"))));
         Node("QD_Node", CharacterNode.NodeType.DialogueNode, Vector3.zero);
         for (int i = 0; i < 100; i++)
+        {
             Assert.ThrowsAny<Exception>(() => PoseManager.SetCharacterAtNode("QD", "QD_Node", startingPose: "Missing"));
+            PoseManager.SetCharacterAtNode("QD", "QD_Node");
+            Assert.Null(PoseManager.GetNodeWithCharacter("QD"));
+            PoseManager.ClearNode("QD_Node");
+        }
+        Host.RunFrames(2);
         PoseManager.SetCharacterAtNode("QD", "QD_Node", instant: true);
         Host.RunFrames(2);
         Assert.True(Instance("QD"));
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void PersistentPoseWithoutItemDialoguesTakesANodeAnotherCharacterHoldsInTheSamePose()
+    {
+        var session = Stage(null);
+        var qk = Character("QK", ("Default", Prefab("QK_Default")));
+        Load(session, Character("QJ", ("Default", Prefab("QJ_Default"))), qk);
+        Node("QK_Node", CharacterNode.NodeType.DialogueNode, Vector3.zero);
+        PoseManager.SetCharacterAtNode("QJ", "QK_Node", instant: true);
+        Host.RunFrames(2);
+        qk.AddPersistentPose("QK_Node", "Default", "QK_Chat", instant: true);
+        qk.EditPersistentPose("QK_Node", dialogueNode: "QK_Talk", setPose: false);
+        Host.RunFrames(2);
+        Assert.Equal("QK", PoseManager.GetNodeWithCharacter("QK")?.YarnInitials);
+        qk.EditPersistentPose("QK_Node", dialogueNode: "QK_Talk", setPose: false);
+        Assert.Equal("QK_Talk", Instance("QK").GetComponent<StartDialogueOnInventoryObjectUse>().NoItemDialogue);
         Assert.Empty(Errors);
     }
 

@@ -120,7 +120,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
                         conditional = conditional.Trim('"');
                 }
                 ConditionalStatement = conditional;
-                ItemDialogues = itemDialogues;
+                ItemDialogues = itemDialogues ?? new();
             }
 
             public bool TrySetCharacterPose(string yarnInitials, bool instant)
@@ -141,7 +141,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
                     // The character already stands on this node in this pose. It is refreshed in
                     // place rather than spawned again, or removed if its condition no longer
                     // holds.
-                    if (info.CurrentPose == PoseName && info.NodeName == NodeName)
+                    if (info.CurrentPose == PoseName && info.YarnInitials == yarnInitials)
                     {
                         if (info.CharacterInstance)
                         {
@@ -755,12 +755,12 @@ namespace MileRel.Pelbelia.ScriptableObjects
                     if (dialogueNode != null)
                         node.DialogueNode = dialogueNode;
 
-                    if (ActiveNode != null && ActiveNode.NodeName == node.NodeName)
+                    if (ActiveNode != null && ActiveNode.IsOccupied && ActiveNode.NodeName == node.NodeName)
                     {
                         var startDialogue = ActiveNode.CharacterInstance.GetOrAddComponentInChildren<StartDialogueOnInventoryObjectUse>();
                         startDialogue.NoItemDialogue = node.DialogueNode;
                         startDialogue.ItemDialoguePairs = new(startDialogue.InitialPairs);
-                        startDialogue.ItemDialoguePairs.AddRange(itemDialogues);
+                        startDialogue.ItemDialoguePairs.AddRange(itemDialogues ?? node.ItemDialogues);
                         ActiveNode.Node.UpdateInteractiveAndCollider(ActiveNode.CharacterInstance);
                         ActiveNode.Node.CurrentNodeInfo.CurrentDialogueJson = JsonUtility.ToJson(startDialogue);
                     }

@@ -854,7 +854,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
         {
             var settings = Settings.GetCharacterSettings(initials);
             // Only returns a node whose instance is active in the hierarchy.
-            if (settings && settings.ActiveNode != null && settings.ActiveNode.CharacterInstance.gameObject.activeInHierarchy)
+            if (settings && settings.ActiveNode != null && settings.ActiveNode.IsOccupied && settings.ActiveNode.CharacterInstance.gameObject.activeInHierarchy)
             {
                 return settings.ActiveNode;
             }
