@@ -403,6 +403,10 @@ public class CharacterTests
         Host.RunFrames(3);
         SerializedBehaviour<SaveAnimationTrigger>.DeserializeObjects(save.SavedAnimationTriggers);
         Assert.Equal((new Vector3(4, 0, 0), 0.5f, true, true), (Instance("QG").transform.position, Sprite("QG").color.a, Sprite("QG").flipX, Instance("QG").GetComponent<Animator>().GetBool("Wave")));
+        // With no Animator the trigger is still recorded.
+        var still = new GameObject("QG_Still").AddComponent<SaveAnimationTrigger>();
+        still.SetTrigger("Nod");
+        Assert.Contains("\"Nod\"", JsonUtility.ToJson(still));
         Assert.Empty(Errors);
     }
 
@@ -460,7 +464,10 @@ public class CharacterTests
         sprite.color = Color.white;
         Host.RunFrame();
         Assert.Equal(0.3f, sprite.color.a);
+        // The loops are over after a second; the trigger waits for 75% of the next loop.
         Host.RunFrames(80);
+        Assert.False(anim.GetBool("Run"));
+        Host.RunFrames(30);
         Assert.Equal((true, "IdleIn,IdleOut"), (anim.GetBool("Run"), string.Join(",", seen)));
         anim.CrossFade("Idle", 0.5f);
         Host.RunFrames(40);

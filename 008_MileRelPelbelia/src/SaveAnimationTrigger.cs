@@ -87,7 +87,8 @@ namespace MileRel.Pelbelia
         {
             // GetComponent may find no Animator, and the trigger is only sent to one found in
             // Awake.
-            Anim.SetTrigger(trigger);
+            if (Anim)
+                Anim.SetTrigger(trigger);
             LastTrigger = trigger;
         }
     }

@@ -40,7 +40,7 @@ namespace MileRel.Pelbelia.AnimatorBehaviours
             {
                 // The choice is made once per visit; the same trigger is then set every frame
                 // until the state exits.
-                if (stateInfo.normalizedTime >= DelayPercentage && TriggerNames.Count > 0 && TriggerIndex == -1)
+                if (stateInfo.normalizedTime % 1 >= DelayPercentage && TriggerNames.Count > 0 && TriggerIndex == -1)
                 {
                     TriggerIndex = Random.Range(0, TriggerNames.Count);
                 }
