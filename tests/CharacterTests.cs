@@ -477,6 +477,35 @@ public class CharacterTests
         Assert.Empty(Errors);
     }
 
+    [Fact]
+    public void SpriteFadeFollowsATransitionToItsEndAndRgbKeepsAlpha()
+    {
+        BootedGame.Fresh();
+        var controller = new RuntimeAnimatorController();
+        controller.AddState("Idle", 1);
+        controller.AddState("Gone", 1);
+        var go = new GameObject("Ghost");
+        go.AddComponent<Animator>().runtimeAnimatorController = controller;
+        var sprite = go.AddComponent<SpriteRenderer>();
+        bool done = false;
+        go.GetComponent<Animator>().CrossFade("Gone", 0.5f);
+        go.AddComponent<ObjectActions>().StartCoroutine(ProgrammedAnimations.FadeSpriteWithAnimator(sprite, go.GetComponent<Animator>(), 0.25f, callback: () => done = true));
+        Host.RunFrames(40);
+        Assert.Equal((0.25f, true), (sprite.color.a, done));
+        go.SetRGBAll(Color.red);
+        Assert.Equal(new Color(1, 0, 0, 0.25f), sprite.color);
+    }
+
+    [Fact]
+    public void LoadWithAssetKeysKeepsTheEntriesOfKeysItHolds()
+    {
+        var date = ScriptableObject.CreateInstance<DateInfo>();
+        Resources.Add("QL_Date", date);
+        var values = new Dictionary<DateInfo, int> { [date] = 5 };
+        values.LoadWithAssetKeys("*", d => d == date, false);
+        Assert.Equal(5, values[date]);
+    }
+
     static AnimatorParameter Parameter(string name, AnimatorParameter.ParameterType type, float value) => new AnimatorParameter { parameterName = name, parameterType = type, parameterValue = value };
 
     [Fact]

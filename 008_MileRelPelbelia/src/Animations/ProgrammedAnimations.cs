@@ -89,6 +89,7 @@ namespace MileRel.Pelbelia.Animations
         public static IEnumerator FadeSpriteWithAnimator(SpriteRenderer spriteToFade, Animator animatorToFollow, float targetAlpha, Curve curve = default, System.Action callback = null)
         {
             float start = spriteToFade.color.a;
+            float progress = 0;
             // Exact float comparison: the loop only ends once the curve yields the target exactly,
             // or when the sprite or animator is gone.
             while (spriteToFade && spriteToFade.color.a != targetAlpha)
@@ -100,8 +101,10 @@ namespace MileRel.Pelbelia.Animations
 
                 AnimatorTransitionInfo transitionInfo = animatorToFollow.GetAnimatorTransitionInfo(0);
 
-                // Outside a transition normalizedTime is 0, so the alpha stays at the start value.
-                var newAlpha = curve.Sample(transitionInfo.normalizedTime, start, targetAlpha, 1);
+                // Outside a transition normalizedTime is 0, so the alpha stays at the start value
+                // until one begins; once it has ended, progress counts as complete.
+                progress = transitionInfo.normalizedTime < progress ? 1 : transitionInfo.normalizedTime;
+                var newAlpha = curve.Sample(progress, start, targetAlpha, 1);
 
                 var newColor = spriteToFade.color;
                 newColor.a = newAlpha;
@@ -109,6 +112,7 @@ namespace MileRel.Pelbelia.Animations
                 yield return null;
             }
 
+            callback?.Invoke();
             yield break;
         }
 
@@ -182,7 +186,7 @@ namespace MileRel.Pelbelia.Animations
 
             foreach (var r in allRenderers)
             {
-                r.color = color;
+                r.color = new Color(color.r, color.g, color.b, r.color.a);
             }
         }
     }

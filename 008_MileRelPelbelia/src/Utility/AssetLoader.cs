@@ -137,7 +137,9 @@ namespace MileRel.Pelbelia.Utility
             if (removeOldKeys)
                 dictionary.Clear();
 
-            dictionary.AddRange(newValues);
+            // Keys still held keep their entry, with the value read above.
+            foreach (var pair in newValues)
+                dictionary[pair.Key] = pair.Value;
         }
 
         private static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> range)
