@@ -16,8 +16,9 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		{
 			base.OnEnable();
 			
-			// Runs on a thread-pool task. OnEnable does not wait for initialization to finish.
-			Task.Run(OnEnableAsync);
+			// Runs on the main thread, which the engine calls need, up to its first await.
+			// OnEnable does not wait for initialization to finish.
+			_ = OnEnableAsync();
 		}
 
 		private static async Task OnEnableAsync()
