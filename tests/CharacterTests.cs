@@ -281,10 +281,34 @@ public class CharacterTests
         Load(session, Character("QD", ("Default", Prefab("QD_Default"))));
         Node("QD_Node", CharacterNode.NodeType.DialogueNode, Vector3.zero);
         for (int i = 0; i < 100; i++)
+        {
             Assert.ThrowsAny<Exception>(() => PoseManager.SetCharacterAtNode("QD", "QD_Node", startingPose: "Missing"));
+            PoseManager.SetCharacterAtNode("QD", "QD_Node");
+            Assert.Null(PoseManager.GetNodeWithCharacter("QD"));
+            PoseManager.ClearNode("QD_Node");
+        }
+        Host.RunFrames(2);
         PoseManager.SetCharacterAtNode("QD", "QD_Node", instant: true);
         Host.RunFrames(2);
         Assert.True(Instance("QD"));
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void PersistentPoseWithoutItemDialoguesTakesANodeAnotherCharacterHoldsInTheSamePose()
+    {
+        var session = Stage(null);
+        var qk = Character("QK", ("Default", Prefab("QK_Default")));
+        Load(session, Character("QJ", ("Default", Prefab("QJ_Default"))), qk);
+        Node("QK_Node", CharacterNode.NodeType.DialogueNode, Vector3.zero);
+        PoseManager.SetCharacterAtNode("QJ", "QK_Node", instant: true);
+        Host.RunFrames(2);
+        qk.AddPersistentPose("QK_Node", "Default", "QK_Chat", instant: true);
+        qk.EditPersistentPose("QK_Node", dialogueNode: "QK_Talk", setPose: false);
+        Host.RunFrames(2);
+        Assert.Equal("QK", PoseManager.GetNodeWithCharacter("QK")?.YarnInitials);
+        qk.EditPersistentPose("QK_Node", dialogueNode: "QK_Talk", setPose: false);
+        Assert.Equal("QK_Talk", Instance("QK").GetComponent<StartDialogueOnInventoryObjectUse>().NoItemDialogue);
         Assert.Empty(Errors);
     }
 
@@ -379,6 +403,10 @@ public class CharacterTests
         Host.RunFrames(3);
         SerializedBehaviour<SaveAnimationTrigger>.DeserializeObjects(save.SavedAnimationTriggers);
         Assert.Equal((new Vector3(4, 0, 0), 0.5f, true, true), (Instance("QG").transform.position, Sprite("QG").color.a, Sprite("QG").flipX, Instance("QG").GetComponent<Animator>().GetBool("Wave")));
+        // With no Animator the trigger is still recorded.
+        var still = new GameObject("QG_Still").AddComponent<SaveAnimationTrigger>();
+        still.SetTrigger("Nod");
+        Assert.Contains("\"Nod\"", JsonUtility.ToJson(still));
         Assert.Empty(Errors);
     }
 
@@ -436,7 +464,10 @@ public class CharacterTests
         sprite.color = Color.white;
         Host.RunFrame();
         Assert.Equal(0.3f, sprite.color.a);
+        // The loops are over after a second; the trigger waits for 75% of the next loop.
         Host.RunFrames(80);
+        Assert.False(anim.GetBool("Run"));
+        Host.RunFrames(30);
         Assert.Equal((true, "IdleIn,IdleOut"), (anim.GetBool("Run"), string.Join(",", seen)));
         anim.CrossFade("Idle", 0.5f);
         Host.RunFrames(40);
@@ -444,6 +475,35 @@ public class CharacterTests
         Host.RunFrame();
         Assert.Equal((new Vector3(3, 0, 0), 1f), (go.transform.position, sprite.color.a));
         Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void SpriteFadeFollowsATransitionToItsEndAndRgbKeepsAlpha()
+    {
+        BootedGame.Fresh();
+        var controller = new RuntimeAnimatorController();
+        controller.AddState("Idle", 1);
+        controller.AddState("Gone", 1);
+        var go = new GameObject("Ghost");
+        go.AddComponent<Animator>().runtimeAnimatorController = controller;
+        var sprite = go.AddComponent<SpriteRenderer>();
+        bool done = false;
+        go.GetComponent<Animator>().CrossFade("Gone", 0.5f);
+        go.AddComponent<ObjectActions>().StartCoroutine(ProgrammedAnimations.FadeSpriteWithAnimator(sprite, go.GetComponent<Animator>(), 0.25f, callback: () => done = true));
+        Host.RunFrames(40);
+        Assert.Equal((0.25f, true), (sprite.color.a, done));
+        go.SetRGBAll(Color.red);
+        Assert.Equal(new Color(1, 0, 0, 0.25f), sprite.color);
+    }
+
+    [Fact]
+    public void LoadWithAssetKeysKeepsTheEntriesOfKeysItHolds()
+    {
+        var date = ScriptableObject.CreateInstance<DateInfo>();
+        Resources.Add("QL_Date", date);
+        var values = new Dictionary<DateInfo, int> { [date] = 5 };
+        values.LoadWithAssetKeys("*", d => d == date, false);
+        Assert.Equal(5, values[date]);
     }
 
     static AnimatorParameter Parameter(string name, AnimatorParameter.ParameterType type, float value) => new AnimatorParameter { parameterName = name, parameterType = type, parameterValue = value };
