@@ -202,8 +202,8 @@ namespace MileRel.Pelbelia
 
                 int newSampleFloat = PrimarySource.timeSamples;
 
-                // A position lower than last frame means the clip wrapped. The cue is restarted
-                // and moved to its loop point; for example a 44100 Hz clip with LoopStart 2.5
+                // A position lower than last frame means the clip wrapped. The source is moved
+                // to its loop point; for example a 44100 Hz clip with LoopStart 2.5
                 // seeks to sample 110250.
                 if (newSampleFloat < sample)
                 {
@@ -214,10 +214,8 @@ namespace MileRel.Pelbelia
                         
                         if (data.Loop)
                         {
-                            // Restarting through SetMusic cross-fades onto the other source before
-                            // the seek.
-                            SetMusic(data);
-
+                            // The playing source goes on from the loop point; no restart or
+                            // cross-fade.
                             int loopStart = Mathf.FloorToInt(data.Music.frequency * data.LoopStart);
                             PrimarySource.timeSamples = loopStart;
                             didLoop = true;
