@@ -61,9 +61,9 @@ namespace MileRel.Pelbelia.Physics
                     yield break;
                 }
             }
-            // Checks the pointer position's magnitude; this stays above zero everywhere except the
-            // screen origin.
-            while (OnlyOnMouseMove && pointAction.ReadValue<Vector2>().magnitude <= 0)
+            // Waits for the pointer to move away from where it rests now.
+            var restPoint = pointAction.ReadValue<Vector2>();
+            while (OnlyOnMouseMove && (pointAction.ReadValue<Vector2>() - restPoint).magnitude <= 0)
             {
                 yield return null;
             }
