@@ -191,7 +191,8 @@ namespace MileRel.Pelbelia
             {
                 if (gameObject.layer == _outlineLayerMask)
                 {
-                    OutlinedObjects.Add(gameObject, gameObject.layer);
+                    // An object outlined earlier keeps the layer it was outlined from.
+                    OutlinedObjects.TryAdd(gameObject, gameObject.layer);
                 }
             }
         }
