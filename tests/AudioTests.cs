@@ -147,8 +147,9 @@ public class AudioTests : IDisposable
         new GameObject("Music").AddComponent<MusicController>();
         EventSystem.DispatchEvent(session, "SetMusic", new EventData<MusicCue>(Music("A", 2, loopStart: 0.5f)));
         Host.RunFrames(125);
-        var resumed = Playing().Where(s => s.clip.name == "A").OrderByDescending(s => s.time).First();
-        Assert.InRange(resumed.time, 0.5f, 0.6f);
+        // The playing source itself moves to the loop point, at full volume, with no second copy fading in.
+        var resumed = Assert.Single(Playing());
+        Assert.Equal((0.5f, 0.4f), (Mathf.Floor(resumed.time * 10) / 10, resumed.volume));
         Assert.Empty(errors);
     }
 
@@ -177,6 +178,10 @@ public class AudioTests : IDisposable
         Assert.Equal(minor < 4 ? 0.2f : 0.4f, Source("A").volume, 3);
         Assert.Equal(0.5f, a.MusicData.Volume);
         EventSystem.DispatchEvent(session, "SetMusic", new EventData<MusicCue>(Music("E")));
+        Host.RunFrames(61);
+        Assert.Contains("E", PlayingNames());
+        // The save is applied on the first room load only.
+        EventSystem.DispatchEvent(session, "PostRoomLoaded");
         Host.RunFrames(61);
         Assert.Contains("E", PlayingNames());
         Assert.Empty(errors);
@@ -300,6 +305,10 @@ public class AudioTests : IDisposable
         }
 
         ((IPointerEnterHandler)hover).OnPointerEnter(null);
+        Host.RunFrames(2);
+        // A pointer resting on the object plays nothing; moving over it does.
+        Assert.Empty(Playing());
+        input.UI.Point.Press(new Vector2(6, 5));
         Host.RunFrames(2);
         input.Player.Select.Release();
         Assert.Equal("H1", PlayingNames());

@@ -225,6 +225,11 @@ public class SceneComponentTests
         var outlineCamera = camera.transform.Find("OutlineCamera").GetComponent<Camera>();
         Assert.Equal((new Vector2Int(960, 1080), Outline, 1 << Outline), (resolutions[1].NewRes, chair.layer, outlineCamera.cullingMask));
         Assert.Equal((1024, 576), (outlineCamera.targetTexture.width, outlineCamera.targetTexture.height));
+        // A camera starting while the chair is outlined sets itself up and keeps the chair's own layer.
+        var second = new GameObject("Second Camera", typeof(Camera), typeof(OutlinePostProcess));
+        Host.RunFrame();
+        Assert.NotNull(second.GetComponent<UnityStandardAssets.ImageEffects.Blur>());
+        UnityEngine.Object.Destroy(second);
         OutlinePostProcess.RemoveOutlinedObject(chair);
         Assert.Equal(3, chair.layer);
         camera.rect = new Rect(0, 0, 1, 1);
