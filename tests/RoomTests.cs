@@ -285,6 +285,10 @@ public class RoomTests
         Assert.Equal(new Color(1, 0, 0, 0), sprite.color);
         Assert.False(sprite.gameObject.activeSelf);
         Assert.Equal(new[] { "FadeOutDone", "FadeInDone" }, done);
+        // A fade toward what the screen already shows still calls back.
+        bool called = false;
+        fader.FadeIn(() => called = true);
+        Assert.True(called);
         RoomScene.NoErrors();
     }
 
@@ -382,6 +386,15 @@ public class RoomTests
         rule.Invert = true;
         holder.SetActive(true);
         Assert.Equal(!SaveGameManager.IsSavingGameAllowed, save.activeSelf);
+
+        // A destroyed controller leaves the scene-load event.
+        var old = new GameObject("Old");
+        old.SetActive(false);
+        old.AddComponent<UIVisibilityController>().UIToggleObj = save;
+        old.SetActive(true);
+        UnityEngine.Object.DestroyImmediate(old);
+        var loaded = (Delegate)typeof(UnityEngine.SceneManagement.SceneManager).GetField("sceneLoaded", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        Assert.DoesNotContain(loaded.GetInvocationList(), d => d.Target is UIVisibilityController c && !c);
         RoomScene.NoErrors();
     }
 
@@ -417,6 +430,15 @@ public class RoomTests
         Assert.False(fade.Raycaster.enabled);
         Host.RunFrames(31);
         Assert.False(fade.FadeGroup.gameObject.activeSelf);
+
+        // Deactivated mid-fade, the hud fades again once active.
+        EventSystem.DispatchEvent(session, "DialogueClosed");
+        Host.RunFrames(5);
+        hud.SetActive(false);
+        hud.SetActive(true);
+        EventSystem.DispatchEvent(session, "DialogueStarted");
+        Host.RunFrames(62);
+        Assert.False(fade.FadeGroup.gameObject.activeSelf);
         RoomScene.NoErrors();
     }
 
@@ -448,6 +470,13 @@ public class RoomTests
         Assert.False(overlay.FadeGroup.blocksRaycasts);
         Host.RunFrames(40);
         Assert.Equal(0, overlay.FadeGroup.alpha);
+
+        // Deactivated mid-fade, it shows at once when active again.
+        overlay.Visible = true;
+        Host.RunFrames(5);
+        go.SetActive(false);
+        go.SetActive(true);
+        Assert.Equal(1, overlay.FadeGroup.alpha);
         RoomScene.NoErrors();
     }
 

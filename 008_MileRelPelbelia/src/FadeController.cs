@@ -229,6 +229,7 @@ namespace MileRel.Pelbelia
             if (FadeInOutSprite.color == FadeInColor)
             {
                 SendFadeInDoneEvents();
+                onFadeInDone?.Invoke();
                 return;
             }
 

@@ -43,6 +43,8 @@ namespace MileRel.Pelbelia.UI
         /// Jumps straight to the current Visible state on enable, with no fade.
         /// </summary>
         protected virtual void OnEnable()   => SetVisible(Visible, true);
+        // A disable stops the fade coroutine, so the next show or hide must start a new one.
+        protected virtual void OnDisable()  => RoutineRunning = false;
         
         protected virtual void Update()
         {

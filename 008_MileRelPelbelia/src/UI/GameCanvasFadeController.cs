@@ -62,6 +62,12 @@ namespace MileRel.Pelbelia.UI
             OnRoomLoaded(null);
         }
 
+        // A disable stops the fade coroutine, so the next dialogue event must start a new one.
+        private void OnDisable()
+        {
+            RoutineRunning = false;
+        }
+
         private IEnumerator FadeCanvas()
         {
             // The flag is claimed at once, so a second event in the same frame starts no second loop.

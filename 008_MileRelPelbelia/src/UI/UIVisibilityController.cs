@@ -29,6 +29,11 @@ namespace MileRel.Pelbelia.UI
             SceneManager.sceneLoaded += OnSceneLoad;
         }
 
+        void OnDestroy()
+        {
+            SceneManager.sceneLoaded -= OnSceneLoad;
+        }
+
         private void OnUIInitialized(EventData data)
         {
             UIInitialized = true;
