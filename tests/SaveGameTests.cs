@@ -319,6 +319,7 @@ public class SaveGameTests
         Assert.True(saved);
         var info = Read("Slot");
         Assert.Equal(new FileVersion(6, 5), info.FileVersion);
+        Assert.True(new FileVersion(1, 9).ToFloat() < new FileVersion(1, 10).ToFloat() && new FileVersion(1, 10).ToFloat() < new FileVersion(2, 0).ToFloat());
         Assert.Contains("\"Gold\"", info.WorldManagerJSON);
         Assert.Contains("\"Hello.\"", info.WaybackMachineJSON);
         Assert.Contains("\"flash\"", info.CommandHandlerJSON);
@@ -351,6 +352,12 @@ public class SaveGameTests
         Assert.Empty(sizes);
         Assert.True(Read("Autosave").IsAutosave);
         Assert.Equal(64, Read("Autosave").TextureDimensions.x);
+        // The thumbnail gives its temporary texture back.
+        var (w, h) = (Camera.main.pixelWidth, Camera.main.pixelHeight);
+        var pooled = RenderTexture.GetTemporary(w, h);
+        RenderTexture.ReleaseTemporary(pooled);
+        SaveGameManager.GenerateThumbnail();
+        Assert.Same(pooled, RenderTexture.GetTemporary(w, h));
         NoErrors();
     }
 
@@ -442,9 +449,19 @@ public class SaveGameTests
         var scene = SaveGameManager.GetSaveJson().Replace("\"CurrentRoomName\":\"Stage\"", "\"CurrentRoomName\":\"Lobby\"");
         var dispatcher = new GameObject("Gallery").AddComponent<GallerySceneDispatcher>();
         dispatcher.GalleryScene = GalleryScene.Create(new TextAsset(scene));
+        var kept = "Kept" + Guid.NewGuid();
+        SaveGameManager.SaveGame(kept);
+        SaveGameManager.Autosave();
+        Host.RunFrame();
         Load(dispatcher.Dispatch);
         Assert.Equal("Lobby", RoomLoader.CurrentRoom.Name);
         Assert.False(SaveGameManager.IsSavingGameAllowed);
+        // With saving off, a confirmed overwrite and an autosave keep the saves they would replace.
+        SaveGameManager.SaveGame(kept);
+        Assert.ThrowsAny<Exception>(() => Answer("Yes"));
+        SaveGameManager.Autosave();
+        Host.RunFrame();
+        Assert.True(File.Exists(SavePath(kept)) && SaveGameManager.SaveExists(kept) && SaveGameManager.SaveExists("Autosave"));
         Assert.NotNull(SaveGameManager.GalleryOriginatingState);
 
         Load(() =>
@@ -581,6 +598,15 @@ public class SaveGameTests
         Assert.Equal(("Study", 3f), (RoomLoader.CurrentRoom.Name, VariableStorage.GetVariable("$Gold").AsNumber));
         Assert.False(PauseMenuManager.IsPaused);
         Object.Destroy(menu.gameObject);
+
+        // On the main menu, a save of a version no longer read is not loaded.
+        AddScene("MenuScene", "MainMenu");
+        Enter("MainMenu");
+        File.WriteAllText(SavePath("Early"), File.ReadAllText(SavePath("Early")).Replace("\"MajorVersion\": 6", "\"MajorVersion\": 5"));
+        early = Row(SaveList(saving: false), "Early");
+        EventSystem.DispatchEvent(early.gameObject, "Selected");
+        Assert.Equal("This save file is depricated, and cannot be loaded.\nI'm sorry. :(", Answer("Ok"));
+        Assert.False(SaveGameManager.LoadingGame);
         NoErrors();
     }
 

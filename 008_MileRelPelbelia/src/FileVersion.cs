@@ -86,7 +86,9 @@ namespace MileRel.Pelbelia
 
         public float ToFloat()
         {
-            return MajorVersion + MinorVersion / (float)(MinorVersion % 10 + 1);
+            // The minor takes two decimal places, so the floats keep the versions' order for
+            // minors up to 99: 1.9 gives 1.09 and 1.10 gives 1.1.
+            return MajorVersion + MinorVersion / 100f;
         }
     }
 }

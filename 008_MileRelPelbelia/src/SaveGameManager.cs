@@ -630,8 +630,9 @@ namespace MileRel.Pelbelia
             var yesAction = new UnityAction(() =>
             {
                 // The old file is deleted before the new one is made, because NewSaveGameInternal
-                // adds to SaveFileList and Add would throw on an existing key.
-                DeleteSaveGame(fileName);
+                // adds to SaveFileList and Add would throw on an existing key. A blocked save
+                // throws there before the Add, so the old file is kept.
+                if (IsSavingGameAllowed) DeleteSaveGame(fileName);
                 NewSaveGameInternal(fileName, thumbnail, isAutosave);
                 onSaveResult?.Invoke(true);
             });
@@ -808,6 +809,8 @@ namespace MileRel.Pelbelia
 
         public static void Autosave()
         {
+            // A blocked autosave would throw after the delete below and lose the last autosave.
+            if (!IsSavingGameAllowed) return;
             // Deleting first stops SaveGame from asking about overwriting the autosave.
             DeleteSaveGame("Autosave");
             Instance.StartCoroutine(SaveWithThumbnail("Autosave", true));
@@ -863,6 +866,7 @@ namespace MileRel.Pelbelia
                 // temporary has the size of the camera's frames, so the effect sees no resolution
                 // change.
                 outline.OnRenderImage(tmp, renderTexture);
+                RenderTexture.ReleaseTemporary(tmp);
             }
 
             RenderTexture.active = renderTexture; //set RenderTexture.active

@@ -232,9 +232,9 @@ namespace MileRel.Pelbelia.UI
                 SaveFile();
             else
             {
-                // On the main menu a load skips the confirmation, since there is no progress to
-                // lose.
-                if (RoomManager.CurrentRoomName == "MainMenu")
+                // On the main menu a supported save loads without the confirmation, since there
+                // is no progress to lose; other versions still get their notice.
+                if (RoomManager.CurrentRoomName == "MainMenu" && VersionSupportedType == VersionType.Supported)
                 {
                     SaveGameManager.LoadGame(TitleText.text);
                 }
