@@ -91,6 +91,24 @@ public class LabGameTests
     }
 
     [Fact]
+    public void AnArrowFailedByAWrongKeyDoesNotPassDuringItsFade()
+    {
+        Start(0.5f);
+        var keys = PelbeliaInputActions.Instance.Player;
+        var all = new[] { keys.Up, keys.Down, keys.Left, keys.Right };
+        QTEArrow front = null;
+        Assert.True(Host.RunUntil(() => (front = m_Lab.GetComponentsInChildren<QTEArrow>().FirstOrDefault(a => a.Colliding)) != null, 2000));
+        var sent = new List<string>();
+        foreach (var name in new[] { "Passed", "Failed" }) EventSystem.Connect(front.gameObject, name, () => sent.Add(name));
+        all[((int)front.KeyDirection + 1) % 4].Trigger();
+        Host.RunFrame();
+        all[(int)front.KeyDirection].Trigger();
+        Host.RunFrame();
+        front.CheckState();
+        Assert.Equal(new[] { "Failed" }, sent);
+    }
+
+    [Fact]
     public void MissedArrowsAndTheDrainLoseAfterTheTentacleComesOut()
     {
         Start(1f);

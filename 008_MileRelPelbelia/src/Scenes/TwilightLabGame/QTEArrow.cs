@@ -151,9 +151,9 @@ namespace MileRel.Pelbelia.Scenes.TwilightLabGame
         
         void Pass()
         {
-            // Pass destroys the object and Fail is guarded by State, so each arrow sends at most
-            // one Passed or Failed event.
-            if (State == ArrowState.Passed) return;
+            // Only a waiting arrow passes and Fail is guarded by State, so each arrow sends at
+            // most one Passed or Failed event.
+            if (State != ArrowState.Waiting) return;
 
             State = ArrowState.Passed;
             EventSystem.DispatchEvent(gameObject, "Passed");
