@@ -470,6 +470,8 @@ public class SceneComponentTests
         var uiMaterial = panel.GetComponent<Image>().material;
         Assert.Equal((0.2f, 2f, 3f), (material.GetFloat("_TopLeftRadius"), material.GetFloat("_ScaleX"), material.GetFloat("_ScaleY")));
         Assert.Equal((0.3f, 2f, 0.5f), (uiMaterial.GetFloat("_BottomRightRadius"), uiMaterial.GetFloat("_ScaleX"), uiMaterial.GetFloat("_ScaleY")));
+        // The radii set in the inspector reach the material too.
+        Assert.Equal(0.12f, uiMaterial.GetFloat("_TopLeftRadius"));
 
         // Projectiles update at their frequency until their duration ends, or end when finished.
         Assert.Equal(0, ProjectileManager.Launch(new Projectile()));

@@ -150,8 +150,13 @@ namespace MileRel.Pelbelia
 
         protected override void OnEnable()
         {
-            // Pushes the current size on enable, since no dimension change has fired yet.
+            // Pushes the current size and radii on enable, since no dimension change or setter
+            // has run yet.
             OnRectTransformDimensionsChange();
+            MyImage.material.SetFloat(TopLeftName, TopLeft);
+            MyImage.material.SetFloat(TopRightName, TopRight);
+            MyImage.material.SetFloat(BottomLeftName, BottomLeft);
+            MyImage.material.SetFloat(BottomRightName, BottomRight);
         }
     }
 }
