@@ -20,7 +20,7 @@ namespace MileRel.Pelbelia
             SkySprite.transform.parent = transform;
             // Place far back, so that anything that renders later will render in front.
             SkySprite.transform.localPosition = new Vector3(0,0,100);
-            // This handler is never disconnected here.
+            // Disconnected in OnDestroy, as the session outlives the room.
             EventSystem.Connect(Game.GameSession, GameSessionEvents.WorldTimeUpdated, OnWorldTimeUpdated);
             
             SkySprite.sprite = GameGlobals.Instance.CurrentSkySprite;
@@ -36,6 +36,11 @@ namespace MileRel.Pelbelia
             // Refreshes on enable because WorldTimeUpdated events may arrive while this room is
             // disabled.
             SkySprite.sprite = GameGlobals.Instance.CurrentSkySprite;
+        }
+
+        private void OnDestroy()
+        {
+            EventSystem.Disconnect(Game.GameSession, GameSessionEvents.WorldTimeUpdated, OnWorldTimeUpdated);
         }
     }
 }

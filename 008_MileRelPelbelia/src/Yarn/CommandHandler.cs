@@ -3160,13 +3160,14 @@ namespace MileRel.Pelbelia.Yarn
             ClearYarnTriggers();
 
             // The next scene's handler connects its own listeners in Awake.
-            EventSystem.Disconnect(DialogueManager.Instance.gameObject, "CommandResult", OnCommandResult);
             EventSystem.Disconnect(Game.GameSession, "LineStarted", OnLineStarted);
             EventSystem.Disconnect(Game.GameSession, "FinishCommands", OnLineStarted);
             EventSystem.Disconnect(Game.GameSession, "PreGameLoaded", OnPreGameLoaded);
             EventSystem.Disconnect(Game.GameSession, "GameLoaded", OnGameLoaded);
             EventSystem.Disconnect(Game.GameSession, "ResetState", OnResetState);
             EventSystem.Disconnect(Game.GameSession, "RemoveYarnTrigger", OnRemoveYarnTrigger);
+            // Last, as the dialogue manager may be destroyed in the same unload.
+            EventSystem.Disconnect(DialogueManager.Instance.gameObject, "CommandResult", OnCommandResult);
         }
 
         [Serializable]
