@@ -437,6 +437,14 @@ public class DialogueTests
         s.Manager.StartDialogue("B");
         Host.RunFrames(30);
         Assert.Equal(new[] { "Line A.", "Line B." }, s.Shown);
+        // B is queued while A runs, so A's missing jump must start it.
+        var t = DialogueStage.Load("title: A\n---\nLine A.\n[[Missing]]\n===\ntitle: B\n---\nLine B.\n===\ntitle: C\n---\nLine C.\n===\n");
+        t.Manager.StartDialogue("A");
+        t.Manager.StartDialogue("B");
+        t.Next(); t.Next(); t.Next();
+        t.Manager.StartDialogue("C");
+        Host.RunFrames(30);
+        Assert.Equal(new[] { "Line A.", "Line B.", "Line C." }, t.Shown);
     }
 
     [Fact]

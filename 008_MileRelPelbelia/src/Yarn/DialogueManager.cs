@@ -906,9 +906,9 @@ namespace MileRel.Pelbelia.Yarn
             EventSystem.DispatchEvent(DispatchTarget, "DialogueEnded");
             EventSystem.DispatchEvent(Game.GameSession, "DialogueEnded");
 
-            // With nodes still queued, the closed events are not sent here. The queue is drained
-            // by SendDialogueClosedEvents or by the next node completion.
-            if (DialogueQueue.Count == 0)
+            // With nodes still queued behind a running node, the closed events are not sent here;
+            // that node's completion drains the queue. With no node left to complete, they drain it.
+            if (DialogueQueue.Count == 0 || CurrentLine == null)
             {
                 if (instant)
                 {
