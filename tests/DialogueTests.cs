@@ -441,7 +441,9 @@ public class DialogueTests
         var t = DialogueStage.Load("title: A\n---\nLine A.\n[[Missing]]\n===\ntitle: B\n---\nLine B.\n===\ntitle: C\n---\nLine C.\n===\n");
         t.Manager.StartDialogue("A");
         t.Manager.StartDialogue("B");
-        t.Next(); t.Next(); t.Next();
+        t.Next();
+        t.Next();
+        t.Next();
         t.Manager.StartDialogue("C");
         Host.RunFrames(30);
         Assert.Equal(new[] { "Line A.", "Line B.", "Line C." }, t.Shown);
