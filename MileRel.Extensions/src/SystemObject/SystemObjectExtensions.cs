@@ -11,34 +11,34 @@ namespace MileRel.Extensions.SystemObject
 		/// This should handle weird references and is incredibly useful for saving data
 		/// </summary>
 		/// <param name="obj"></param>
-		/// <param name="obj1"></param>
+		/// <param name="other"></param>
 		/// <returns>Returns true if binary serialized are equal n bytes long</returns>
-		public static bool IsBinaryEqualTo(this object obj, object obj1)
+		public static bool IsBinaryEqualTo(this object obj, object other)
 		{
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
-				if (obj == null || obj1 == null)
+				if (obj == null || other == null)
 				{
 					// Two nulls count as equal, and one null against a non-null counts as unequal,
 					// without serializing either.
-					return (obj == null && obj1 == null);
+					return (obj == null && other == null);
 				}
 
-				var binF = new BinaryFormatter(null, new StreamingContext(StreamingContextStates.Clone));
-				binF.Serialize(memoryStream, obj);
-				var b = memoryStream.ToArray();
+				var formatter = new BinaryFormatter(null, new StreamingContext(StreamingContextStates.Clone));
+				formatter.Serialize(memoryStream, obj);
+				var bytes = memoryStream.ToArray();
 				// Clearing the stream lets the second object's bytes be read without the first
 				// object's bytes left before them.
 				memoryStream.SetLength(0);
-				binF.Serialize(memoryStream, obj1);
-				var b1 = memoryStream.ToArray();
+				formatter.Serialize(memoryStream, other);
+				var otherBytes = memoryStream.ToArray();
 
-				if (b.Length != b1.Length)
+				if (bytes.Length != otherBytes.Length)
 					return false;
 
-				for (int i = 0; i < b.Length; i++)
+				for (int i = 0; i < bytes.Length; i++)
 				{
-					if (b[i] != b1[i])
+					if (bytes[i] != otherBytes[i])
 						return false;
 				}
 

@@ -20,7 +20,7 @@ namespace MileRel.Extensions.Transform
             me.eulerAngles = new Vector3(
                 me.eulerAngles.x,
                 me.eulerAngles.y,
-                Mathf.Atan2(direction.y, direction.x) * 180 / Mathf.PI + angleOffset);
+                Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg + angleOffset);
         }
 
         public static void DestroyAllChildren(this UnityEngine.Transform me)
@@ -87,7 +87,7 @@ namespace MileRel.Extensions.Transform
             if (!pathIter.MoveNext())
                 return null;
 
-            if ((string)pathIter.Current != me.name && !ignoreRootName)
+            if (pathIter.Current != me.name && !ignoreRootName)
                 return null;
 
             return me.FindAtPathRecursive(pathIter);
