@@ -111,7 +111,7 @@ public class PropertyDelegate<T> : IPropertyDelegate<T>, IPropertyDelegate {
     {        
         if(value != null)
         {
-            MethodInfo value_getMethodInfo = null;
+            MethodInfo value_methodInfo = null;
             Type thisType = typeof(T);
 
             // PROPERTY
@@ -120,22 +120,22 @@ public class PropertyDelegate<T> : IPropertyDelegate<T>, IPropertyDelegate {
                 PropertyInfo value_propInfo = (PropertyInfo)value;
 
                 // GETTER
-                value_getMethodInfo = value_propInfo.GetGetMethod();
-                if(value_getMethodInfo != null) 
+                value_methodInfo = value_propInfo.GetGetMethod();
+                if(value_methodInfo != null) 
                 {
                     // Check to see if the given methodinfo is compatible
-                    if(!ValidateMemberInfo(value, value_getMethodInfo.IsStatic)) {
+                    if(!ValidateMemberInfo(value, value_methodInfo.IsStatic)) {
                         return;
                     }
 
                     // Check to see if the generatic class type is assignable to the return value
-                    if(!thisType.IsAssignableFrom( value_getMethodInfo.ReturnType )) {
+                    if(!thisType.IsAssignableFrom( value_methodInfo.ReturnType )) {
                         // Logs only when a getter was bound before, so a first-time mismatch fails
                         // silently.
                         if(getMethod != null) {
                             UnityEngine.Debug.LogError(
-                                "Getter " + value_getMethodInfo.Name + 
-                                " has return type of " + value_getMethodInfo.ReturnType.Name + 
+                                "Getter " + value_methodInfo.Name + 
+                                " has return type of " + value_methodInfo.ReturnType.Name + 
                                 " when type " + thisType.Name + " was expected."
                             );
                         }
@@ -144,14 +144,14 @@ public class PropertyDelegate<T> : IPropertyDelegate<T>, IPropertyDelegate {
 
                     // A return type that is a subclass of T cannot be bound as Func<T>, so
                     // reflection is used. Example: T is object and the getter returns string.
-                    if(value_getMethodInfo.ReturnType != thisType) {
+                    if(value_methodInfo.ReturnType != thisType) {
                         // Use the dynamic get value
                         getMethod = GetValueDynamic;
                     }
                     else {
                         // The target is closed over here, which is why a new target needs this
                         // method run again.
-                        getMethod = (Func<T>)Delegate.CreateDelegate( typeof(Func<T>), TargetObject, value_getMethodInfo );
+                        getMethod = (Func<T>)Delegate.CreateDelegate( typeof(Func<T>), TargetObject, value_methodInfo );
                     }
                 }
                 else {
@@ -161,21 +161,21 @@ public class PropertyDelegate<T> : IPropertyDelegate<T>, IPropertyDelegate {
                 }
 
                 // SETTER
-                value_getMethodInfo = value_propInfo.GetSetMethod();
-                if(value_getMethodInfo != null) 
+                value_methodInfo = value_propInfo.GetSetMethod();
+                if(value_methodInfo != null) 
                 {
                     // Check to see if the given methodinfo is compatible
-                    if(!ValidateMemberInfo(value, value_getMethodInfo.IsStatic)) {
+                    if(!ValidateMemberInfo(value, value_methodInfo.IsStatic)) {
                         return;
                     }
 
                     // Check to see if the parameter is compatible
-                    Type paramType = value_getMethodInfo.GetParameters()[0].ParameterType;
+                    Type paramType = value_methodInfo.GetParameters()[0].ParameterType;
                     if(!thisType.IsAssignableFrom( paramType )) {
                         if(setMethod != null) {
                             UnityEngine.Debug.LogErrorFormat(
                                 string.Format("Setter {0} takes in an argument of type {1} when type {2} was expected.", 
-                                    value_getMethodInfo.Name, value_getMethodInfo.GetParameters()[0].ParameterType, thisType.Name
+                                    value_methodInfo.Name, value_methodInfo.GetParameters()[0].ParameterType, thisType.Name
                                 )
                             );
                         }
@@ -187,7 +187,7 @@ public class PropertyDelegate<T> : IPropertyDelegate<T>, IPropertyDelegate {
                         setMethod = SetValueDynamic;
                     }
                     else {
-                        setMethod = (Action<T>)Delegate.CreateDelegate( typeof(Action<T>), TargetObject, value_getMethodInfo );
+                        setMethod = (Action<T>)Delegate.CreateDelegate( typeof(Action<T>), TargetObject, value_methodInfo );
                     }
                 }
                 else {

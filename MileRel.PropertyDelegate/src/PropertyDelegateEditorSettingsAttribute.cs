@@ -24,7 +24,7 @@ public class PropertyDelegateEditorSettingsAttribute : PropertyAttribute {
     public bool showFields = false;
     public bool showBaseTypes = false;
     public FilterMode filterMode = FilterMode.NoTypesInList;
-    public BindingFlags memberBindFlags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+    public BindingFlags memberBindFlags = c_defaultBindFlags;
     public HashSet<Type> typeSet;
 
     public PropertyDelegateEditorSettingsAttribute(params Type[] types) {

@@ -24,11 +24,11 @@ public class ValueRef<T, PropDelT> : IValueRef<T> where PropDelT : IPropertyDele
     public bool IsValue { 
         get{ return valRefType == ValRefType.Val; } 
         // Setting false always selects the other mode, since there are only two.
-        set{ valRefType = value ? ValRefType.Val : (valRefType = ValRefType.Ref); }
+        set{ valRefType = value ? ValRefType.Val : ValRefType.Ref; }
     }
     public bool IsReference { 
         get{ return valRefType == ValRefType.Ref; }
-        set{ valRefType = value ? ValRefType.Ref : (valRefType = ValRefType.Val); }
+        set{ valRefType = value ? ValRefType.Ref : ValRefType.Val; }
     }
     public T Value { 
         get{ return value; }
