@@ -188,10 +188,7 @@ namespace MileRel.GameSession
         {
             get
             {
-                // Always false, so the check below reduces to whether the session object is
-                // missing or destroyed.
-                bool destroyed = false;
-                if (!s_gameSession && !destroyed)
+                if (!s_gameSession)
                 {
                     // A Unity object that was destroyed still compares false but the reference is
                     // non-null, so a non-zero hash separates "destroyed" from "never assigned".
@@ -257,15 +254,15 @@ namespace MileRel.GameSession
                 else
                     initOp = Addressables.ResourceManager.CreateCompletedOperation<object>(null, null);
                 
-                initOp.Completed += (AsyncOperationHandle aa) =>
+                initOp.Completed += (AsyncOperationHandle initDone) =>
                 {
                     // Load the addressable prefab for the global event handler.
                     AsyncOperationHandle<GameObject> handlerOp = LoadAddressablePrefabAsync(c_gameEventHandlerPrefabName);
-                    handlerOp.Completed += (AsyncOperationHandle<GameObject> z) =>
+                    handlerOp.Completed += (AsyncOperationHandle<GameObject> handlerLoaded) =>
                     {
                         // LoadAddressablePrefabAsync yields a null result rather than a failure
                         // when the asset is missing, so that case is handled here.
-                        s_handlerResource = z.Result;
+                        s_handlerResource = handlerLoaded.Result;
                         if (!s_handlerResource)
                         {
                             // Fallback when no "GameEventHandler" prefab exists: a hidden template
