@@ -104,12 +104,12 @@ namespace MileRel.AddressableAssets
                             var op = new GetAllLocationsOp();
                             var allLocations = rm.StartOperation(op, default);
                             return rm.CreateChainOperation(allLocations,
-                                ap =>
+                                locationsOp =>
                                 {
                                     // Locations are grouped by their exact ResourceType; a
                                     // location that appears in several locators is kept once per
                                     // kind by the HashSet.
-                                    var cache = ap.Result
+                                    var cache = locationsOp.Result
                                         .GroupBy(location => location.ResourceType)
                                         .ToDictionary(group => group.Key, group => group.ToHashSet());
 
