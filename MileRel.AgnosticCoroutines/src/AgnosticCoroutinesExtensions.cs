@@ -7,7 +7,7 @@ namespace MileRel.AgnosticCoroutines
     {
         public static AgnosticCoroutine StartAgnosticCoroutine(this MonoBehaviour me, IEnumerator routine)
         {
-            return (AgnosticCoroutine)me.StartCoroutine(routine);
+            return me.StartCoroutine(routine);
         }
 
         /// <summary>

@@ -23,8 +23,7 @@ namespace MileRel.AgnosticCoroutines
         /// </summary>
         static IEnumerator WaitRoutine(float duration) 
         {
-            WaitForSecondsRealtime i = new WaitForSecondsRealtime(duration);
-            yield return i;
+            yield return new WaitForSecondsRealtime(duration);
         }
     }
 }
