@@ -32,9 +32,9 @@ namespace MileRel.CreditsGenerator{
             yield return new WaitForSeconds(StartDelay);
             // GetComponentInParent checks the object itself first, so this is ContentChild's own
             // RectTransform.
-            RectTransform l = ContentChild.GetComponentInParent<RectTransform>();
+            RectTransform contentRect = ContentChild.GetComponentInParent<RectTransform>();
             ScrollRect scrollRect = ContentChild.GetComponentInParent<ScrollRect>();
-            float CreditHeight = l.rect.height;
+            float CreditHeight = contentRect.rect.height;
             float CurPosition = CreditHeight;
             bool Scroll = true;
 
