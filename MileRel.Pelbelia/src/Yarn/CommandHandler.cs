@@ -499,9 +499,9 @@ namespace MileRel.Pelbelia.Yarn
         {
             // Adding a trigger under an existing name disconnects the old one first. Otherwise
             // both would stay subscribed to their events.
-            if (TriggerMap.TryGetValue(trigger.Name, out var src))
+            if (TriggerMap.TryGetValue(trigger.Name, out var existing))
             {
-                src.Disconnect();
+                existing.Disconnect();
             }
             trigger.Connect();
             TriggerMap[trigger.Name] = trigger;
@@ -693,8 +693,7 @@ namespace MileRel.Pelbelia.Yarn
             // character initials, queued on the first pass only; the deferred re-run of data
             // only sets the voice.
             if (rerun) return;
-            var newEvent = new CommandEventData("speaking ???");
-            OnSpeakingCommand(newEvent);
+            OnSpeakingCommand(new CommandEventData("speaking ???"));
         }
 
         private void OnAutosave(CommandEventData data)
@@ -944,11 +943,11 @@ namespace MileRel.Pelbelia.Yarn
             YarnTriggers.Clear();
 
             // Deserialize the loaded json, overwriting the delayed command list
-            JToken obj = JToken.Parse(json);
+            JToken root = JToken.Parse(json);
             // The save JSON must contain both keys, named after these fields. A missing key yields
             // a null token, and the Select call then fails.
-            JToken commandJson = obj[nameof(DelayedCommands)];
-            JToken triggerJson = obj[nameof(YarnTriggers)];
+            JToken commandJson = root[nameof(DelayedCommands)];
+            JToken triggerJson = root[nameof(YarnTriggers)];
 
             // Commands restored from a save are rebuilt from JSON, so their delay counts are
             // whatever was saved; the filter on negative counts below depends on that.
@@ -992,15 +991,15 @@ namespace MileRel.Pelbelia.Yarn
 
             for (int i = 0; i < completedCommands.Length; i++)
             {
-                var e = completedCommands[i];
+                var command = completedCommands[i];
                 // This holds the remaining completed commands, including the current one, so a
                 // room change run from this loop can preload the text of the commands that follow
                 // it.
                 commandsToComplete = completedCommands.Skip(i);
                 // A deferred command is finished by its own handler or by OnCommandResult. It must
                 // not be auto-finished a second time with the original line.
-                e.FinishImmediately = false;
-                OnCommandResult(e);
+                command.FinishImmediately = false;
+                OnCommandResult(command);
             }
             commandsToComplete = null;
         }
@@ -1050,12 +1049,12 @@ namespace MileRel.Pelbelia.Yarn
             Debug.Log("----------------------------------");
         }
 
-        private void SetSpeakingCharacter(CharacterSettings name, bool setImmediately = false)
+        private void SetSpeakingCharacter(CharacterSettings character, bool setImmediately = false)
         {
             // A null character leaves the current speaker unchanged. setImmediately is not used.
-            if (name != null)
+            if (character != null)
             {
-                DialogueManager.CharacterSpeaking = name;
+                DialogueManager.CharacterSpeaking = character;
             }
         }
 
@@ -1458,26 +1457,26 @@ namespace MileRel.Pelbelia.Yarn
 
             void Callback()
             {
-                CharacterSettings nodeOfNameSettings = Settings.GetCharacterSettings(initials);
+                CharacterSettings character = Settings.GetCharacterSettings(initials);
 
                 void setTrigger(PoseManager.NodeInfo info)
                 {
-                    var anim = nodeOfNameSettings.ActiveNode.CharacterInstance.GetComponentInChildren<Animator>();
+                    var anim = character.ActiveNode.CharacterInstance.GetComponentInChildren<Animator>();
                     anim.SetTrigger(trigger);
                     EventSystem.DispatchEvent(anim.gameObject, "SetTrigger", new StringEvent(trigger));
                 }
 
-                if (nodeOfNameSettings && nodeOfNameSettings.ActiveNode != null)
+                if (character && character.ActiveNode != null)
                 {
-                    if (nodeOfNameSettings.ActiveNode.CharacterInstance)
+                    if (character.ActiveNode.CharacterInstance)
                     {
-                        setTrigger(nodeOfNameSettings.ActiveNode);
+                        setTrigger(character.ActiveNode);
                     }
-                    else if (nodeOfNameSettings.ActiveNode.IsCharacterLoading)
+                    else if (character.ActiveNode.IsCharacterLoading)
                     {
                         // If the character prefab is still loading, the trigger is applied once
                         // loading finishes.
-                        nodeOfNameSettings.ActiveNode.OnAfterCharacterLoadedReset += setTrigger;
+                        character.ActiveNode.OnAfterCharacterLoadedReset += setTrigger;
                     }
                 }
             }
@@ -1810,7 +1809,7 @@ namespace MileRel.Pelbelia.Yarn
         {
             var args = data.Arguments;
             // A missing or unparsable value defaults to 0.5, for both volume and duration.
-            float volume = args.Count < 1 ? 0.5f : (args[0].AsFloat() ?? 0.5f);
+            float volume = args.Count < 1 ? MusicController.DefaultVolume : (args[0].AsFloat() ?? MusicController.DefaultVolume);
             float duration = args.Count < 2 ? 0.5f : (args[1].AsFloat() ?? 0.5f);
 
             if (args.Count > 2)
