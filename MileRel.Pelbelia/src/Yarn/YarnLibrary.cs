@@ -213,12 +213,12 @@ namespace MileRel.Pelbelia.Yarn
 
         private Value ColorTextToCharacter(Value[] parameters)
         {
-            CharacterSettings info = Settings.GetCharacterSettings(parameters[0].AsString);
+            CharacterSettings character = Settings.GetCharacterSettings(parameters[0].AsString);
             // Relies on the settings type's implicit bool conversion. An unknown character returns
             // the text uncoloured.
-            if (info)
+            if (character)
             {
-                return new Value(info.ColorTextToCharacter(parameters[1].AsString));
+                return new Value(character.ColorTextToCharacter(parameters[1].AsString));
             }
 
             return new Value(parameters[1].AsString);
@@ -226,19 +226,19 @@ namespace MileRel.Pelbelia.Yarn
 
         private Value GetCharacterNode(Value[] parameters)
         {
-            CharacterSettings info = Settings.GetCharacterSettings(parameters[0].AsString);
-            if (info)
+            CharacterSettings character = Settings.GetCharacterSettings(parameters[0].AsString);
+            if (character)
             {
-                if (info.ActiveNode != null)
+                if (character.ActiveNode != null)
                 {
                     bool ignoreCharacterActive = parameters.Length > 1 ? parameters[1].AsBool : false;
                     // && binds tighter than ||, so ignoreCharacterActive alone is enough to return
                     // the node name. Without it, the character instance must exist and be active
                     // in the hierarchy.
-                    if (ignoreCharacterActive || info.ActiveNode.CharacterInstance&&
-                        info.ActiveNode.CharacterInstance.activeInHierarchy)
+                    if (ignoreCharacterActive || character.ActiveNode.CharacterInstance&&
+                        character.ActiveNode.CharacterInstance.activeInHierarchy)
                     {
-                        return new Value(info.ActiveNode.NodeName);
+                        return new Value(character.ActiveNode.NodeName);
                     }
                 }
 
@@ -250,12 +250,12 @@ namespace MileRel.Pelbelia.Yarn
 
         private Value GetCharacterColor(Value[] parameters)
         {
-            CharacterSettings info = Settings.GetCharacterSettings(parameters[0].AsString);
-            if (info)
+            CharacterSettings character = Settings.GetCharacterSettings(parameters[0].AsString);
+            if (character)
             {
                 // The result is eight hex digits without a leading '#', e.g. "FF0000FF" for opaque
                 // red. An unknown character gives an empty Value.
-                return new Value(ColorUtility.ToHtmlStringRGBA(info.NameColor));
+                return new Value(ColorUtility.ToHtmlStringRGBA(character.NameColor));
             }
 
             return new Value();
@@ -638,14 +638,14 @@ namespace MileRel.Pelbelia.Yarn
         {
             foreach (Value param in parameters)
             {
-                string output = param.AsString;
+                string nodeName = param.AsString;
 
-                if (string.IsNullOrEmpty(output))
+                if (string.IsNullOrEmpty(nodeName))
                 {
                     continue;
                 }
             
-                DialogueManager.Instance.ExecuteNode(output);
+                DialogueManager.Instance.ExecuteNode(nodeName);
             }
         }
         
@@ -653,14 +653,14 @@ namespace MileRel.Pelbelia.Yarn
         {
             foreach (Value param in parameters)
             {
-                string output = param.AsString;
+                string nodeName = param.AsString;
 
-                if (string.IsNullOrEmpty(output))
+                if (string.IsNullOrEmpty(nodeName))
                 {
                     continue;
                 }
             
-                DialogueManager.Instance.ExecuteExistingNode(output);
+                DialogueManager.Instance.ExecuteExistingNode(nodeName);
             }
         }
 
@@ -716,14 +716,14 @@ namespace MileRel.Pelbelia.Yarn
                 return new Value(-1);
             }
 
-            List<Value> storage = YarnArrayStorage.GetOrAddYarnArray(parameters.Front().AsString, out YarnArrayStorage _);
+            List<Value> arr = YarnArrayStorage.GetOrAddYarnArray(parameters.Front().AsString, out YarnArrayStorage _);
             
             for (int i = 1; i < parameters.Length; i++)
             {
-                storage.Add(parameters[i]);
+                arr.Add(parameters[i]);
             }
 
-            return new Value(storage.Count);
+            return new Value(arr.Count);
         }
         
         private Value PriorityQueueAddTo(Value[] parameters)
@@ -738,13 +738,13 @@ namespace MileRel.Pelbelia.Yarn
             string name = parameters[0].AsString;
             float priority = parameters[1].AsNumber;
             
-            PriorityQueue<Value, float> storage = YarnArrayStorage.GetOrAddYarnPriorityQueue(name, out YarnArrayStorage _);
+            PriorityQueue<Value, float> queue = YarnArrayStorage.GetOrAddYarnPriorityQueue(name, out YarnArrayStorage _);
             
             // All values from the third argument on share the one priority given as the second
             // argument. The new total count is returned.
-            storage.EnqueueRange(parameters.Skip(2), priority);
+            queue.EnqueueRange(parameters.Skip(2), priority);
 
-            return new Value(storage.Count);
+            return new Value(queue.Count);
         }
 
         private Value ArrayIndexOf(Value[] parameters)
@@ -756,12 +756,12 @@ namespace MileRel.Pelbelia.Yarn
                 return new Value(-1);
             }
 
-            Value second = parameters[1];
+            Value item = parameters[1];
             
             for (int i = 0; i < arr.Count; i++)
             {
                 // Returns the first matching position, or -1 when there is no match.
-                if (arr[i].Equals(second))
+                if (arr[i].Equals(item))
                 {
                     return new Value(i);
                 }
@@ -796,14 +796,14 @@ namespace MileRel.Pelbelia.Yarn
         }
         private Value PriorityQueueCount(Value[] parameters)
         {
-            PriorityQueue<Value, float> arr = YarnArrayStorage.GetYarnPriorityQueueFromName(parameters.Front().AsString, out YarnArrayStorage _);
+            PriorityQueue<Value, float> queue = YarnArrayStorage.GetYarnPriorityQueueFromName(parameters.Front().AsString, out YarnArrayStorage _);
 
-            if (arr == null)
+            if (queue == null)
             {
                 return new Value(0);
             }
             
-            return new Value(arr.Count);
+            return new Value(queue.Count);
         }
 
         private void ArrayTransform(Value[] parameters)
@@ -851,9 +851,9 @@ namespace MileRel.Pelbelia.Yarn
         
         private void PriorityQueueApply(Value[] parameters)
         {
-            PriorityQueue<Value, float> arr = YarnArrayStorage.GetYarnPriorityQueueFromName(parameters.Front().AsString, out YarnArrayStorage _);
+            PriorityQueue<Value, float> queue = YarnArrayStorage.GetYarnPriorityQueueFromName(parameters.Front().AsString, out YarnArrayStorage _);
 
-            if (arr == null || arr.Count == 0)
+            if (queue == null || queue.Count == 0)
             {
                 return;
             }
@@ -863,7 +863,7 @@ namespace MileRel.Pelbelia.Yarn
             // Dequeuing happens on a copy built from the (element, priority) pairs, so the stored
             // queue is left intact. Elements are visited in priority order and the function
             // results are discarded.
-            PriorityQueue<Value, float> clone = new PriorityQueue<Value, float>(arr.UnorderedItems);
+            PriorityQueue<Value, float> clone = new PriorityQueue<Value, float>(queue.UnorderedItems);
 
             if (FunctionExists(func))
             {
@@ -1054,9 +1054,9 @@ namespace MileRel.Pelbelia.Yarn
             YarnArrayStorage storage = VariableStorageManager.GetYarnArrayStorageFromName(name, out name);
 
             // Every initial element gets priority 0.
-            PriorityQueue<Value, float> arr = new PriorityQueue<Value, float>(parameters.Skip(1).Select((v) => (v, 0f)));
+            PriorityQueue<Value, float> queue = new PriorityQueue<Value, float>(parameters.Skip(1).Select((v) => (v, 0f)));
 
-            storage.SetPriorityQueue(name, arr);
+            storage.SetPriorityQueue(name, queue);
             
             return first;
         }
@@ -1110,7 +1110,7 @@ namespace MileRel.Pelbelia.Yarn
 
             int size = (int)parameters[1].AsNumber;
             
-            PriorityQueue<Value, float> arr = new PriorityQueue<Value, float>(size);
+            PriorityQueue<Value, float> queue = new PriorityQueue<Value, float>(size);
 
             Value defaultVal = null;
             if (parameters.Length >= 3)
@@ -1120,9 +1120,9 @@ namespace MileRel.Pelbelia.Yarn
             
             // Unlike YarnArraySize, every slot here holds the same defaultVal reference, all at
             // priority 0.
-            arr.EnqueueRange(Enumerable.Repeat((defaultVal, 0f), size));
+            queue.EnqueueRange(Enumerable.Repeat((defaultVal, 0f), size));
 
-            storage.SetPriorityQueue(name, arr);
+            storage.SetPriorityQueue(name, queue);
 
             return first;
         }
@@ -1212,14 +1212,14 @@ namespace MileRel.Pelbelia.Yarn
 
         private static Value ClampUnder(Value[] parameters)
         {
-            float a = parameters[0].AsNumber;
-            float b = parameters[1].AsNumber;
+            float value = parameters[0].AsNumber;
+            float max = parameters[1].AsNumber;
             
-            if (a > b)
+            if (value > max)
             {
                 // Only numberValue is changed, on the caller's own Value object, which is then
                 // returned. ClampUnder(12, 10) gives 10; ClampOver(3, 5) gives 5.
-                parameters[0].numberValue = b;
+                parameters[0].numberValue = max;
             }
 
             return parameters[0];
@@ -1227,12 +1227,12 @@ namespace MileRel.Pelbelia.Yarn
         
         private static Value ClampOver(Value[] parameters)
         {
-            float a = parameters[0].AsNumber;
-            float b = parameters[1].AsNumber;
+            float value = parameters[0].AsNumber;
+            float min = parameters[1].AsNumber;
             
-            if (a < b)
+            if (value < min)
             {
-                parameters[0].numberValue = b;
+                parameters[0].numberValue = min;
             }
 
             return parameters[0];
