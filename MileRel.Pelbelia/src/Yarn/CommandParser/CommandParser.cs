@@ -446,10 +446,10 @@ namespace MileRel.Pelbelia.Yarn.CommandParser
 			/// Valid scalar values run up to 0x10FFFF and exclude the surrogate range 0xD800 to
 			/// 0xDFFF.
 			/// </summary>
-			private static bool IsCodePointSupported(uint uintChar)
+			private static bool IsCodePointSupported(uint codepoint)
 			{
-				return (uintChar <= UNICODE_PLANE16_END
-					&& !(uintChar >= HIGH_SURROGATE_START && uintChar <= LOW_SURROGATE_END));
+				return (codepoint <= UNICODE_PLANE16_END
+					&& !(codepoint >= HIGH_SURROGATE_START && codepoint <= LOW_SURROGATE_END));
 			}
 
 			private static bool TryGetHexValue(char ch, out int value)
