@@ -199,8 +199,7 @@ namespace MileRel.Pelbelia.Utility
 
         public AssetReference[] GetAllAssets()
         {
-            AssetReference[] assets = AssetMap.Values.ToArray();
-            return assets;
+            return AssetMap.Values.ToArray();
         }
 
         public string GetTagForAsset(AssetReference assetToFind)
@@ -268,10 +267,10 @@ namespace MileRel.Pelbelia.Utility
 
         public virtual IEnumerator LoadAllAssetsRoutine<T>(Action<AsyncOperationHandle<T>[]> callback) where T : UnityEngine.Object
         {
-            AsyncOperationHandle<T>[] assets = LoadAllAssets<T>();
-            foreach (AsyncOperationHandle<T> a in assets)
-                yield return a;
-            callback?.Invoke(assets);
+            AsyncOperationHandle<T>[] handles = LoadAllAssets<T>();
+            foreach (AsyncOperationHandle<T> handle in handles)
+                yield return handle;
+            callback?.Invoke(handles);
 
         }
 

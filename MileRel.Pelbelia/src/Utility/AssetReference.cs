@@ -35,8 +35,7 @@ namespace MileRel.Pelbelia.Utility
         /// </summary>
         public static AsyncOperationHandle<GameObject> InstantiateMultipleAsync(this AssetReference assetRef)
         {
-            var op = Addressables.InstantiateAsync(assetRef);
-            return op;
+            return Addressables.InstantiateAsync(assetRef);
         }
     }
 }
