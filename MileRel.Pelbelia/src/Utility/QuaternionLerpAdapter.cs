@@ -21,10 +21,10 @@ namespace MileRel.Pelbelia.Utility
         protected Quaternion endVal;
         protected PropertyDelegate<Quaternion> setter;
 
-        public QuaternionLerpAdapter(PropertyDelegate<Quaternion> startVal, Quaternion endVal)
+        public QuaternionLerpAdapter(PropertyDelegate<Quaternion> property, Quaternion endVal)
         {
             value = 0f;
-            setter = startVal;
+            setter = property;
             // The start rotation is captured once at construction, so later changes to the
             // property do not move the start point.
             this.startVal = setter.GetValue();
