@@ -63,12 +63,12 @@ namespace MileRel.Pelbelia.Yarn
                     PlayerPrefs.SetString(variableName, value.AsString);
                     break;
                 case Value.Type.Var:
-                    string variableFind = value.variableName;
+                    string referencedName = value.variableName;
 
-                    value = VariableStorage.GetVariable(variableFind);
+                    value = VariableStorage.GetVariable(referencedName);
                     
                     if(value is null)
-                        throw new MemberAccessException($"No variable set with name: {variableFind}");
+                        throw new MemberAccessException($"No variable set with name: {referencedName}");
 
                     // Recursion stores the resolved value. A variable that resolves back to a Var
                     // would recurse again.

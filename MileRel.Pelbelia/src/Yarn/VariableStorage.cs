@@ -125,9 +125,9 @@ namespace MileRel.Pelbelia.Yarn
             return VariableStorageManager.GetStorageFromName(variableName, out variableName)?.GetValue(variableName);
         }
 
-        public static bool TryGetVariable(string variableName, out Value var)
+        public static bool TryGetVariable(string variableName, out Value value)
         {
-            var = Value.NULL;
+            value = Value.NULL;
             if (!TryGetValidVariableName(variableName, out variableName))
                 return false;
 
@@ -136,7 +136,7 @@ namespace MileRel.Pelbelia.Yarn
             if (storage is null)
                 return false;
 
-            return storage.TryGetValue(variableName, out var);
+            return storage.TryGetValue(variableName, out value);
         }
 
         public static void SetVariable(string variableName, Value value, bool serializeVariable = true)
@@ -148,13 +148,13 @@ namespace MileRel.Pelbelia.Yarn
             // assigning one variable to another copies the target's current value.
             if (!(value is null) && value.type == Value.Type.Var)
             {
-                string pass = value.variableName;
+                string referencedName = value.variableName;
 
-                value = GetVariable(pass);
+                value = GetVariable(referencedName);
 
                 if (value is null)
                 {
-                    throw new MemberAccessException($"No variable set with name: {pass}");
+                    throw new MemberAccessException($"No variable set with name: {referencedName}");
                 }
             }
 
