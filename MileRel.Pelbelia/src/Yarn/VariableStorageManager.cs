@@ -23,13 +23,13 @@ namespace MileRel.Pelbelia.Yarn
         /// </summary>
         public static void UpgradeFromV5_3_0()
         {
-            static V Hash<K, V>(KeyValuePair<K, V> pair) => pair.Value;
+            static V ValueOf<K, V>(KeyValuePair<K, V> pair) => pair.Value;
 
             var all = VariableHolders.Values
                 .OfType<VariableStorage>()
-                .SelectMany(s => s.AllVariables.Select(Hash))
+                .SelectMany(s => s.AllVariables.Select(ValueOf))
                 .Concat(YarnArrayHolders.Values
-                    .SelectMany(s => s.AllArrays.SelectMany(Hash)));
+                    .SelectMany(s => s.AllArrays.SelectMany(ValueOf)));
             
             foreach (var val in all)
             {
