@@ -180,51 +180,51 @@ namespace MileRel.Pelbelia.Yarn
 		
 		public void OnPageUp()
 		{
-			int oldPage = ListenTextBox.TextComp.pageToDisplay;
+			int page = ListenTextBox.TextComp.pageToDisplay;
 			// Does nothing when already on page 1 of the oldest line, or when there is no history.
-			if ((CurrentIndex <= 0 && oldPage <= 1) || PageList.Count == 0)
+			if ((CurrentIndex <= 0 && page <= 1) || PageList.Count == 0)
 				return;
 
-			if (oldPage > 1)
+			if (page > 1)
 			{
-				oldPage = Mathf.Max(1, oldPage - 1);
-				SetCurrentText(oldPage);
+				page = Mathf.Max(1, page - 1);
+				SetCurrentText(page);
 				return;
 			}
 
 			// Stepping back to the previous line shows its last page, which is only known once the
 			// text has been laid out by the first SetCurrentText call.
 			CurrentIndex = Mathf.Max(0, CurrentIndex - 1);
-			SetCurrentText(oldPage);
-			oldPage = ListenTextBox.TextComp.textInfo.pageCount;
-			SetCurrentText(oldPage);
+			SetCurrentText(page);
+			page = ListenTextBox.TextComp.textInfo.pageCount;
+			SetCurrentText(page);
 		}
 
 		public void OnPageDown()
 		{
 			if (!gameObject.activeInHierarchy)
 				return;
-			int oldPage = ListenTextBox.TextComp.pageToDisplay;
+			int page = ListenTextBox.TextComp.pageToDisplay;
 			// On the newest line the player can go forward no further than the page reached in
 			// live dialogue.
-			if (IsFinalIndex && oldPage >= FinalCurrentPage)
+			if (IsFinalIndex && page >= FinalCurrentPage)
 			{
 				return;
 			}
 
 			if (ListenTextBox.TextComp.pageToDisplay < ListenTextBox.TextComp.textInfo.pageCount)
 			{
-				oldPage += 1;
+				page += 1;
 			}
 			else
 			{
 				// Past the last page of a line, moves on to page 1 of the next one, clamped to the
 				// newest line.
 				CurrentIndex = Mathf.Min(PageList.Count - 1, CurrentIndex + 1);
-				oldPage = 1;
+				page = 1;
 			}
 
-			SetCurrentText(oldPage);
+			SetCurrentText(page);
 		}
 
 		private void SetCurrentText(int page = 1)
