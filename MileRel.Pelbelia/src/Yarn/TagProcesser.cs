@@ -129,7 +129,7 @@ namespace MileRel.Pelbelia.Yarn
         /// </summary>
         public static string TrimRichText(string inputText, out List<TagInfo> outInfo, TagType tagType = TagType.Both)
         {
-            string output = inputText;
+            string originalText = inputText;
 
             outInfo = new List<TagInfo>();
 
@@ -174,7 +174,7 @@ namespace MileRel.Pelbelia.Yarn
                     if (stack.Count == 0 || stack.Peek().ValidTagIndex != info.ValidTagIndex)
                     {
                         outInfo.Clear();
-                        return output;
+                        return originalText;
                     }
                     else
                     {
