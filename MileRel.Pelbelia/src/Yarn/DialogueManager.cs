@@ -233,32 +233,32 @@ namespace MileRel.Pelbelia.Yarn
 
         private IEnumerator OnDialogueLoaded(AsyncOperationHandle<TextAsset>[] texts, bool instant)
         {
-            List<Task<Program>> task = new List<Task<Program>>();
+            List<Task<Program>> programTasks = new List<Task<Program>>();
 
             foreach (AsyncOperationHandle<TextAsset> operation in texts)
             {
                 if (operation.Status == AsyncOperationStatus.Succeeded)
                 {
-                    Task<Program> programTask = LoadProgramStringAsync(operation.Result.text, operation.Result.name).ContinueWith((program) =>
+                    Task<Program> programTask = LoadProgramStringAsync(operation.Result.text, operation.Result.name).ContinueWith((loadTask) =>
                     {
                         // Runs on a task continuation, not the Unity main thread, once this script
                         // has compiled or failed to. Failed loads are logged instead and decrement
                         // there. Scripts finish on several threads at once, so each decrement holds
                         // the lock.
-                        lock (task) AssetManager.OtherAssetsLoading--;
-                        return program.Result;
+                        lock (programTasks) AssetManager.OtherAssetsLoading--;
+                        return loadTask.Result;
                     });
 
-                    task.Add(programTask);
+                    programTasks.Add(programTask);
                 }
                 else
                 {
                     Debug.LogError($"Failed to load text {operation.DebugName}.");
-                    lock (task) AssetManager.OtherAssetsLoading--;
+                    lock (programTasks) AssetManager.OtherAssetsLoading--;
                 }
             }
 
-            Task loadDialogueTask = Task.WhenAll(task).ContinueWith(t =>
+            Task loadDialogueTask = Task.WhenAll(programTasks).ContinueWith(t =>
             {
                 // The link step is counted done first, as t.Result rethrows a compile exception.
                 AssetManager.OtherAssetsLoading--;
