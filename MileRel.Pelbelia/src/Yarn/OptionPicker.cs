@@ -43,14 +43,14 @@ namespace MileRel.Pelbelia.Yarn
 				input.Option7
 			};
 			EventSystem.Connect(DialogueManagerObj, "PickOptionResult", OnPickOption);
-			EventSystem.Connect(GameSession.Game.GameSession, "GameLoaded", OnRoomLoaded);
-			EventSystem.Connect(GameSession.Game.GameSession, "EndDialogue", OnRoomLoaded);
+			EventSystem.Connect(GameSession.Game.GameSession, "GameLoaded", OnGameLoadedOrDialogueEnded);
+			EventSystem.Connect(GameSession.Game.GameSession, "EndDialogue", OnGameLoadedOrDialogueEnded);
 			// Kept so a per-dialogue format chosen by CurrentChoiceFormat can be undone on the
 			// next option set.
 			defaultChoiceFormat = ChoiceFormat;
 		}
 
-		private void OnRoomLoaded(EventData obj)
+		private void OnGameLoadedOrDialogueEnded(EventData obj)
 		{
 			DestroyButtons();
 			// The shown options are gone with the dialogue, so their keys choose nothing.
