@@ -47,7 +47,7 @@ namespace MileRel.Pelbelia.Yarn
             // strings and 2 characters give 6 lookups, and pairs without a runtime key are
             // dropped.
             var poses = commandStrings
-                .SelectMany( str => chars.Select( ch => ( str, (object) ch.PoseDatabase.GetAsset( str )?.RuntimeKey ) ) )
+                .SelectMany( str => chars.Select( ch => ( str, ch.PoseDatabase.GetAsset( str )?.RuntimeKey ) ) )
                 .Where( pose => pose.Item2 != null )
                 .ToArray();
 
@@ -223,6 +223,6 @@ namespace MileRel.Pelbelia.Yarn
             yield return null;
         }
 
-        private static IEnumerable<string> VisitRunCommandInstruction( Instruction i ) => VisitCommand( (string) i.operandA );
+        private static IEnumerable<string> VisitRunCommandInstruction( Instruction instruction ) => VisitCommand( (string) instruction.operandA );
     }
 }
