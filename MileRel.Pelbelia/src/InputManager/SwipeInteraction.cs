@@ -72,12 +72,12 @@ namespace MileRel.Pelbelia.InputManager
                         var delta = NormalizeForScreen(
                             position.value - pressPosition.Value);
                         var th = threshold;
-                        var mag = th.sqrMagnitude;
+                        var sqrMag = th.sqrMagnitude;
                         var dot = Vector2.Dot(delta, th);
-                        // dot/mag > 1 means the projection onto the threshold direction is longer
+                        // dot/sqrMag > 1 means the projection onto the threshold direction is longer
                         // than the threshold itself.
-                        if (dot / mag > 1
-                            && 2f * Angle(delta, mag, dot) < thresholdAngle)
+                        if (dot / sqrMag > 1
+                            && 2f * Angle(delta, sqrMag, dot) < thresholdAngle)
                         {
                             context.Performed();
                             return;
@@ -108,8 +108,8 @@ namespace MileRel.Pelbelia.InputManager
 
         private static Vector2 NormalizeForScreen(Vector2 position)
         {
-            var l = Mathf.Min(Screen.width, Screen.height);
-            return position / l;
+            var shorterSide = Mathf.Min(Screen.width, Screen.height);
+            return position / shorterSide;
         }
     }
 }
