@@ -59,13 +59,13 @@ namespace MileRel.Pelbelia.UI
         {
             get
             {
-                var reycastTarget = MiniconObject?.GetComponent<GraphicRaycaster>();
-                return reycastTarget && reycastTarget.enabled;
+                var raycaster = MiniconObject?.GetComponent<GraphicRaycaster>();
+                return raycaster && raycaster.enabled;
             }
             set
             {
-                var reycastTarget = MiniconObject?.GetComponent<GraphicRaycaster>();
-                if (reycastTarget) reycastTarget.enabled = value;
+                var raycaster = MiniconObject?.GetComponent<GraphicRaycaster>();
+                if (raycaster) raycaster.enabled = value;
             }
         }
 

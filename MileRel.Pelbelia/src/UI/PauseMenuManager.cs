@@ -83,11 +83,11 @@ namespace MileRel.Pelbelia.UI
             RemoveLayer(layer);
         }
 
-        void RemoveLayer(UILayerObject gameobj)
+        void RemoveLayer(UILayerObject layer)
         {
             // Only the top layer can be removed; a request for any other layer is ignored, which
             // keeps the stack order intact.
-            if (this.MenuLayers.Count == 0 || this.MenuLayers.Peek() != gameobj) return;
+            if (this.MenuLayers.Count == 0 || this.MenuLayers.Peek() != layer) return;
 
             this.MenuLayers.Pop();
 

@@ -28,18 +28,18 @@ namespace MileRel.Pelbelia.UI
             resolutions = Screen.resolutions;
             // When the current mode is not in the reported list it is appended, so the dropdown
             // can still show it as selected.
-            int currentResolution = resolutions.IndexOf(Screen.currentResolution);
-            if (currentResolution == -1)
+            int currentIndex = resolutions.IndexOf(Screen.currentResolution);
+            if (currentIndex == -1)
             {
                 resolutions = resolutions.Append(Screen.currentResolution).ToArray();
-                currentResolution = resolutions.Length - 1;
+                currentIndex = resolutions.Length - 1;
             }
 
             // The label rounds the refresh rate, so 59.94 and 60 both show as 60.
             List<TMP_Dropdown.OptionData> options = resolutions.Select(r => new TMP_Dropdown.OptionData($"{r.width} x {r.height} @ {(int)(r.refreshRateRatio.value + 0.5)}")).ToList();
 
             dropdown.options = options;
-            dropdown.value = currentResolution;
+            dropdown.value = currentIndex;
             isFullscreen.isOn = Screen.fullScreen;
         }
 

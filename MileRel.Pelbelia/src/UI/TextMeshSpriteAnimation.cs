@@ -35,8 +35,8 @@ namespace MileRel.Pelbelia.UI
                 }
                 // The sprite tag behind the animated character is rewritten to show the current frame.
                 string text = TextComp.text;
-                int tag = TextComp.textInfo.characterInfo[CharacterIndex].index;
-                TextComp.text = text.Substring(0, tag) + $"<sprite=\"{AnimatedAsset.name}\" index={CurrentFrame}>" + text.Substring(text.IndexOf('>', tag) + 1);
+                int tagStart = TextComp.textInfo.characterInfo[CharacterIndex].index;
+                TextComp.text = text.Substring(0, tagStart) + $"<sprite=\"{AnimatedAsset.name}\" index={CurrentFrame}>" + text.Substring(text.IndexOf('>', tagStart) + 1);
                 TextComp.ForceMeshUpdate();
                 TimePassed = 0f;
             }
