@@ -21,12 +21,12 @@ namespace MileRel.Pelbelia.UI
             // placeholder.
             InitialTimeText = TimeText.text;
             InitialBitsText = BitsText.text;
-            EventSystem.Connect(Game.GameSession, "WorldTimeUpdated", OnPreTimePassed);
+            EventSystem.Connect(Game.GameSession, "WorldTimeUpdated", OnWorldTimeUpdated);
             // Fills the time once at start, because the update event only fires when time changes.
-            OnPreTimePassed(null);
+            OnWorldTimeUpdated(null);
         }
 
-        private void OnPreTimePassed(EventData obj)
+        private void OnWorldTimeUpdated(EventData obj)
         {
             TimeText.text = string.Format(InitialTimeText, SingletonScriptableObject<WorldManager>.Instance.CurrentTime.ToString());
         }
