@@ -28,12 +28,11 @@ namespace MileRel.Pelbelia.UI
             // change.
             Qualities = QualitySettings.names;
 
-            var qualitiesEnumerator = Qualities;
             int currentLevel = QualitySettings.GetQualityLevel();
 
             List<TMP_Dropdown.OptionData> options = new List<TMP_Dropdown.OptionData>();
 
-            foreach (string q in qualitiesEnumerator)
+            foreach (string q in Qualities)
             {
                 options.Add(new TMP_Dropdown.OptionData(q));
             }
