@@ -111,10 +111,10 @@ namespace MileRel.Pelbelia.Physics
             StartUnparentDepth = Mathf.Clamp(StartUnparentDepth, RootDepth, depth);
         }
 
-        private void ApplySettingsToChildrenRecursive(Transform root, int depth)
+        private void ApplySettingsToChildrenRecursive(Transform node, int depth)
         {
             // An ignored transform is skipped together with its whole subtree.
-            if (IgnoredParents.Contains(root))
+            if (IgnoredParents.Contains(node))
                 return;
             // When MaxDepth is 0, ratio is NaN for depth 0 and infinite for deeper levels.
             float ratio = (float)depth / MaxDepth;
@@ -122,14 +122,14 @@ namespace MileRel.Pelbelia.Physics
             // deeper levels become dynamic links.
             if (depth > RootDepth)
             {
-                AddSettings(root.gameObject, ratio);
+                AddSettings(node.gameObject, ratio);
                 if (depth >= StartUnparentDepth)
-                    Hierarchy.Add(new ParentChildPair(root));
+                    Hierarchy.Add(new ParentChildPair(node));
             }
             else if (depth == RootDepth)
-                root.GetOrAddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Static;
+                node.GetOrAddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Static;
 
-            foreach (Transform child in root)
+            foreach (Transform child in node)
             {
                 ApplySettingsToChildrenRecursive(child, depth + 1);
             }
@@ -153,10 +153,10 @@ namespace MileRel.Pelbelia.Physics
             joint.maxForce = LerpCurve.Sample(ratio, StartSettings.MaxForce, EndSettings.MaxForce);
             joint.maxTorque = LerpCurve.Sample(ratio, StartSettings.MaxTorque, EndSettings.MaxTorque);
             joint.correctionScale = LerpCurve.Sample(ratio, StartSettings.CorrectionScale, EndSettings.CorrectionScale);
-            float chidlAngle = obj.transform.eulerAngles.z;
+            float childAngle = obj.transform.eulerAngles.z;
             float parentAngle = obj.transform.parent.eulerAngles.z;
-            float rotationDifference = chidlAngle - parentAngle;
-            if (Mathf.Sign(chidlAngle) != Mathf.Sign(parentAngle))
+            float rotationDifference = childAngle - parentAngle;
+            if (Mathf.Sign(childAngle) != Mathf.Sign(parentAngle))
                 rotationDifference = -rotationDifference;
             rotationDifference *= Mathf.Deg2Rad;
             joint.angularOffset = rotationDifference;
@@ -179,9 +179,9 @@ namespace MileRel.Pelbelia.Physics
             }
             if (ChangeMinicon)
             {
-                var multiplier = obj.GetOrAddComponent<InteractionMinicon>();
-                multiplier.MouseDownSprite = MouseMiniconSettings.MouseDownSprite;
-                multiplier.MouseEnterSprite = MouseMiniconSettings.MouseEnterSprite;
+                var minicon = obj.GetOrAddComponent<InteractionMinicon>();
+                minicon.MouseDownSprite = MouseMiniconSettings.MouseDownSprite;
+                minicon.MouseEnterSprite = MouseMiniconSettings.MouseEnterSprite;
             }
         }
 
