@@ -9,12 +9,12 @@ namespace MileRel.Pelbelia.Scenes.Intro
         public float MinBlockingAlpha = 0.8f;
         public SpriteRenderer DarknessSprite;
         private float InitialAlpha;
-        private Collider2D BlockingColldier;
+        private Collider2D BlockingCollider;
 
         private void Awake()
         {
             InitialAlpha = DarknessSprite.color.a;
-            BlockingColldier = GetComponent<Collider2D>();
+            BlockingCollider = GetComponent<Collider2D>();
 
             EventSystem.Connect(MileRel.GameSession.Game.GameSession, "UpdateLights", OnUpdateLights);
         }
@@ -43,14 +43,14 @@ namespace MileRel.Pelbelia.Scenes.Intro
                 DarknessSprite.SetAlpha(alpha);
 
             //Make sure we actually have a blocking collider
-            if (BlockingColldier)
+            if (BlockingCollider)
             {
                 // The collider is turned off once the alpha drops below MinBlockingAlpha of the
                 // starting alpha, which is 0.64 with the default values above.
                 if (alpha < MinBlockingAlpha * InitialAlpha)
-                    BlockingColldier.enabled = false;
+                    BlockingCollider.enabled = false;
                 else
-                    BlockingColldier.enabled = true;
+                    BlockingCollider.enabled = true;
             }
 
             //Update children too.
