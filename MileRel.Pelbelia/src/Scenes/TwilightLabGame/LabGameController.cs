@@ -163,7 +163,7 @@ namespace MileRel.Pelbelia.Scenes.TwilightLabGame
             {
                 // The min handle rises at half the max handle's drain speed, closing the gap from
                 // both ends.
-                ProgressSlider!.MinHandleValue += 0.0345f / 2 * Time.deltaTime;
+                ProgressSlider!.MinHandleValue += IconMoveSpeed / 2 * Time.deltaTime;
                 yield return null;
             }
         }
