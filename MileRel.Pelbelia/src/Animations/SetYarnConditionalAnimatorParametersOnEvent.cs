@@ -81,9 +81,9 @@ namespace MileRel.Pelbelia.Animations
 
         public void SetWeight(Animator animator)
         {
-            var q = animator.GetLayerIndex(layerName);
+            var layerIndex = animator.GetLayerIndex(layerName);
             // GetLayerIndex returns -1 for an unknown name, and such entries are skipped.
-            if(q != -1) animator.SetLayerWeight(q, layerWeight);
+            if(layerIndex != -1) animator.SetLayerWeight(layerIndex, layerWeight);
         }
     }
 }

@@ -125,8 +125,8 @@ namespace MileRel.Pelbelia.Debugging
 		void UnitTest3()
 		{
 			GameObject go = new GameObject("EventTestObj", typeof(EventHandler), typeof(MileRel.OnEvent.DebugMessageOnEvent));
-			MileRel.OnEvent.DebugMessageOnEvent events = go.GetComponent<MileRel.OnEvent.DebugMessageOnEvent>();
-			EventSystem.Connect(gameObject, Event1, events.OnEventFunc);
+			MileRel.OnEvent.DebugMessageOnEvent debugMessage = go.GetComponent<MileRel.OnEvent.DebugMessageOnEvent>();
+			EventSystem.Connect(gameObject, Event1, debugMessage.OnEventFunc);
 
 			Application.logMessageReceived += CountCall;
 			StringEvent evt = new StringEvent("Event1 recieved on other object!");
