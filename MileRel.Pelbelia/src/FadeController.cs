@@ -109,22 +109,22 @@ namespace MileRel.Pelbelia
                 FadeInOutSprite.color = LastTargetColor;
                 FadeInOutSprite.gameObject.SetActive(LastTargetColor.a > 0);
             }
-            Color FadeIn_ = FadeInColor;
+            Color savedFadeInColor = FadeInColor;
             if (LastTargetColor.a > 0)
             {
                 FadeInColor = LastTargetColor;
                 FadeInOutSprite.gameObject.SetActive(true);
             }
-            FadeInColor = FadeIn_;
+            FadeInColor = savedFadeInColor;
             EventSystem.Disconnect(Game.GameSession, "PreRoomLoaded", OnPreRoomLoaded);
         }
 
         private void OnSetFadeDuration(EventData obj)
         {
             // Any event without a float restores the initial duration.
-            if (obj is FloatEvent feathering)
+            if (obj is FloatEvent floatEvent)
             {
-                SetFadeDuration(feathering);
+                SetFadeDuration(floatEvent);
             }
             else
             {
