@@ -177,7 +177,7 @@ namespace MileRel.Pelbelia
             
             private void SetDefaultSourceSettings(AudioSource source)
             {
-                source.volume = 0.5f;
+                source.volume = DefaultVolume;
                 source.loop = true;
                 source.playOnAwake = false;
             }
@@ -200,12 +200,12 @@ namespace MileRel.Pelbelia
                     return didLoop;
                 }
 
-                int newSampleFloat = PrimarySource.timeSamples;
+                int newSample = PrimarySource.timeSamples;
 
                 // A position lower than last frame means the clip wrapped. The source is moved
                 // to its loop point; for example a 44100 Hz clip with LoopStart 2.5
                 // seeks to sample 110250.
-                if (newSampleFloat < sample)
+                if (newSample < sample)
                 {
                     MusicCue cue = MusicCue;
                     if (cue != null)
@@ -223,7 +223,7 @@ namespace MileRel.Pelbelia
                     }
                 }
 
-                sample = newSampleFloat;
+                sample = newSample;
                 return didLoop;
             }
             
@@ -562,15 +562,15 @@ namespace MileRel.Pelbelia
             var mergedChannels = new SerializableDictionary<MusicChannelType, MusicChannel>();
             foreach (KeyValuePair<MusicChannelType, MusicChannel> kvp in oldChannels)
             {
-                if (newChannels.TryGetValue(kvp.Key, out MusicChannel nc))
+                if (newChannels.TryGetValue(kvp.Key, out MusicChannel newChannel))
                 {
                     // this is for the _saved channel_
                     // should it use room?
-                    nc.UseRoomDefault = kvp.Value.UseRoomDefault;
+                    newChannel.UseRoomDefault = kvp.Value.UseRoomDefault;
                     // Because we don't save the _audio source references_ we have to
                     // copy these here as well
-                    nc.SetAudioSources(kvp.Value.PrimarySource, kvp.Value.SecondarySource);
-                    mergedChannels[kvp.Key] = nc;
+                    newChannel.SetAudioSources(kvp.Value.PrimarySource, kvp.Value.SecondarySource);
+                    mergedChannels[kvp.Key] = newChannel;
                 }
             }
 
