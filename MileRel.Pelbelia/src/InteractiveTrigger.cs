@@ -55,9 +55,9 @@ namespace MileRel.Pelbelia
             }
         }
 
-        public void LoadRoom(Room roomName)
+        public void LoadRoom(Room room)
         {
-            RoomManager.LoadRoom(roomName.Name);
+            RoomManager.LoadRoom(room.Name);
         }
 
         public void StartDialogue(string nodeName)

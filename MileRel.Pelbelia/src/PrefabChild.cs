@@ -78,10 +78,10 @@ namespace MileRel.Pelbelia
                 {
                     // Looks on this object and its parents, so a collider higher up the hierarchy
                     // is resized too.
-                    var c = GetComponentInParent<BoxCollider2D>();
-                    if (c)
+                    var boxCollider = GetComponentInParent<BoxCollider2D>();
+                    if (boxCollider)
                     {
-                        c.ResizeToRenderer();
+                        boxCollider.ResizeToRenderer();
                     }
                 }
 

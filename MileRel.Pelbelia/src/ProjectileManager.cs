@@ -86,13 +86,13 @@ namespace MileRel.Pelbelia
         /// <summary>
         /// Returns the new projectile's id, or 0 when no manager has woken up.
         /// </summary>
-        public static int Launch(Projectile pr)
+        public static int Launch(Projectile projectile)
         {
             if(Instance != null)
             {
                 int id = Instance.CurrId++;
 
-                Instance.ActiveProjectiles.Add(id, pr);
+                Instance.ActiveProjectiles.Add(id, projectile);
                 Instance.ProjectileProgresses.Add(id, new ProjectileState());
 
                 return id;

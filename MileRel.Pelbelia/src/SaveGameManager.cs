@@ -501,11 +501,11 @@ namespace MileRel.Pelbelia
             {
                 bool deleted = false;
                 // Iterates a copy because DeleteSaveGame removes entries from SaveFileList.
-                foreach (var value in new List<SaveableFile<SaveFileInfo>>(SaveFileList.Values))
+                foreach (var saveFile in new List<SaveableFile<SaveFileInfo>>(SaveFileList.Values))
                 {
-                    if (!VersionManager.IsVersionSupported(GetFileVersion(value.FullPath).MajorVersion))
+                    if (!VersionManager.IsVersionSupported(GetFileVersion(saveFile.FullPath).MajorVersion))
                     {
-                        DeleteSaveGame(value.FileName);
+                        DeleteSaveGame(saveFile.FileName);
                         deleted = true;
                     }
                 }
