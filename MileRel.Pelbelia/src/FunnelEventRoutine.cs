@@ -10,8 +10,7 @@ namespace MileRel.Pelbelia
 	{
 		public static FunnelEventRoutine Create(GameObject listenTarget, Events[] listenEvents, GameObject dispatchTarget, Events dispatchEvents, EventData dispatchEventData = null)
 		{
-			var result = new FunnelEventRoutine(listenTarget, listenEvents, dispatchTarget, dispatchEvents,dispatchEventData);
-			return result;
+			return new FunnelEventRoutine(listenTarget, listenEvents, dispatchTarget, dispatchEvents,dispatchEventData);
 		}
 		/// <summary>
 		/// Uses the default AllEvents mode, so every listened event is required before the

@@ -12,13 +12,11 @@ namespace MileRel.Pelbelia
 		#region Static
 		public static MultiEventRoutine Create(GameObject target, Events[] connectEvents, SendEventInfo[] dispatchEvents, DispatchMode mode = DispatchMode.AllEvents)
 		{
-			var result = new MultiEventRoutine(target, connectEvents, dispatchEvents,mode);
-			return result;
+			return new MultiEventRoutine(target, connectEvents, dispatchEvents,mode);
 		}
 		public static MultiEventRoutine Create(GameObject target, Events[] connectEvents, Action func, DispatchMode mode = DispatchMode.AllEvents)
 		{
-			var result = new MultiEventRoutine(target, connectEvents, func, mode);
-			return result;
+			return new MultiEventRoutine(target, connectEvents, func, mode);
 		}
 		#endregion
 		#region Info Structs
@@ -129,7 +127,7 @@ namespace MileRel.Pelbelia
 			// AnyEvent it fires on the first.
 			if (sendCompletionEvent && ((Mode == DispatchMode.AllEvents && RecievedCount == RecievedEvents.Length) || Mode == DispatchMode.AnyEvent))
 			{
-				foreach (var info2 in DispatchEvents) { info2.Send(); }
+				foreach (var sendInfo in DispatchEvents) { sendInfo.Send(); }
 				// The routine ends before the callback runs, and that callback receives every slot
 				// with its received flag.
 				KeepAlive = false;
