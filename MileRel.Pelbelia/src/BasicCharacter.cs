@@ -57,13 +57,12 @@ namespace MileRel.Pelbelia
 					return;
 				}
 
-				string local = value;
-				_Pose = local;
+				_Pose = value;
 				Animator anim = GetComponent<Animator>();
 				// Triggers are only sent to an active animator; the pose name is still stored so
 				// it is kept while the character is hidden.
 				if (anim.isActiveAndEnabled)
-					anim.SetTrigger(local);
+					anim.SetTrigger(value);
 			}
 		}
 

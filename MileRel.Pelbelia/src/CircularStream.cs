@@ -26,17 +26,16 @@ namespace MileRel.Pelbelia
         {
             var arr = new byte[_length];
 
-            int c = Capacity;
-            int tmp = 0;
+            int copied = 0;
 
             // A start of 0 means the data already begins at the front, so one copy is enough.
             if (_startOffset != 0)
             {
                 _buffer.AsSpan(_startOffset).CopyTo(arr);
-                tmp += c - _startOffset;
+                copied += Capacity - _startOffset;
             }
 
-            _buffer.AsSpan(0, (arr.Length - tmp)).CopyTo(arr.AsSpan().Slice(tmp));
+            _buffer.AsSpan(0, (arr.Length - copied)).CopyTo(arr.AsSpan().Slice(copied));
             return arr;
         }
 
