@@ -16,7 +16,7 @@ namespace MileRel.Pelbelia
         protected virtual void Awake()
         {
             var script = GetComponent<DispatchMouseEventsBlockableByUI>();
-            if(script != (DispatchMouseEventsBlockableByUI)this)
+            if(script != this)
             {
                 Destroy(script);
             }

@@ -37,8 +37,8 @@ namespace MileRel.Pelbelia
             // Both ends must be assigned, the source readable and the target writable; otherwise
             // nothing is copied.
             if (FromProp != null && ToProp != null
-                                && ((UnityPropertyDelegate)FromProp).CanGet
-                                && ((UnityPropertyDelegate)ToProp).CanSet
+                                && FromProp.CanGet
+                                && ToProp.CanSet
                 )
             {
                 ToProp.SetValue(FromProp.GetValue());
