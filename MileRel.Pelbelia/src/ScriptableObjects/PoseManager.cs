@@ -198,14 +198,14 @@ namespace MileRel.Pelbelia.ScriptableObjects
                     // loads.
                     var info = new AsyncCharacter(this);
                     this.LoadingCharacterInfo = info;
-                    var refe = this.Character.InstantiatePrefabForPose(poseToLookFor, (obj, oRef) =>
+                    var poseAssetRef = this.Character.InstantiatePrefabForPose(poseToLookFor, (obj, oRef) =>
                     {
                         InitializePrefabInstance(obj, oRef, instant, poseToLookFor, info);
                     });
                     // Counted once the load has started; a pose that is not found throws above.
                     PosesLoading++;
-                    info.LoadingReference = refe;
-                    if (refe == null)
+                    info.LoadingReference = poseAssetRef;
+                    if (poseAssetRef == null)
                     {
                         UnityEngine.Debug.Log($"Failed to find character for pose: {poseToLookFor}");
                         return;
@@ -312,9 +312,9 @@ namespace MileRel.Pelbelia.ScriptableObjects
                 // empty, which simply moves this character across.
                 if (this.IsOccupied || this.IsCharacterLoading)
                 {
-                    var tempYarnResource = otherNode._YarnInitials;
+                    var tempInitials = otherNode._YarnInitials;
                     otherNode._YarnInitials = this._YarnInitials;
-                    this._YarnInitials = tempYarnResource;
+                    this._YarnInitials = tempInitials;
 
                     var temp = otherNode.CharacterInstance;
                     otherNode.CharacterInstance = this.CharacterInstance;
@@ -540,7 +540,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
                 MakeInstantCompleteRoutine(target, seq);
             }
 
-            private static void MakeColorRoutine(UnityEngine.GameObject target, UnityEngine.Color colorTarget, ActionSequence seq = null, Curve fadeCurve = default, float fadeDuration = 0.5f)
+            private static void MakeColorRoutine(UnityEngine.GameObject target, UnityEngine.Color colorTarget, ActionSequence seq = null, Curve fadeCurve = default, float fadeDuration = DefaultFadeDuration)
             {
                 seq ??= new ActionSequence();
                 var actionGroup = target.GetComponent<ICharacter>().GetColorShift(colorTarget, fadeDuration, fadeCurve);
@@ -923,13 +923,13 @@ namespace MileRel.Pelbelia.ScriptableObjects
                     TransformInfo before = default;
                     // The old transform is kept and restored after the node changes, so an
                     // on-screen character tweens to the new spot instead of jumping.
-                    var inst = info.IsOccupied && !instant && info.CharacterInstance.activeInHierarchy;
-                    if (inst)
+                    var tweenToNewSpot = info.IsOccupied && !instant && info.CharacterInstance.activeInHierarchy;
+                    if (tweenToNewSpot)
                     {
                         before = new TransformInfo(info.CharacterInstance.transform);
                     }
                     info.Node.ApplyTransformation(transformation);
-                    if (inst)
+                    if (tweenToNewSpot)
                     {
                         before.CopyTo(info.CharacterInstance.transform);
                         info.UpdatePoseSettings(!instant);
