@@ -59,7 +59,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
             if (item != null)
             {
                 AddressableAssetExtensions.LoadMultipleAsync<InventoryObject>(item)
-                    .Completed += (InventoryObject) => AddItem(item, InventoryObject.Result, count, name, infiniteStock);
+                    .Completed += (handle) => AddItem(item, handle.Result, count, name, infiniteStock);
             }
             else
             {
@@ -79,12 +79,12 @@ namespace MileRel.Pelbelia.ScriptableObjects
             // and the infinite-stock flag is overwritten in either case.
             if (item.Unique || item.Stackable)
             {
-                if (TryGetItem(item.ConstantIdentifier, out var itemAlreadyExists))
+                if (TryGetItem(item.ConstantIdentifier, out var existingItem))
                 {
                     if (item.Stackable)
-                        itemAlreadyExists.StackCount += count;
+                        existingItem.StackCount += count;
 
-                    itemAlreadyExists.InfiniteStock = infiniteStock;
+                    existingItem.InfiniteStock = infiniteStock;
 
                     return;
                 }
@@ -189,9 +189,9 @@ namespace MileRel.Pelbelia.ScriptableObjects
         }
 
         public IEnumerator<InventoryObjectInfo> GetEnumerator()
-            => (IEnumerator<InventoryObjectInfo>)Inventory.GetEnumerator();
+            => Inventory.GetEnumerator();
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-            => (System.Collections.IEnumerator)Inventory.GetEnumerator();
+            => Inventory.GetEnumerator();
     }
 }
