@@ -227,8 +227,8 @@ namespace MileRel.Pelbelia.ScriptableObjects
                 foreach (var pair in itemDialogues)
                 {
                     // Each entry is stored as "object|node".
-                    var forChain = string.Join('|', pair.ObjectName, pair.NodeName);
-                    yarnArray.Add(new Value(forChain));
+                    var pairEntry = string.Join('|', pair.ObjectName, pair.NodeName);
+                    yarnArray.Add(new Value(pairEntry));
                 }
             }
         }

@@ -25,10 +25,10 @@ namespace MileRel.Pelbelia.ScriptableObjects
         public static char Validate(string text, int pos, char ch)
         {
             // This is the UTF-16 code unit, not just ASCII, which is why 8203 can match.
-            int charAsciiCode = System.Convert.ToInt32(ch);
+            int charCode = System.Convert.ToInt32(ch);
             
             for (int i = 0; i < blacklist.Length; i++) {
-                if (charAsciiCode == blacklist[i])
+                if (charCode == blacklist[i])
                 {
                     return '\0';
                 }

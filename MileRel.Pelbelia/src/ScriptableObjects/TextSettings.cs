@@ -206,13 +206,13 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		/// </summary>
 		public float GetAfterCharacterDelay(char character)
 		{
-			if (CharacterDelayMap.TryGetValue(character, out var delayCharacter))
+			if (CharacterDelayMap.TryGetValue(character, out var delay))
 			{
 				// scale its delay by the user's preference
-				delayCharacter *= CharacterDelay;
+				delay *= CharacterDelay;
 			}
 
-			return delayCharacter;
+			return delay;
 		}
 
 		/// <summary>
