@@ -217,8 +217,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 
 		private static bool ParseStatement(string statement)
 		{
-			var exec = DialogueManager.Instance.ExecuteStatement(statement);
-			return exec.boolValue;
+			return DialogueManager.Instance.ExecuteStatement(statement).boolValue;
 		}
 		
 		public static void SendAnalyticsData(string name, Button button)

@@ -213,8 +213,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 
 			if (!string.IsNullOrEmpty(DynamicConditions))
 			{
-				var statement = DialogueManager.Instance.ExecuteStatement(DynamicConditions);
-				return (int)statement.AsNumber;
+				return (int)DialogueManager.Instance.ExecuteStatement(DynamicConditions).AsNumber;
 			}
 
 			return 1;

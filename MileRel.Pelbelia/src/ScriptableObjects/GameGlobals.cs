@@ -142,12 +142,10 @@ namespace MileRel.Pelbelia.ScriptableObjects
 
 		public static async Task<UnityApplicationVersion> GetRemoteVersion()
 		{
-			var remoteConfig = ConfigManager.GetApplicationConfig();
-			var remoteValue = await remoteConfig;
+			var remoteValue = await ConfigManager.GetApplicationConfig();
 			// A missing "game_version" key yields the zero version, which compares below any real
 			// version.
-			var remote = ((UnityApplicationVersion)remoteValue.GetString("game_version", UnityApplicationVersion.Zero.ToString()));
-			return remote;
+			return (UnityApplicationVersion)remoteValue.GetString("game_version", UnityApplicationVersion.Zero.ToString());
 		}
         #endregion
 

@@ -227,7 +227,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
             {
                 SendNameChangedEvents();
 
-                PlayerPrefs.SetString("LastCollectedVersion", (string)GameGlobals.CurrentVersion);
+                PlayerPrefs.SetString("LastCollectedVersion", GameGlobals.CurrentVersion);
                 PlayerPrefs.Save();
             }
         }

@@ -134,7 +134,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 			Game.WhenGameSessionIsReady((s, e) =>
 			{
 				RegisterVariableHolders();
-				FunnelEventRoutine.Create(Game.GameSession, new Events[] { (Events)"AllTextsLoaded", (Events)"AllCharactersLoaded" }, Game.GameSession, (Events)"InitialAssetsLoaded", null);
+				FunnelEventRoutine.Create(Game.GameSession, new Events[] { "AllTextsLoaded", "AllCharactersLoaded" }, Game.GameSession, "InitialAssetsLoaded", null);
 				SingletonScriptableObjectRuntime.WhenInitialized((a, b) =>
 				{
 					EventSystem.Connect(Game.GameSession, "InitialAssetsLoaded", SingletonScriptableObject<GameGlobals>.Instance.OnAssetsLoaded);
