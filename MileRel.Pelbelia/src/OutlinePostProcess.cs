@@ -74,10 +74,10 @@ namespace MileRel.Pelbelia
         Material _lightingMaterial;
         Blur _blurComp;
 
-        static int _outlineLayerMask;
-        static int _lightingLayerMask;
-        static int _postOutlineLayerMask;
-        static int _characterLayerMask;
+        static int _outlineLayer;
+        static int _lightingLayer;
+        static int _postOutlineLayer;
+        static int _characterLayer;
 
         RenderTexture _tempTexture;
         Vector2Int _lastResolution;
@@ -92,10 +92,10 @@ namespace MileRel.Pelbelia
         void Start()
         {
             //Initialize Layers
-            _outlineLayerMask = LayerMask.NameToLayer("Outline");
-            _postOutlineLayerMask = LayerMask.NameToLayer("PostOutline");
-            _lightingLayerMask = LayerMask.NameToLayer("Lighting");
-            _characterLayerMask = PoseManager.Instance.CharacterLayer;
+            _outlineLayer = LayerMask.NameToLayer("Outline");
+            _postOutlineLayer = LayerMask.NameToLayer("PostOutline");
+            _lightingLayer = LayerMask.NameToLayer("Lighting");
+            _characterLayer = PoseManager.Instance.CharacterLayer;
 
             // Initialize Cameras.
             _attachedCamera = GetComponent<Camera>();
@@ -172,7 +172,7 @@ namespace MileRel.Pelbelia
                 return;
 
             OutlinedObjects.Add(obj, obj.layer);
-            obj.layer = _outlineLayerMask;
+            obj.layer = _outlineLayer;
         }
 
         public static void RemoveOutlinedObject(GameObject obj)
@@ -184,12 +184,12 @@ namespace MileRel.Pelbelia
             }
         }
 
-        // Initializes list of Outliner objects with all objects in the current scene that have been assigned the same layer as _outlineLayerMask.
+        // Initializes list of Outliner objects with all objects in the current scene that have been assigned the same layer as _outlineLayer.
         void GetOutlineLayerObjects()
         {
             foreach (GameObject gameObject in FindObjectsByType(typeof(GameObject), FindObjectsSortMode.None) as GameObject[])
             {
-                if (gameObject.layer == _outlineLayerMask)
+                if (gameObject.layer == _outlineLayer)
                 {
                     // An object outlined earlier keeps the layer it was outlined from.
                     OutlinedObjects.TryAdd(gameObject, gameObject.layer);
@@ -336,26 +336,26 @@ namespace MileRel.Pelbelia
         void ConfigurePostOutlineCamera()
         {
             DefaultEffectConfiguration(_postOutlineCamera);
-            _postOutlineCamera.cullingMask = 1 << _postOutlineLayerMask; // We want this camera to use our layer to produce the outline, thus we assign it a culling mask corresponding to our outline layer.
+            _postOutlineCamera.cullingMask = 1 << _postOutlineLayer; // We want this camera to use our layer to produce the outline, thus we assign it a culling mask corresponding to our outline layer.
         }
 
         void ConfigureOutlineCamera()
         {
             DefaultEffectConfiguration(_outlineCamera);
-            _outlineCamera.cullingMask = 1 << _outlineLayerMask; // We want this camera to use our layer to produce the outline, thus we assign it a culling mask corresponding to our outline layer.
+            _outlineCamera.cullingMask = 1 << _outlineLayer; // We want this camera to use our layer to produce the outline, thus we assign it a culling mask corresponding to our outline layer.
         }
 
         void ConfigureLightingCamera()
         {
             DefaultEffectConfiguration(_lightingCamera);
-            _lightingCamera.cullingMask = 1 << _lightingLayerMask;
+            _lightingCamera.cullingMask = 1 << _lightingLayer;
         }
 
         void ConfigureCharacterCamera()
         {
             DefaultEffectConfiguration(_characterCamera);
             _characterCamera.clearFlags = CameraClearFlags.Skybox;
-            _characterCamera.cullingMask = 1 << _characterLayerMask;
+            _characterCamera.cullingMask = 1 << _characterLayer;
         }
     }
 }

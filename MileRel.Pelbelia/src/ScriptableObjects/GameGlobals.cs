@@ -121,7 +121,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		public List<string> InitialYarnNodes = new List<string>();
 
 		public List<CustomName> Labels = new List<CustomName>();
-		private string DefaultLocationsJSON;
+		private string DefaultLabelsJSON;
 		[SerializeField]
 		private LocaleSettings[] availableLocales = Array.Empty<LocaleSettings>();
 		public ConfirmationObject ConfirmationPrefab;
@@ -191,7 +191,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 			base.OnEnable();
 			// Snapshots the labels as loaded so ResetToDefault can restore them after runtime
 			// edits; one JSON line per label, as a bare list does not serialize.
-			DefaultLocationsJSON = string.Join("\n", Labels.ConvertAll(JsonUtility.ToJson));
+			DefaultLabelsJSON = string.Join("\n", Labels.ConvertAll(JsonUtility.ToJson));
 			foreach (var customName in Labels)
 			{
 				// Labels with an empty tag are kept in the list but get no replacement tag.
@@ -224,7 +224,7 @@ namespace MileRel.Pelbelia.ScriptableObjects
 		{
 			// Overwrites the existing list object in place, so holders of the Labels reference see
 			// the restored values.
-			var defaults = DefaultLocationsJSON.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+			var defaults = DefaultLabelsJSON.Split('\n', StringSplitOptions.RemoveEmptyEntries);
 			for (int i = 0; i < defaults.Length && i < Labels.Count; i++)
 				JsonUtility.FromJsonOverwrite(defaults[i], Labels[i]);
 		}

@@ -19,7 +19,7 @@ namespace MileRel.Pelbelia.UI
 
         Material _outlineMaterial;
 
-        int _outlineLayerMask;
+        int _outlineLayer;
 
         Camera Cam;
 
@@ -32,7 +32,7 @@ namespace MileRel.Pelbelia.UI
         // Called when the script first evaluates
         public void Awake()
         {
-            _outlineLayerMask = LayerMask.NameToLayer(UIOutlineLayer);
+            _outlineLayer = LayerMask.NameToLayer(UIOutlineLayer);
 
             _outlineCamera = new GameObject("OutlineCamera").AddComponent<Camera>();
             _outlineCamera.transform.parent = this.transform;
@@ -64,7 +64,7 @@ namespace MileRel.Pelbelia.UI
         {
             DefaultEffectConfiguration(_outlineCamera);
             // Renders only objects on the UIOutline layer.
-            _outlineCamera.cullingMask = 1 << _outlineLayerMask;
+            _outlineCamera.cullingMask = 1 << _outlineLayer;
         }
 
         // Setup the given camera to be a secondary option for hovering outline and UI clipping
